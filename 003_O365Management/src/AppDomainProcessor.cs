@@ -1,0 +1,285 @@
+using System;
+using System.Collections;
+using System.Reflection;
+using System.Security.Policy;
+
+namespace O365Management
+{
+    /// <summary>
+    /// Keeps one isolated AppDomain per tenant id for the life of the process and builds O365CSharp
+    /// objects inside it, falling back to an object in the current domain when that fails.
+    /// </summary>
+    public class AppDomainProcessor
+    {
+        private static readonly Object singletonLock = new Object();
+        private readonly Object createAppDomainLock = new Object();
+        private Hashtable appDomainCache = null;
+        private static AppDomainProcessor instance = null;
+
+        private AppDomainProcessor()
+        {
+            appDomainCache = new Hashtable();
+
+            // Any assembly that fails to load in this domain resolves to the one holding
+            // O365CSharp, whatever name was requested.
+            AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(CurrentDomain_AssemblyResolve);
+        }
+
+        private Assembly CurrentDomain_AssemblyResolve(object sender, ResolveEventArgs args)
+        {
+            return typeof(O365CSharp).Assembly;
+        }
+
+        /// <summary>
+        /// Double-checked lock: the unlocked test skips locking once the instance exists, and the
+        /// second test stops two threads that both saw null from each building one.
+        /// </summary>
+        public static AppDomainProcessor getInstance()
+        {
+            if (instance == null)
+            {
+                lock (singletonLock)
+                {
+                    if (instance == null)
+                    {
+                        instance = new AppDomainProcessor();
+                    }
+                }
+            }
+            return instance;
+        }
+
+        public AppDomain getAppDomain(String tenantId)
+        {
+            // Reads the cache without the lock; only creation is serialised.
+            AppDomain appDomain = ((AppDomain)appDomainCache[tenantId]);
+            AppDomainSetup ads;
+
+            if (appDomain != null)
+            {
+                return appDomain;
+            }
+            else
+            {
+                lock (createAppDomainLock)
+                {
+                    // Checked again under the lock so two callers racing on a new tenant id share
+                    // one domain.
+                    appDomain = ((AppDomain)appDomainCache[tenantId]);
+                    if (appDomain == null)
+                    {
+                        ads = new AppDomainSetup();
+                        // MultiDomain lets tenant domains share loaded code instead of each
+                        // loading its own copy.
+                        ads.LoaderOptimization = LoaderOptimization.MultiDomain;
+                        appDomain = AppDomain.CreateDomain(tenantId, null, ads);
+                        appDomainCache[tenantId] = appDomain;
+                    }
+                }
+                return ((AppDomain)appDomainCache[tenantId]);
+            }
+        }
+
+        public O365CSharp newO365CSharp(String tenantId)
+        {
+            AppDomain appDomain = getAppDomain(tenantId);
+            O365CSharp newMemb;
+
+            try
+            {
+                // The object lives in the tenant domain and the caller gets a proxy to it.
+                newMemb = ((O365CSharp)appDomain.CreateInstanceFromAndUnwrap(typeof(O365CSharp).Assembly.Location, typeof(O365CSharp).FullName, false, BindingFlags.Default, null, new object[] { }, null, null, null));
+
+                return newMemb;
+            }
+            catch (Exception e)
+            {
+                O365CSharp.log(e.Data.ToString());
+                O365CSharp.log(e.Message);
+                O365CSharp.log(e.StackTrace);
+            }
+
+            // On failure the object is built in the current domain, so the tenant isolation is
+            // lost for it.
+            return new O365CSharp(); ;
+        }
+
+        public O365CSharp newO365CSharp(String tenantId, String tenantPass, bool connectToOffice365)
+        {
+            AppDomain appDomain = getAppDomain(tenantId);
+            O365CSharp newMemb;
+
+            try
+            {
+                newMemb = ((O365CSharp)appDomain.CreateInstanceFromAndUnwrap(typeof(O365CSharp).Assembly.Location, typeof(O365CSharp).FullName, false, BindingFlags.Default, null, new object[] { tenantId, tenantPass, connectToOffice365 }, null, null, null));
+
+                return newMemb;
+            }
+            catch (Exception e)
+            {
+                O365CSharp.log(e.Data.ToString());
+                O365CSharp.log(e.Message);
+                O365CSharp.log(e.StackTrace);
+            }
+
+            return new O365CSharp(tenantId, tenantPass, connectToOffice365); ;
+        }
+
+        public O365CSharp newO365CSharp(String tenantId, CppDelegateHandler.CppAddUpdateDelegate addOrUpdateDelegate, bool isAdd)
+        {
+            AppDomain appDomain = getAppDomain(tenantId);
+            O365CSharp newMemb;
+
+            try
+            {
+                // The callback is stored before the object is created so that it is in place when
+                // the object is linked back to the handler.
+                if (isAdd)
+                {
+                    CppDelegateHandler.setAddFuncDelegate(addOrUpdateDelegate);
+                }
+                else
+                {
+                    CppDelegateHandler.setUpdateFuncDelegate(addOrUpdateDelegate);
+                }
+
+                // Passing the current domain gives the remote object a way to reach objects in
+                // this domain.
+                newMemb = ((O365CSharp)appDomain.CreateInstanceFromAndUnwrap(typeof(O365CSharp).Assembly.Location, typeof(O365CSharp).FullName, false, BindingFlags.Default, null, new object[] { AppDomain.CurrentDomain }, null, null, null));
+                // Must follow creation, because it is a call on the new object that fixes add or
+                // update mode.
+                newMemb.createParentDelegateObject(isAdd);
+
+                return newMemb;
+            }
+            catch (Exception e)
+            {
+                O365CSharp.log(e.Data.ToString());
+                O365CSharp.log(e.Message);
+                O365CSharp.log(e.StackTrace);
+            }
+
+            // The fallback object gets neither the callback link nor the mode.
+            return new O365CSharp(AppDomain.CurrentDomain);
+        }
+
+        public O365CSharp newO365CSharp(String tenantId, String tenantPass, CppDelegateHandler.CppAddUpdateDelegate addOrUpdateDelegate, bool isAdd)
+        {
+            AppDomain appDomain = getAppDomain(tenantId);
+            O365CSharp newMemb;
+
+            try
+            {
+                if (isAdd)
+                {
+                    CppDelegateHandler.setAddFuncDelegate(addOrUpdateDelegate);
+                }
+                else
+                {
+                    CppDelegateHandler.setUpdateFuncDelegate(addOrUpdateDelegate);
+                }
+
+                // The password is not among the constructor arguments here.
+                newMemb = ((O365CSharp)appDomain.CreateInstanceFromAndUnwrap(typeof(O365CSharp).Assembly.Location, typeof(O365CSharp).FullName, false, BindingFlags.Default, null, new object[] { AppDomain.CurrentDomain, tenantId }, null, null, null));
+                newMemb.createParentDelegateObject(isAdd);
+
+                return newMemb;
+            }
+            catch (Exception e)
+            {
+                O365CSharp.log(e.Data.ToString());
+                O365CSharp.log(e.Message);
+                O365CSharp.log(e.StackTrace);
+            }
+
+            return new O365CSharp(AppDomain.CurrentDomain);
+        }
+
+        public O365CSharp newO365CSharp(String tenantId, String tenantPass, CppDelegateHandler.CppAddUpdateDelegate addOrUpdateDelegate, IntPtr javaObjHolder, bool isAdd)
+        {
+            AppDomain appDomain = getAppDomain(tenantId);
+            O365CSharp newMemb;
+
+            try
+            {
+                if (isAdd)
+                {
+                    CppDelegateHandler.setAddFuncDelegate(addOrUpdateDelegate);
+                }
+                else
+                {
+                    CppDelegateHandler.setUpdateFuncDelegate(addOrUpdateDelegate);
+                }
+
+                O365CSharp.log("About to create appdomain member..");
+                // The native handle crosses into the tenant domain as a raw pointer; it keeps its
+                // meaning because both domains share one process.
+                newMemb = ((O365CSharp)appDomain.CreateInstanceFromAndUnwrap(typeof(O365CSharp).Assembly.Location, typeof(O365CSharp).FullName, false, BindingFlags.Default, null, new object[] { tenantId, tenantPass, AppDomain.CurrentDomain, javaObjHolder }, null, null, null));
+                newMemb.createParentDelegateObject(isAdd);
+                O365CSharp.log("Appdomain member created..");
+
+                return newMemb;
+            }
+            catch (Exception e)
+            {
+                O365CSharp.log(e.Data.ToString());
+                O365CSharp.log(e.Message);
+                O365CSharp.log(e.StackTrace);
+            }
+
+            // The fallback keeps the handle but is never told whether to add or update.
+            return new O365CSharp(tenantId, tenantPass, AppDomain.CurrentDomain, javaObjHolder);
+        }
+
+        public O365CSharp newO365CSharp(String tenantId, String tenantPass)
+        {
+            AppDomain appDomain = getAppDomain(tenantId);
+            O365CSharp newMemb;
+
+            try
+            {
+                newMemb = ((O365CSharp)appDomain.CreateInstanceFromAndUnwrap(typeof(O365CSharp).Assembly.Location, typeof(O365CSharp).FullName, false, BindingFlags.Default, null, new object[] { tenantId, tenantPass }, null, null, null));
+
+                return newMemb;
+            }
+            catch (Exception e)
+            {
+                O365CSharp.log(e.Data.ToString());
+                O365CSharp.log(e.Message);
+                O365CSharp.log(e.StackTrace);
+            }
+
+            return new O365CSharp(tenantId, tenantPass);
+        }
+
+        // Resource cleanup methods
+        ~AppDomainProcessor()
+        {
+            // Unloads every tenant domain once this object is collected; a failure on one is
+            // logged and the rest are still tried.
+            if (appDomainCache != null && appDomainCache.Count > 0)
+            {
+                try
+                {
+                    foreach (Object appDomainObj in appDomainCache.Values)
+                    {
+                        try
+                        {
+                            AppDomain.Unload((AppDomain)appDomainObj);
+                        }
+                        catch (Exception e)
+                        {
+                            O365CSharp.log(e.Message);
+                        }
+                    }
+                }
+                catch (Exception e)
+                {
+                    O365CSharp.log("Error occurred when unloading AppDomain:" + e.Message);
+                }
+            }
+            // Dropped so that running this a second time finds nothing to unload.
+            appDomainCache = null;
+        }
+    }
+}
