@@ -1,5 +1,6 @@
 using System.Collections;
 using Migration;
+using ValidateUserCredentials;
 using Xunit;
 
 namespace Tests
@@ -21,6 +22,23 @@ namespace Tests
             Hashtable admt = migrate.executePowershellCMD("$null = 1", true);
             Assert.Equal("0", admt["STATUS"]);
             Assert.Equal("", admt["statusDescription"]);
+        }
+
+        [Fact]
+        public void FindsRidMasterOfKnownDomainOnly()
+        {
+            var migrate = new MigrateCSharp("CORP", "admin", "secret");
+            Assert.Equal("dc1.corp.example", migrate.getRIDMaster("corp.example"));
+            Assert.Equal("", migrate.getRIDMaster("elsewhere.example"));
+        }
+
+        [Fact]
+        public void ValidatesDomainPassword()
+        {
+            var validate = new ValidateADUserCredentials();
+            Assert.Equal("True", validate.Validate("corp.example", "jdoe", "Jd0e!Pass"));
+            Assert.Equal("False", validate.Validate("CORP", "CORP\\jdoe", "wrong"));
+            Assert.Equal("unknown", validate.Validate("elsewhere.example", "jdoe", "Jd0e!Pass"));
         }
     }
 }

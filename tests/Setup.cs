@@ -1,6 +1,12 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Management.Automation;
 using System.Runtime.CompilerServices;
+using Xunit;
+
+// The stand-in store is one per process: tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Tests
 {
@@ -23,6 +29,14 @@ namespace Tests
             Environment.SetEnvironmentVariable("PSModulePath", Path.Combine(Root, "stubs", "Modules"));
             Directory.CreateDirectory(Path.Combine(AppContext.BaseDirectory, "..", "logs"));
             Directory.SetCurrentDirectory(AppContext.BaseDirectory);
+        }
+
+        // Reads the stand-in store: the script sees it as $store.
+        public static object Store(string script)
+        {
+            using var ps = PowerShell.Create();
+            ps.AddScript("Import-Module DirectoryStore; $store = Get-StubStore; " + script);
+            return ps.Invoke().Select(o => o?.BaseObject).FirstOrDefault();
         }
     }
 }

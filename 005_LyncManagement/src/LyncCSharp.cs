@@ -772,8 +772,9 @@ namespace LyncManagement
                     command = new Command("Disable-CsUser");
                     command.Parameters.Add("Identity", samAccountName);
                 }
-                // Any operation other than the four above leaves command null. The resulting
-                // exception makes the method return "Invalid".
+                // Any operation other than the four above makes the method return "Invalid".
+                else
+                    throw new ArgumentException("Unknown operation " + operation);
                 if (dcFqdn.Length > 0)
                     command.Parameters.Add("DomainController", dcFqdn);
 

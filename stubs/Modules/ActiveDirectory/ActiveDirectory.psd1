@@ -1,0 +1,5 @@
+@{
+    RootModule = 'ActiveDirectory.psm1'
+    ModuleVersion = '1.0'
+    FunctionsToExport = @('Get-ADDomain')
+}
