@@ -33,6 +33,8 @@ static class Start
             Type type = FindType(part, args[1]);
             object target = null;
             var ctors = type.GetConstructors().Where(c => c.GetParameters().Length == steps[0].Count).ToArray();
+            if (ctors.Length == 0 && type.GetConstructors().Length > 0)
+                throw new MissingMethodException(type.FullName, "constructor with " + steps[0].Count + " arguments");
             if (ctors.Length > 0)
             {
                 var (ctor, values) = Bind(ctors, steps[0]);

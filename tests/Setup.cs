@@ -31,6 +31,24 @@ namespace Tests
             Directory.SetCurrentDirectory(AppContext.BaseDirectory);
         }
 
+        // Runs the action with only the named stand-in modules on PSModulePath.
+        public static void WithModules(string[] names, Action action)
+        {
+            string dir = Directory.CreateTempSubdirectory("modules").FullName;
+            foreach (string name in names)
+                Directory.CreateSymbolicLink(Path.Combine(dir, name), Path.Combine(Root, "stubs", "Modules", name));
+            try
+            {
+                Environment.SetEnvironmentVariable("PSModulePath", dir);
+                action();
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PSModulePath", Path.Combine(Root, "stubs", "Modules"));
+                Directory.Delete(dir, true);
+            }
+        }
+
         // Reads the stand-in store: the script sees it as $store.
         public static object Store(string script)
         {

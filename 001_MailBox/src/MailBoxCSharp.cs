@@ -263,8 +263,8 @@ namespace MailBox
                     foreach (string errString in errorList)
                         error += errString;
                 else if (permanent)
-                    error = "admp.mgmt.user_mgmt.disable_del_mailbox.statmsg_successfully_disconnected_mailbox";
-                else error = "admp.mgmt.user_mgmt.disable_del_mailbox.statmsg_successfully_deleted_mailbox";
+                    error = "admp.mgmt.user_mgmt.disable_del_mailbox.statmsg_successfully_deleted_mailbox";
+                else error = "admp.mgmt.user_mgmt.disable_del_mailbox.statmsg_successfully_disconnected_mailbox";
  
             }
             catch (Exception e)

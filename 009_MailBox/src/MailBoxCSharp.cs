@@ -7,6 +7,7 @@ using System.Management.Automation.Remoting;
 using System.Management.Automation.Runspaces;
 using System.IO;
 using System.Collections.ObjectModel;
+using LyncManagement;
 
 namespace MailBox
 {
