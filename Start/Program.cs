@@ -114,8 +114,9 @@ static class Start
     static object FromJson(JsonElement e) => e.ValueKind switch
     {
         JsonValueKind.Object => new Hashtable(e.EnumerateObject().ToDictionary(p => p.Name, p => FromJson(p.Value))),
-        JsonValueKind.Array => e.EnumerateArray().All(x => x.ValueKind == JsonValueKind.String)
-            ? e.EnumerateArray().Select(x => x.GetString()).ToList() : (object)new ArrayList(e.EnumerateArray().Select(FromJson).ToArray()),
+        JsonValueKind.Array when e.EnumerateArray().All(x => x.ValueKind == JsonValueKind.Object) => e.EnumerateArray().Select(x => (Hashtable)FromJson(x)).ToList(),
+        JsonValueKind.Array when e.EnumerateArray().All(x => x.ValueKind == JsonValueKind.String) => e.EnumerateArray().Select(x => x.GetString()).ToList(),
+        JsonValueKind.Array => new ArrayList(e.EnumerateArray().Select(FromJson).ToArray()),
         JsonValueKind.String => e.GetString(),
         JsonValueKind.Number => e.TryGetInt32(out int i) ? i : e.GetInt64(),
         JsonValueKind.True => true,

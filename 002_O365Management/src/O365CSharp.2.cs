@@ -457,7 +457,7 @@ namespace O365Management
 			Hashtable cache = (Hashtable)runSpaceCache[tenantId];
 			if(cache!=null)
 			{
-				RunspacePool existingPool = (RunspacePool) cache[O365_POOL];
+				RunspacePool existingPool = (RunspacePool) cache["runspacePool"];
 				if(existingPool != null)
 				{
 					try 

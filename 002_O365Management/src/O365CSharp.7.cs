@@ -10,8 +10,6 @@ using Microsoft.PowerShell;
 using System.Security;
 using System.Security.Cryptography.X509Certificates;
 using System.Net.Security;
-using System.IdentityModel.Tokens.Jwt;
-using Microsoft.IdentityModel.Tokens;
 using System.Web.Services.Description;
 
 namespace O365Management
@@ -31,7 +29,7 @@ namespace O365Management
 			{
 				// executeCommand reports failure through errorMsg, so a non-empty message means
 				// failure even when result is not null.
-				ICollection<PSObject> result = executeCommand(powerShellObj, out errorMsg);
+				ICollection<PSObject> result = executeCommand(powerShellObj, ref errorMsg);
 				if (errorMsg.Length == 0 && result != null)
 				{
 					foreach (PSObject obj in result)
@@ -115,7 +113,7 @@ namespace O365Management
 			bool isSessionExpired = false;
 			try
 			{
-				ICollection<PSObject> result = executeCommand(powerShellObj, out errorMsg);
+				ICollection<PSObject> result = executeCommand(powerShellObj, ref errorMsg);
 				if (errorMsg.Length == 0 && result != null)
 				{
 					foreach (PSObject obj in result)
@@ -183,7 +181,7 @@ namespace O365Management
 			bool isSessionExpired = false;
 			try
 			{
-				ICollection<PSObject> result = executeCommand(powerShellObj, out errorMsg);
+				ICollection<PSObject> result = executeCommand(powerShellObj, ref errorMsg);
 				if (errorMsg.Length == 0 && result != null)
 				{
 					foreach (PSObject obj in result)
@@ -237,7 +235,7 @@ namespace O365Management
 
 			addTmpParamsToCommand(ref powerShellObj);
 
-			return modifyO365ResourceMailbox(powerShellObj, true);
+			return modifyO365CalenderProcessing(powerShellObj, true);
 		}
 
 		/// <summary>
@@ -251,7 +249,7 @@ namespace O365Management
 			bool isSessionExpired = false;
 			try
 			{
-				ICollection<PSObject> result = powershellInvoke(powerShellObj, out errorMsg);
+				ICollection<PSObject> result = powershellInvoke(powerShellObj, ref errorMsg);
 				if (errorMsg.Length == 0 && result != null)
 				{
 					return "{}";
@@ -313,7 +311,7 @@ namespace O365Management
 			bool isSessionExpired = false;
 			try
 			{
-				ICollection<PSObject> result = powershellInvoke(powerShellObj, out errorMsg);
+				ICollection<PSObject> result = powershellInvoke(powerShellObj, ref errorMsg);
 				if (errorMsg.Length == 0 && result != null)
 				{
 					return "{}";
@@ -582,7 +580,7 @@ namespace O365Management
 				PowerShell powerShellObj = PowerShell.Create();
 				powerShellObj.RunspacePool = exchangeOnlineRunspace;
 				powerShellObj.AddScript(cmdToExec);
-				ICollection<PSObject> result = executeCommand(powerShellObj, out errorMsg);
+				ICollection<PSObject> result = executeCommand(powerShellObj, ref errorMsg);
 				if (errorMsg.Length == 0 && result != null)
 				{
 					foreach (PSObject obj in result)
@@ -767,7 +765,7 @@ namespace O365Management
 					powerShellObj.AddScript(cmdToExecute);
 					
 					string cmdErrorMsg = "";
-					ICollection<PSObject> result = executeCommand(powerShellObj, out cmdErrorMsg);
+					ICollection<PSObject> result = executeCommand(powerShellObj, ref cmdErrorMsg);
 					if (cmdErrorMsg.Length == 0 && result != null)
 					{
 						setCompleted = true;
@@ -838,7 +836,7 @@ namespace O365Management
 				powerShellObj.AddCommand("Get-User");
 				powerShellObj.AddParameter("RecipientTypeDetails", recipientTypes);
 				powerShellObj.AddParameter("ResultSize", "unlimited");
-				ICollection<PSObject> result = executeCommand(powerShellObj, out errorMsg);
+				ICollection<PSObject> result = executeCommand(powerShellObj, ref errorMsg);
 				if (errorMsg.Length == 0 && result != null)
 				{
 					foreach (PSObject obj in result)

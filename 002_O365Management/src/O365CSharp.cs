@@ -8,14 +8,12 @@ using System.Management.Automation;
 using System.Management.Automation.Runspaces;
 using PowerShell = System.Management.Automation.PowerShell;
 using Runspace = System.Management.Automation.Runspaces.Runspace;
-using RunspaceConfiguration = System.Management.Automation.Runspaces.RunspaceConfiguration;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using System.Management.Automation.Security;
 using System.ServiceProcess;
 using System.Reflection.Emit;
 using System.Threading;
-using PwdPolicy;
 using System.Web;
 
 
@@ -87,6 +85,7 @@ namespace O365Management
         public O365CSharp(AppDomain parentAppDomain, string tenantId, string azureEnv, string connectionUri, string module, bool isProxyConfigured)
         {
             this.parentAppDomain = parentAppDomain;
+            this.tenantId = tenantId;
             this.azureEnv = azureEnv;
             this.connectionUri = connectionUri;
             // tenantId must already be in runSpaceCache. If it is not, indexing the missing entry

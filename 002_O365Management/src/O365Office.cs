@@ -46,6 +46,11 @@ namespace O365Management
              if (updateFuncDelegate == null) updateFuncDelegate=funcDelegate;
          }
 
+         public static void setCheckIsCompletedDelegate(CppAddUpdateDelegate funcDelegate)
+         {
+             if (checkIsCompleted == null) checkIsCompleted=funcDelegate;
+         }
+
          /// <summary>
          /// isAdd is fixed at construction and defaults to true. A delegate that was never
          /// registered is null and throws NullReferenceException here.
