@@ -54,7 +54,8 @@ namespace Tests
         {
             using var ps = PowerShell.Create();
             ps.AddScript("Import-Module DirectoryStore; $store = Get-StubStore; " + script);
-            return ps.Invoke().Select(o => o?.BaseObject).FirstOrDefault();
+            var results = ps.Invoke().Select(o => o?.BaseObject).ToList();
+            return results.Count > 1 ? results : results.FirstOrDefault();
         }
     }
 }

@@ -72,7 +72,7 @@ function Connect-MsolService {
     if ($AzureEnvironment -and $AzureEnvironment -notin 'AzureCloud', 'AzureChinaCloud', 'AzureGermanyCloud', 'USGovernment') {
         Write-Error -Message "Unknown Azure environment '$AzureEnvironment'." -Category InvalidArgument; return
     }
-    $null = Connect-Tenant $Credential 'Microsoft.Online.Administration.Automation.MicrosoftOnlineException,Microsoft.Online.Administration.Automation.ConnectMsolService'
+    $null = Connect-Tenant $Credential '0x80048862'
 }
 
 function Get-MsolCompanyInformation {

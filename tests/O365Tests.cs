@@ -1,0 +1,242 @@
+extern alias O365002;
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Text.Json;
+using Xunit;
+using O365CSharp = O365002::O365Management.O365CSharp;
+using CppDelegateHandler = O365002::O365Management.CppDelegateHandler;
+
+namespace Tests
+{
+    // 002 as the native caller drives it: constructed with the module, rows handed to the
+    // registered CppDelegateHandler callbacks.
+    public class O365Tests
+    {
+        public const string Admin = "admin@contoso.onmicrosoft.com", Password = "T3nant!Admin";
+        static readonly List<Hashtable> rows = new List<Hashtable>();
+
+        static O365Tests()
+        {
+            CppDelegateHandler.setAddFuncDelegate((row, holder) => { rows.Add(row); return false; });
+            CppDelegateHandler.setUpdateFuncDelegate((row, holder) => { rows.Add(row); return false; });
+        }
+
+        // A native array of UTF-16 strings, as setAttributeList and setSelectedGroupsList read it.
+        public static IntPtr NativeStrings(params string[] items)
+        {
+            IntPtr array = Marshal.AllocHGlobal(IntPtr.Size * items.Length);
+            for (int i = 0; i < items.Length; i++) Marshal.WriteIntPtr(array, i * IntPtr.Size, Marshal.StringToHGlobalUni(items[i]));
+            return array;
+        }
+
+        public static O365CSharp Connect(string module = "MSOnline", bool isAdd = true, params string[] attributes)
+        {
+            rows.Clear();
+            var o365 = new O365CSharp(Admin, Password, AppDomain.CurrentDomain, IntPtr.Zero, "AzureCloud", "https://localhost/powershell-liveid/", module);
+            o365.createParentDelegateObject(isAdd);
+            if (attributes.Length == 0) attributes = new[] { "UserPrincipalName", "DisplayName", "ObjectId", "IsLicensed", "Licenses" };
+            o365.setAttributeList(NativeStrings(attributes), attributes.Length);
+            return o365;
+        }
+
+        // The {result, errorString} JSON that the user jobs answer, read back.
+        public static (string, string) Result(string json)
+        {
+            var root = JsonDocument.Parse(json).RootElement;
+            return (root.GetProperty("result").GetString(), root.GetProperty("errorString").GetString());
+        }
+
+        public static List<string> Rows(string key) => rows.Select(r => r[key] as string).ToList();
+
+        public static List<Hashtable> Licensing(string sku, params string[] disabled)
+        {
+            var plans = ((string)Setup.Store($"($store.tenant.skus['{sku}'].ServicePlans | % {{ $_.ServiceName + '|' + $_.TargetClass }}) -join ','")).Split(',');
+            return new List<Hashtable> { new Hashtable { ["LicenseName"] = sku, ["ServicePlans"] = plans.Select(p => p.Split('|')).Select(p => new Hashtable {
+                ["ServicePlanName"] = p[0], ["TargetClass"] = p[1], ["IsDisabled"] = disabled.Contains(p[0]) }).ToList() } };
+        }
+
+        [Fact]
+        public void ConnectsWithTheTenantAdministratorOnly()
+        {
+            var o365 = new O365CSharp("AzureCloud", "https://localhost/powershell-liveid/");
+            Assert.Equal("", o365.testConnection(Admin, Password, "MSOnline"));
+            Assert.Equal("admp.mgmt.o365.error.unauth_cred", o365.testConnection(Admin, "wrong", "MSOnline"));
+        }
+
+        [Fact]
+        public void UsersReportFollowsLicenceFilter()
+        {
+            var o365 = Connect();
+            Assert.Equal("", o365.getO365Users(2));
+            Assert.Contains("jdoe@corp.example", Rows("UserPrincipalName"));
+            Assert.DoesNotContain("kate@contoso.onmicrosoft.com", Rows("UserPrincipalName"));
+            var jdoe = rows.First(r => (string)r["UserPrincipalName"] == "jdoe@corp.example");
+            Assert.DoesNotContain("MCOSTANDARD", ((ArrayList)((Hashtable)((ArrayList)jdoe["Licenses"])[0])["ServicePlanList"]).Cast<object>());
+
+            rows.Clear();
+            Assert.Equal("", o365.getO365Users(4));
+            Assert.Contains("kate@contoso.onmicrosoft.com", Rows("UserPrincipalName"));
+            Assert.DoesNotContain("jdoe@corp.example", Rows("UserPrincipalName"));
+        }
+
+        [Fact]
+        public void ReadsOneUsersProperties()
+        {
+            Hashtable props = Connect().getO365UserProperties("UserPrincipalName", "jdoe@corp.example");
+            Assert.Equal("John Doe", props["DisplayName"]);
+            Assert.Null(Connect().getO365UserProperties("UserPrincipalName", "nobody@corp.example"));
+        }
+
+        [Fact]
+        public void ReportsContactsAndGroups()
+        {
+            var o365 = Connect("MSOnline", true, "DisplayName", "GroupType", "EmailAddress");
+            Assert.Equal("", o365.getO365Contacts());
+            Assert.Equal(new[] { "Partner One" }, Rows("DisplayName"));
+            rows.Clear();
+            o365.getO365Groups();
+            Assert.Equal(3, rows.Count);
+            rows.Clear();
+            o365.getO365DistributionGroups();
+            Assert.Equal(new[] { "Cloud Sales" }, Rows("DisplayName"));
+            rows.Clear();
+            o365.getO365SecurityGroups();
+            Assert.Equal(new[] { "Security", "MailEnabledSecurity" }, Rows("GroupType"));
+        }
+
+        [Fact]
+        public void ReportsGroupMembersWithOrWithoutNestedGroups()
+        {
+            var o365 = Connect();
+            o365.setSelectedGroupsList(NativeStrings("c1000000-0000-4000-8000-000000000001"), 1);
+            o365.getO365GroupMembers(false);
+            Assert.Equal(new[] { "jdoe@corp.example", "asmith@corp.example" }, Rows("UserPrincipalName"));
+            Assert.Equal("[\"c1000000-0000-4000-8000-000000000001\"]", rows[1]["GroupID"]);
+            rows.Clear();
+            o365.getO365GroupMembers(true);
+            Assert.Equal(new[] { "jdoe@corp.example" }, Rows("UserPrincipalName"));
+        }
+
+        [Fact]
+        public void DescribesSkusDomainsAndDirSync()
+        {
+            var o365 = Connect();
+            var skus = JsonDocument.Parse(o365.getAccountSkuDetails()).RootElement.EnumerateArray().ToList();
+            var pack = skus.First(s => s.GetProperty("AccountSkuId").GetString() == "contoso:ENTERPRISEPACK");
+            Assert.Equal("10", pack.GetProperty("ActiveUnits").GetString());
+            var yammer = pack.GetProperty("SericePlans")[3];
+            Assert.Equal("7547a3fe-08ee-4ccb-b430-5077c5041653", yammer.GetProperty("ServicePlanId").GetString());
+            Assert.Equal("Tenant", yammer.GetProperty("TargetClass").GetString());
+            var domains = JsonDocument.Parse(o365.getConfiguredDomains()).RootElement.EnumerateArray();
+            Assert.Equal("Unverified", domains.First(d => d.GetProperty("Name").GetString() == "pending.example").GetProperty("Status").GetString());
+            Assert.True(o365.getDirSyncConfiguration());
+        }
+
+        [Fact]
+        public void AddsUserToGroupsOnce()
+        {
+            var o365 = Connect();
+            var groups = new List<string> { "c1000000-0000-4000-8000-000000000002" };
+            Assert.Equal("", o365.addO365SecurityGroupMembership(groups, "b1000000-0000-4000-8000-000000000004"));
+            Assert.Contains("already a member", o365.addO365SecurityGroupMembership(groups, "b1000000-0000-4000-8000-000000000004"));
+        }
+
+        [Fact]
+        public void CreatesLicensedUserWithDisabledPlans()
+        {
+            var o365 = Connect();
+            o365.clearTmpParams();
+            o365.addParameter("UserPrincipalName", "S:nina@corp.example");
+            o365.addParameter("DisplayName", "S:Nina New");
+            o365.addParameter("Password", "S:N3w!Passw0rd");
+            o365.addParameter("UsageLocation", "S:US");
+            Assert.Equal("", o365.addLicenseOption("contoso:ENTERPRISEPACK", "MCOSTANDARD", true));
+            Assert.Contains("\"IsLicensed\":\"True\"", o365.createO365User(IntPtr.Zero));
+            Assert.Equal("MCOSTANDARD", Setup.Store("($store.tenant.users.Values | ? UserPrincipalName -eq 'nina@corp.example').Licenses[0].DisabledPlans"));
+            Assert.Equal(new[] { "nina@corp.example" }, Rows("UserPrincipalName"));
+
+            var weak = Connect();
+            weak.addParameter("UserPrincipalName", "S:omid@corp.example");
+            weak.addParameter("DisplayName", "S:Omid");
+            weak.addParameter("Password", "S:weak");
+            Assert.Equal("admp.mgmt.o365.error.pass", weak.createO365User(IntPtr.Zero));
+        }
+
+        [Fact]
+        public void CreatesUserAnchoredToAdUser()
+        {
+            var o365 = Connect();
+            o365.addParameter("UserPrincipalName", "S:gkim@corp.example");
+            o365.addParameter("DisplayName", "S:Grace Kim");
+            o365.addParameter("ImmutableId", "I:6f1c1b9e-0a52-4a39-9c0e-5e0f3a2b1010");
+            Assert.Contains("\"UserPrincipalName\":\"gkim@corp.example\"", o365.createO365UserFromADUser(Admin, IntPtr.Zero));
+            Assert.Equal("gkim@corp.example", o365.getO365UserAttributeValue("6f1c1b9e-0a52-4a39-9c0e-5e0f3a2b1010", "6f1c1b9e-0a52-4a39-9c0e-5e0f3a2b1010", "UserPrincipalName")["UserPrincipalName"]);
+        }
+
+        [Fact]
+        public void ReadsAttributeBySourceAnchor()
+        {
+            var o365 = Connect();
+            Assert.Equal("John Doe", o365.getO365UserAttributeValue("6f1c1b9e-0a52-4a39-9c0e-5e0f3a2b1002", "6f1c1b9e-0a52-4a39-9c0e-5e0f3a2b1002", "DisplayName")["DisplayName"]);
+            Assert.Equal("Alice Smith", o365.getO365UserAttributeValue("unused", "nhscb1IKOUqcDl4POisQAw==", "DisplayName")["DisplayName"]);
+            Assert.Equal("", o365.getO365UserAttributeValue("6f1c1b9e-0a52-4a39-9c0e-5e0f3a2b10ff", "6f1c1b9e-0a52-4a39-9c0e-5e0f3a2b10ff", "DisplayName")["DisplayName"]);
+        }
+
+        [Fact]
+        public void ResetsPasswordOfAnchoredUser()
+        {
+            var o365 = Connect();
+            const string guid = "6f1c1b9e-0a52-4a39-9c0e-5e0f3a2b1003";
+            Assert.Equal(("asmith@corp.example", ""), Result(o365.resetO365UserPassword(guid, "R3set!Pass", true, guid, 1)));
+            Assert.Equal("R3set!Pass", Setup.Store("$store.tenant.users['b1000000-0000-4000-8000-000000000002'].Password"));
+            Assert.Equal(true, Setup.Store("$store.tenant.users['b1000000-0000-4000-8000-000000000002'].PasswordNeverExpires"));
+            Assert.Contains("strength requirements", o365.resetO365UserPassword(guid, "weak", false, guid, -1));
+        }
+
+        [Fact]
+        public void DeletesAnchoredUser()
+        {
+            var o365 = Connect();
+            const string guid = "6f1c1b9e-0a52-4a39-9c0e-5e0f3a2b1007";
+            Assert.Equal(("emiller@corp.example", ""), Result(o365.deleteO365User(guid, guid)));
+            Assert.Equal(("", ""), Result(o365.deleteO365User(guid, guid)));
+        }
+
+        [Fact]
+        public void RevokesAllLicencesOfAnchoredUser()
+        {
+            var o365 = Connect();
+            const string guid = "6f1c1b9e-0a52-4a39-9c0e-5e0f3a2b1004";
+            Assert.Equal(("bwong@corp.example", ""), Result(o365.revokeO365UserLicence(guid, guid)));
+            Assert.Contains("no_lic_are_present_to_be_removed", o365.revokeO365UserLicence(guid, guid));
+        }
+
+        static string Update(string user, int operation, string usageLocation, List<Hashtable> licences, string by = "UserPrincipalName") =>
+            Connect("MSOnline", false, "UserPrincipalName", "Licenses").updateO365Licenses(Admin, Password, user, operation, usageLocation, licences, null, IntPtr.Zero, by);
+
+        [Fact]
+        public void ChangesLicencesByEachOperation()
+        {
+            string added = Update("kate@contoso.onmicrosoft.com", 1, "FR", Licensing("contoso:ENTERPRISEPACK", "MCOSTANDARD"));
+            Assert.Contains("\"Services\":[[\"EXCHANGE_S_ENTERPRISE\", \"SHAREPOINTENTERPRISE\", \"YAMMER_ENTERPRISE\"]]", added);
+            Assert.Contains("\"Licenses\":[\"contoso:ENTERPRISEPACK\"]", added);
+            Assert.Equal(new[] { "kate@contoso.onmicrosoft.com" }, Rows("UserPrincipalName"));
+            Assert.Contains("specified_lic_already_assigned", Update("kate@contoso.onmicrosoft.com", 1, "", Licensing("contoso:ENTERPRISEPACK", "MCOSTANDARD")));
+
+            Assert.Contains("\"Licenses\":[\"contoso:PROJECTPREMIUM\"]", Update("mia@contoso.onmicrosoft.com", 2, "", Licensing("contoso:PROJECTPREMIUM")));
+            Assert.Contains("[\"EXCHANGE_S_ENTERPRISE\", \"MCOSTANDARD\", \"YAMMER_ENTERPRISE\"]",
+                Update("b1000000-0000-4000-8000-000000000008", 3, "", Licensing("contoso:ENTERPRISEPACK", "EXCHANGE_S_ENTERPRISE", "MCOSTANDARD", "YAMMER_ENTERPRISE"), "ObjectId"));
+            Assert.Contains("\"Licenses\":[]", Update("lee@contoso.onmicrosoft.com", 4, "", new List<Hashtable>()));
+        }
+
+        [Fact]
+        public void RefusesLicencePastQuotaOrWithoutUsageLocation()
+        {
+            Assert.Contains("admp.mgmt.o365.error.license_quota_exceeded", Update("jdoe@corp.example", 1, "", Licensing("contoso:VISIOCLIENT")));
+            Assert.Contains("admp.mgmt.o365.error.usage_location_not_set", Update("kate@contoso.onmicrosoft.com", 1, "", Licensing("contoso:PROJECTPREMIUM")));
+        }
+    }
+}
