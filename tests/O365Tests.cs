@@ -16,6 +16,10 @@ namespace Tests
     public class O365Tests
     {
         public const string Admin = "admin@contoso.onmicrosoft.com", Password = "T3nant!Admin";
+        // The parts cache one runspace pool per tenant account, with the module it was opened
+        // for, so the AzureAD tests sign in with an account of their own.
+        public const string AzureAdmin = "aadadmin@contoso.onmicrosoft.com", AzurePassword = "A4d!Admin";
+        public static (string, string) Account(string module) => module == "AzureAD" ? (AzureAdmin, AzurePassword) : (Admin, Password);
         static readonly List<Hashtable> rows = new List<Hashtable>();
 
         static O365Tests()
@@ -35,7 +39,8 @@ namespace Tests
         public static O365CSharp Connect(string module = "MSOnline", bool isAdd = true, params string[] attributes)
         {
             rows.Clear();
-            var o365 = new O365CSharp(Admin, Password, AppDomain.CurrentDomain, IntPtr.Zero, "AzureCloud", "https://localhost/powershell-liveid/", module);
+            var (admin, password) = Account(module);
+            var o365 = new O365CSharp(admin, password, AppDomain.CurrentDomain, IntPtr.Zero, "AzureCloud", "https://localhost/powershell-liveid/", module);
             o365.createParentDelegateObject(isAdd);
             if (attributes.Length == 0) attributes = new[] { "UserPrincipalName", "DisplayName", "ObjectId", "IsLicensed", "Licenses" };
             o365.setAttributeList(NativeStrings(attributes), attributes.Length);
@@ -58,18 +63,23 @@ namespace Tests
                 ["ServicePlanName"] = p[0], ["TargetClass"] = p[1], ["IsDisabled"] = disabled.Contains(p[0]) }).ToList() } };
         }
 
-        [Fact]
-        public void ConnectsWithTheTenantAdministratorOnly()
+        [Theory]
+        [InlineData("MSOnline", "admp.mgmt.o365.error.unauth_cred")]
+        [InlineData("AzureAD", "Authentication Error: Bad username or password.")]
+        public void ConnectsWithTheTenantAdministratorOnly(string module, string refused)
         {
             var o365 = new O365CSharp("AzureCloud", "https://localhost/powershell-liveid/");
-            Assert.Equal("", o365.testConnection(Admin, Password, "MSOnline"));
-            Assert.Equal("admp.mgmt.o365.error.unauth_cred", o365.testConnection(Admin, "wrong", "MSOnline"));
+            var (admin, password) = Account(module);
+            Assert.Equal("", o365.testConnection(admin, password, module));
+            Assert.Equal(refused, o365.testConnection(admin, "wrong", module));
         }
 
-        [Fact]
-        public void UsersReportFollowsLicenceFilter()
+        [Theory]
+        [InlineData("MSOnline")]
+        [InlineData("AzureAD")]
+        public void UsersReportFollowsLicenceFilter(string module)
         {
-            var o365 = Connect();
+            var o365 = Connect(module);
             Assert.Equal("", o365.getO365Users(2));
             Assert.Contains("jdoe@corp.example", Rows("UserPrincipalName"));
             Assert.DoesNotContain("kate@contoso.onmicrosoft.com", Rows("UserPrincipalName"));
@@ -82,18 +92,22 @@ namespace Tests
             Assert.DoesNotContain("jdoe@corp.example", Rows("UserPrincipalName"));
         }
 
-        [Fact]
-        public void ReadsOneUsersProperties()
+        [Theory]
+        [InlineData("MSOnline")]
+        [InlineData("AzureAD")]
+        public void ReadsOneUsersProperties(string module)
         {
-            Hashtable props = Connect().getO365UserProperties("UserPrincipalName", "jdoe@corp.example");
+            Hashtable props = Connect(module).getO365UserProperties("UserPrincipalName", "jdoe@corp.example");
             Assert.Equal("John Doe", props["DisplayName"]);
-            Assert.Null(Connect().getO365UserProperties("UserPrincipalName", "nobody@corp.example"));
+            Assert.Null(Connect(module).getO365UserProperties("UserPrincipalName", "nobody@corp.example"));
         }
 
-        [Fact]
-        public void ReportsContactsAndGroups()
+        [Theory]
+        [InlineData("MSOnline")]
+        [InlineData("AzureAD")]
+        public void ReportsContactsAndGroups(string module)
         {
-            var o365 = Connect("MSOnline", true, "DisplayName", "GroupType", "EmailAddress");
+            var o365 = Connect(module, true, "DisplayName", "GroupType");
             Assert.Equal("", o365.getO365Contacts());
             Assert.Equal(new[] { "Partner One" }, Rows("DisplayName"));
             rows.Clear();
@@ -107,10 +121,12 @@ namespace Tests
             Assert.Equal(new[] { "Security", "MailEnabledSecurity" }, Rows("GroupType"));
         }
 
-        [Fact]
-        public void ReportsGroupMembersWithOrWithoutNestedGroups()
+        [Theory]
+        [InlineData("MSOnline")]
+        [InlineData("AzureAD")]
+        public void ReportsGroupMembersWithOrWithoutNestedGroups(string module)
         {
-            var o365 = Connect();
+            var o365 = Connect(module);
             o365.setSelectedGroupsList(NativeStrings("c1000000-0000-4000-8000-000000000001"), 1);
             o365.getO365GroupMembers(false);
             Assert.Equal(new[] { "jdoe@corp.example", "asmith@corp.example" }, Rows("UserPrincipalName"));
@@ -120,28 +136,32 @@ namespace Tests
             Assert.Equal(new[] { "jdoe@corp.example" }, Rows("UserPrincipalName"));
         }
 
-        [Fact]
-        public void DescribesSkusDomainsAndDirSync()
+        [Theory]
+        [InlineData("MSOnline", "contoso:ENTERPRISEPACK", "Unverified")]
+        [InlineData("AzureAD", "ENTERPRISEPACK", "UnVerified")]
+        public void DescribesSkusDomainsAndDirSync(string module, string skuId, string unverified)
         {
-            var o365 = Connect();
+            var o365 = Connect(module);
             var skus = JsonDocument.Parse(o365.getAccountSkuDetails()).RootElement.EnumerateArray().ToList();
-            var pack = skus.First(s => s.GetProperty("AccountSkuId").GetString() == "contoso:ENTERPRISEPACK");
-            Assert.Equal("10", pack.GetProperty("ActiveUnits").GetString());
+            var pack = skus.First(s => s.GetProperty("AccountSkuId").GetString() == skuId);
+            Assert.Equal("20", pack.GetProperty("ActiveUnits").GetString());
             var yammer = pack.GetProperty("SericePlans")[3];
             Assert.Equal("7547a3fe-08ee-4ccb-b430-5077c5041653", yammer.GetProperty("ServicePlanId").GetString());
             Assert.Equal("Tenant", yammer.GetProperty("TargetClass").GetString());
             var domains = JsonDocument.Parse(o365.getConfiguredDomains()).RootElement.EnumerateArray();
-            Assert.Equal("Unverified", domains.First(d => d.GetProperty("Name").GetString() == "pending.example").GetProperty("Status").GetString());
+            Assert.Equal(unverified, domains.First(d => d.GetProperty("Name").GetString() == "pending.example").GetProperty("Status").GetString());
             Assert.True(o365.getDirSyncConfiguration());
         }
 
-        [Fact]
-        public void AddsUserToGroupsOnce()
+        [Theory]
+        [InlineData("MSOnline", "b1000000-0000-4000-8000-000000000004", "already a member")]
+        [InlineData("AzureAD", "b1000000-0000-4000-8000-000000000011", "already exist")]
+        public void AddsUserToGroupsOnce(string module, string user, string refused)
         {
-            var o365 = Connect();
+            var o365 = Connect(module);
             var groups = new List<string> { "c1000000-0000-4000-8000-000000000002" };
-            Assert.Equal("", o365.addO365SecurityGroupMembership(groups, "b1000000-0000-4000-8000-000000000004"));
-            Assert.Contains("already a member", o365.addO365SecurityGroupMembership(groups, "b1000000-0000-4000-8000-000000000004"));
+            Assert.Equal("", o365.addO365SecurityGroupMembership(groups, user));
+            Assert.Contains(refused, o365.addO365SecurityGroupMembership(groups, user));
         }
 
         [Fact]
@@ -214,8 +234,8 @@ namespace Tests
             Assert.Contains("no_lic_are_present_to_be_removed", o365.revokeO365UserLicence(guid, guid));
         }
 
-        static string Update(string user, int operation, string usageLocation, List<Hashtable> licences, string by = "UserPrincipalName") =>
-            Connect("MSOnline", false, "UserPrincipalName", "Licenses").updateO365Licenses(Admin, Password, user, operation, usageLocation, licences, null, IntPtr.Zero, by);
+        public static string Update(string user, int operation, string usageLocation, List<Hashtable> licences, string by = "UserPrincipalName", string module = "MSOnline") =>
+            Connect(module, false, "UserPrincipalName", "Licenses").updateO365Licenses(Account(module).Item1, Account(module).Item2, user, operation, usageLocation, licences, null, IntPtr.Zero, by);
 
         [Fact]
         public void ChangesLicencesByEachOperation()

@@ -94,7 +94,7 @@ namespace O365Management
 			PowerShell psInstance = PowerShell.Create();
 			psInstance.RunspacePool = powerShellRunspacePool;
 			psInstance.AddCommand("New-AzureADUser");
-			addTmpParamsToCommand(ref psInstance);
+			addTmpParamsToCommandAzureAD(ref psInstance);
 
 			AssemblyName asn = new AssemblyName("Microsoft.Open.AzureAD16.Graph.Client, Version=2.0.0.0, Culture=neutral,PublicKeyToken=null");
 			Type type = asn.GetType();
@@ -233,7 +233,7 @@ namespace O365Management
 						if (moduleName.Equals("AzureAD"))
 						{
 							psInstance.AddCommand("Set-AzureADUserPassword");
-							psInstance.AddParameter("ObjectId", objectGUID);
+							psInstance.AddParameter("ObjectId", UserPrincipalName);
 							psInstance.AddParameter("Password", newPassword);
 							psInstance.AddParameter("ForceChangePasswordNextLogin", mustChangePwd);
 						}
@@ -273,8 +273,8 @@ namespace O365Management
 							if (moduleName.Equals("AzureAD"))
 							{
 								psInstance2.AddCommand("Set-AzureADUser");
-								psInstance2.AddParameter("ObjectId", objectGUID);
-								psInstance2.AddParameter("PasswordPolicies", "DisablePasswordExpiration");
+								psInstance2.AddParameter("ObjectId", UserPrincipalName);
+								psInstance2.AddParameter("PasswordPolicies", pwdNeverExpiresFlag ? "DisablePasswordExpiration" : "None");
 							}
 							else
 							{
@@ -570,9 +570,9 @@ namespace O365Management
 			PowerShell psInstance = PowerShell.Create();
 			psInstance.RunspacePool = powerShellRunspacePool;
 			String script = "$passwordProfile = New-Object -TypeName Microsoft.Open.AzureAD.Model.PasswordProfile;";
-			// ForceChangePasswordNextLogin is given as a quoted string. PowerShell converts it
-			// when it assigns the property.
-			script = script + "$passwordProfile.Password = " + toSingleQuotedLiteral(password) + ";" + "$passwordProfile.ForceChangePasswordNextLogin = " + toSingleQuotedLiteral(forceChangePassword) + ";" + "$passwordProfile;";
+			// ForceChangePasswordNextLogin is parsed as "true" or "false": assigned as a string,
+			// PowerShell would turn any non-empty text, "false" too, into $true.
+			script = script + "$passwordProfile.Password = " + toSingleQuotedLiteral(password) + ";" + "$passwordProfile.ForceChangePasswordNextLogin = [bool]::Parse(" + toSingleQuotedLiteral(forceChangePassword) + ");" + "$passwordProfile;";
 			psInstance.AddScript(script);
 			string err = "";
 			ICollection<PSObject> psoCollection = executeCommand(psInstance, ref err);

@@ -11,10 +11,10 @@ function Test-TenantConnected([string] $Connect) {
     $true
 }
 
-# Signs in with the tenant administrator's credential; a wrong one is refused.
+# Signs in with a tenant administrator's credential; a wrong one is refused.
 function Connect-Tenant([pscredential] $Credential, [string] $ErrorId) {
-    $admin = (Get-Tenant).Admin
-    if (-not $Credential -or $Credential.UserName -ne $admin.UserPrincipalName -or $Credential.GetNetworkCredential().Password -ne $admin.Password) {
+    $admin = (Get-Tenant).Admins | Where-Object { $Credential -and $_.UserPrincipalName -eq $Credential.UserName } | Select-Object -First 1
+    if (-not $admin -or $Credential.GetNetworkCredential().Password -ne $admin.Password) {
         Write-Error -Message 'Authentication Error: Bad username or password.' -Category AuthenticationError -ErrorId $ErrorId
         return $false
     }
