@@ -74,7 +74,8 @@ static class Start
     static (MethodBase, object[]) Bind(MethodBase[] candidates, List<string> texts)
     {
         Exception last = null;
-        foreach (var m in candidates)
+        // Where overloads take the same number of arguments, text goes to string parameters first.
+        foreach (var m in candidates.OrderBy(c => c.GetParameters().Count(p => p.ParameterType != typeof(string))))
         {
             try
             {

@@ -82,13 +82,13 @@ namespace Tests
             var o365 = Connect(module);
             Assert.Equal("", o365.getO365Users(2));
             Assert.Contains("jdoe@corp.example", Rows("UserPrincipalName"));
-            Assert.DoesNotContain("kate@contoso.onmicrosoft.com", Rows("UserPrincipalName"));
+            Assert.DoesNotContain("yuri@contoso.onmicrosoft.com", Rows("UserPrincipalName"));
             var jdoe = rows.First(r => (string)r["UserPrincipalName"] == "jdoe@corp.example");
             Assert.DoesNotContain("MCOSTANDARD", ((ArrayList)((Hashtable)((ArrayList)jdoe["Licenses"])[0])["ServicePlanList"]).Cast<object>());
 
             rows.Clear();
             Assert.Equal("", o365.getO365Users(4));
-            Assert.Contains("kate@contoso.onmicrosoft.com", Rows("UserPrincipalName"));
+            Assert.Contains("yuri@contoso.onmicrosoft.com", Rows("UserPrincipalName"));
             Assert.DoesNotContain("jdoe@corp.example", Rows("UserPrincipalName"));
         }
 
@@ -256,7 +256,7 @@ namespace Tests
         public void RefusesLicencePastQuotaOrWithoutUsageLocation()
         {
             Assert.Contains("admp.mgmt.o365.error.license_quota_exceeded", Update("jdoe@corp.example", 1, "", Licensing("contoso:VISIOCLIENT")));
-            Assert.Contains("admp.mgmt.o365.error.usage_location_not_set", Update("kate@contoso.onmicrosoft.com", 1, "", Licensing("contoso:PROJECTPREMIUM")));
+            Assert.Contains("admp.mgmt.o365.error.usage_location_not_set", Update("yuri@contoso.onmicrosoft.com", 1, "", Licensing("contoso:PROJECTPREMIUM")));
         }
     }
 }

@@ -53,7 +53,6 @@ namespace O365Management
         {
             // Reads the cache without the lock; only creation is serialised.
             AppDomain appDomain = ((AppDomain)appDomainCache[tenantId]);
-            AppDomainSetup ads;
 
             if (appDomain != null)
             {
@@ -68,11 +67,7 @@ namespace O365Management
                     appDomain = ((AppDomain)appDomainCache[tenantId]);
                     if (appDomain == null)
                     {
-                        ads = new AppDomainSetup();
-                        // MultiDomain lets tenant domains share loaded code instead of each
-                        // loading its own copy.
-                        ads.LoaderOptimization = LoaderOptimization.MultiDomain;
-                        appDomain = AppDomain.CreateDomain(tenantId, null, ads);
+                        appDomain = AppDomain.CreateDomain(tenantId);
                         appDomainCache[tenantId] = appDomain;
                     }
                 }
@@ -82,13 +77,13 @@ namespace O365Management
 
         public O365CSharp newO365CSharp(String tenantId)
         {
-            AppDomain appDomain = getAppDomain(tenantId);
             O365CSharp newMemb;
 
             try
             {
                 // The object lives in the tenant domain and the caller gets a proxy to it.
-                newMemb = ((O365CSharp)appDomain.CreateInstanceFromAndUnwrap(typeof(O365CSharp).Assembly.Location, typeof(O365CSharp).FullName, false, BindingFlags.Default, null, new object[] { }, null, null, null));
+                AppDomain appDomain = getAppDomain(tenantId);
+                newMemb = ((O365CSharp)appDomain.CreateInstanceFromAndUnwrap(typeof(O365CSharp).Assembly.Location, typeof(O365CSharp).FullName, false, BindingFlags.Default, null, new object[] { }, null, null));
 
                 return newMemb;
             }
@@ -106,12 +101,12 @@ namespace O365Management
 
         public O365CSharp newO365CSharp(String tenantId, String tenantPass, bool connectToOffice365)
         {
-            AppDomain appDomain = getAppDomain(tenantId);
             O365CSharp newMemb;
 
             try
             {
-                newMemb = ((O365CSharp)appDomain.CreateInstanceFromAndUnwrap(typeof(O365CSharp).Assembly.Location, typeof(O365CSharp).FullName, false, BindingFlags.Default, null, new object[] { tenantId, tenantPass, connectToOffice365 }, null, null, null));
+                AppDomain appDomain = getAppDomain(tenantId);
+                newMemb = ((O365CSharp)appDomain.CreateInstanceFromAndUnwrap(typeof(O365CSharp).Assembly.Location, typeof(O365CSharp).FullName, false, BindingFlags.Default, null, new object[] { tenantId, tenantPass, connectToOffice365 }, null, null));
 
                 return newMemb;
             }
@@ -127,7 +122,6 @@ namespace O365Management
 
         public O365CSharp newO365CSharp(String tenantId, CppDelegateHandler.CppAddUpdateDelegate addOrUpdateDelegate, bool isAdd)
         {
-            AppDomain appDomain = getAppDomain(tenantId);
             O365CSharp newMemb;
 
             try
@@ -145,7 +139,8 @@ namespace O365Management
 
                 // Passing the current domain gives the remote object a way to reach objects in
                 // this domain.
-                newMemb = ((O365CSharp)appDomain.CreateInstanceFromAndUnwrap(typeof(O365CSharp).Assembly.Location, typeof(O365CSharp).FullName, false, BindingFlags.Default, null, new object[] { AppDomain.CurrentDomain }, null, null, null));
+                AppDomain appDomain = getAppDomain(tenantId);
+                newMemb = ((O365CSharp)appDomain.CreateInstanceFromAndUnwrap(typeof(O365CSharp).Assembly.Location, typeof(O365CSharp).FullName, false, BindingFlags.Default, null, new object[] { AppDomain.CurrentDomain }, null, null));
                 // Must follow creation, because it is a call on the new object that fixes add or
                 // update mode.
                 newMemb.createParentDelegateObject(isAdd);
@@ -159,13 +154,15 @@ namespace O365Management
                 O365CSharp.log(e.StackTrace);
             }
 
-            // The fallback object gets neither the callback link nor the mode.
-            return new O365CSharp(AppDomain.CurrentDomain);
+            // The fallback object is built in this domain and linked to the callback like the
+            // tenant-domain one.
+            newMemb = new O365CSharp(AppDomain.CurrentDomain);
+            newMemb.createParentDelegateObject(isAdd);
+            return newMemb;
         }
 
         public O365CSharp newO365CSharp(String tenantId, String tenantPass, CppDelegateHandler.CppAddUpdateDelegate addOrUpdateDelegate, bool isAdd)
         {
-            AppDomain appDomain = getAppDomain(tenantId);
             O365CSharp newMemb;
 
             try
@@ -180,7 +177,8 @@ namespace O365Management
                 }
 
                 // The password is not among the constructor arguments here.
-                newMemb = ((O365CSharp)appDomain.CreateInstanceFromAndUnwrap(typeof(O365CSharp).Assembly.Location, typeof(O365CSharp).FullName, false, BindingFlags.Default, null, new object[] { AppDomain.CurrentDomain, tenantId }, null, null, null));
+                AppDomain appDomain = getAppDomain(tenantId);
+                newMemb = ((O365CSharp)appDomain.CreateInstanceFromAndUnwrap(typeof(O365CSharp).Assembly.Location, typeof(O365CSharp).FullName, false, BindingFlags.Default, null, new object[] { AppDomain.CurrentDomain, tenantId }, null, null));
                 newMemb.createParentDelegateObject(isAdd);
 
                 return newMemb;
@@ -192,12 +190,13 @@ namespace O365Management
                 O365CSharp.log(e.StackTrace);
             }
 
-            return new O365CSharp(AppDomain.CurrentDomain);
+            newMemb = new O365CSharp(tenantId, tenantPass, AppDomain.CurrentDomain, IntPtr.Zero);
+            newMemb.createParentDelegateObject(isAdd);
+            return newMemb;
         }
 
         public O365CSharp newO365CSharp(String tenantId, String tenantPass, CppDelegateHandler.CppAddUpdateDelegate addOrUpdateDelegate, IntPtr javaObjHolder, bool isAdd)
         {
-            AppDomain appDomain = getAppDomain(tenantId);
             O365CSharp newMemb;
 
             try
@@ -214,7 +213,8 @@ namespace O365Management
                 O365CSharp.log("About to create appdomain member..");
                 // The native handle crosses into the tenant domain as a raw pointer; it keeps its
                 // meaning because both domains share one process.
-                newMemb = ((O365CSharp)appDomain.CreateInstanceFromAndUnwrap(typeof(O365CSharp).Assembly.Location, typeof(O365CSharp).FullName, false, BindingFlags.Default, null, new object[] { tenantId, tenantPass, AppDomain.CurrentDomain, javaObjHolder }, null, null, null));
+                AppDomain appDomain = getAppDomain(tenantId);
+                newMemb = ((O365CSharp)appDomain.CreateInstanceFromAndUnwrap(typeof(O365CSharp).Assembly.Location, typeof(O365CSharp).FullName, false, BindingFlags.Default, null, new object[] { tenantId, tenantPass, AppDomain.CurrentDomain, javaObjHolder }, null, null));
                 newMemb.createParentDelegateObject(isAdd);
                 O365CSharp.log("Appdomain member created..");
 
@@ -227,18 +227,20 @@ namespace O365Management
                 O365CSharp.log(e.StackTrace);
             }
 
-            // The fallback keeps the handle but is never told whether to add or update.
-            return new O365CSharp(tenantId, tenantPass, AppDomain.CurrentDomain, javaObjHolder);
+            // The fallback keeps the handle and is linked to the callback like the tenant-domain one.
+            newMemb = new O365CSharp(tenantId, tenantPass, AppDomain.CurrentDomain, javaObjHolder);
+            newMemb.createParentDelegateObject(isAdd);
+            return newMemb;
         }
 
         public O365CSharp newO365CSharp(String tenantId, String tenantPass)
         {
-            AppDomain appDomain = getAppDomain(tenantId);
             O365CSharp newMemb;
 
             try
             {
-                newMemb = ((O365CSharp)appDomain.CreateInstanceFromAndUnwrap(typeof(O365CSharp).Assembly.Location, typeof(O365CSharp).FullName, false, BindingFlags.Default, null, new object[] { tenantId, tenantPass }, null, null, null));
+                AppDomain appDomain = getAppDomain(tenantId);
+                newMemb = ((O365CSharp)appDomain.CreateInstanceFromAndUnwrap(typeof(O365CSharp).Assembly.Location, typeof(O365CSharp).FullName, false, BindingFlags.Default, null, new object[] { tenantId, tenantPass }, null, null));
 
                 return newMemb;
             }

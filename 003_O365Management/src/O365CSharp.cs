@@ -162,7 +162,7 @@ namespace O365Management
                 // run there.
                 delegateHandler = (CppDelegateHandler)parentAppDomain.CreateInstanceFromAndUnwrap(
                     typeof(CppDelegateHandler).Assembly.Location,
-                    typeof(CppDelegateHandler).FullName, false, BindingFlags.Default, null, new object[] { isAdd }, null, null, null);
+                    typeof(CppDelegateHandler).FullName, false, BindingFlags.Default, null, new object[] { isAdd }, null, null);
             }
             catch (Exception)
             {
@@ -172,7 +172,7 @@ namespace O365Management
                 AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(CurrentDomain_AssemblyResolve);
                 delegateHandler = (CppDelegateHandler)parentAppDomain.CreateInstanceFromAndUnwrap(
                     typeof(CppDelegateHandler).Assembly.Location,
-                    typeof(CppDelegateHandler).FullName, false, BindingFlags.Default, null, new object[] { isAdd }, null, null, null);
+                    typeof(CppDelegateHandler).FullName, false, BindingFlags.Default, null, new object[] { isAdd }, null, null);
             }
         }
 
