@@ -79,3 +79,38 @@ namespace PowershellData
         }
     }
 }
+
+namespace PowershellData
+{
+    /// <summary>
+    /// Process-wide cache of the Exchange Online module sessions, by session id, shaped like
+    /// ExchangeRunSpaceCache. sysobj guards userRunSpaceHash.
+    /// </summary>
+    public class ExchangeModuleRunSpaceCache
+    {
+        public static object sysobj = new object();
+        public static Hashtable userRunSpaceHash = new Hashtable();
+
+        /// <summary>
+        /// Returns null when the session has no entry.
+        /// </summary>
+        public static Hashtable getRunspaceHash(String sesssionId)
+        {
+            lock (sysobj)
+            {
+                return (Hashtable)userRunSpaceHash[sesssionId];
+            }
+        }
+
+        /// <summary>
+        /// Removing a key that is not there does nothing.
+        /// </summary>
+        public static void removeRunSpaceHash(String sesssionId)
+        {
+            lock (sysobj)
+            {
+                userRunSpaceHash.Remove(sesssionId);
+            }
+        }
+    }
+}

@@ -41,6 +41,125 @@ namespace PowershellData
             setCredentials(domainCredentials, true);
         }
 
+        /// <summary>
+        /// Reads the session's credential from a java.util.Properties object (keys userName,
+        /// password, sessionId, connectionUri and proxyConfigured). With useCache, a session that
+        /// prepareExchangeRemotePowerShell opened earlier under the same session id is reused.
+        /// </summary>
+        unsafe public void setCredentials(_jobject* domainCredentials, Boolean useCache)
+        {
+            jCredentials = domainCredentials;
+            String userName = Module1.GetProperty(env, domainCredentials, propGetPropertyID, "userName");
+            String password = Module1.GetProperty(env, domainCredentials, propGetPropertyID, "password") ?? "";
+            sessionIdFinal = Module1.GetProperty(env, domainCredentials, propGetPropertyID, "sessionId") ?? userName;
+            exchangeUriFinal = Module1.GetProperty(env, domainCredentials, propGetPropertyID, "connectionUri");
+            proxyConfigured = "true".Equals(Module1.GetProperty(env, domainCredentials, propGetPropertyID, "proxyConfigured"));
+            System.Security.SecureString securePassword = new System.Security.SecureString();
+            foreach (char c in password)
+                securePassword.AppendChar(c);
+            creds = new PSCredential(userName, securePassword);
+            isCredRcvd = userName != null && exchangeUriFinal != null;
+            runSpaceHash = useCache ? ExchangeRunSpaceCache.getRunspaceHash(sessionIdFinal) : null;
+            useCachedRunSpace = runSpaceHash != null;
+            Log(1, "Exchange::Credentials received for session: " + sessionIdFinal + ", cached runspace: " + useCachedRunSpace);
+        }
+
+        /// <summary>
+        /// Hands every error of the last command to the Java error handler, under the operation's
+        /// name, and logs it; the error stream is then cleared.
+        /// </summary>
+        unsafe public void readError(String operation)
+        {
+            if (ps == null || ps.Streams.Error.Count == 0)
+                return;
+            marshal_context ctx = new marshal_context();
+            foreach (ErrorRecord error in ps.Streams.Error.ReadAll())
+            {
+                Log(2, "Exchange::" + operation + ": " + error);
+                FillError(ctx.MarshalAnsi(operation), ctx.MarshalAnsi("ERROR"), error.FullyQualifiedErrorId, ctx.MarshalAnsi("Exchange"), error.CategoryInfo.Category.ToString(), error.ToString());
+            }
+            ctx.Dispose();
+            ps.Streams.ClearStreams();
+        }
+
+        /// <summary>
+        /// Opens the Exchange remote session for the credential given to setCredentials, as the
+        /// MailBox part does: a runspace on a CustomPSHost that answers credential prompts,
+        /// New-PSSession to the connection URI (Basic authentication when the password is an
+        /// Exchange Online token, Kerberos otherwise), then Import-PSSession. The session is cached
+        /// under its id for checkSessionState, removeRunSpace and stopExchangeOperation. A cached
+        /// session is reused unless reload is set, which replaces it.
+        /// </summary>
+        unsafe public Boolean prepareExchangeRemotePowerShell(Boolean isExoAuthToken, Boolean reload)
+        {
+            if (!isCredRcvd)
+            {
+                Log(2, "Exchange::No credentials received");
+                return false;
+            }
+            if (useCachedRunSpace && !reload)
+                return true;
+            removeRunSpace();
+            CustomPSHost host = new CustomPSHost(creds);
+            try
+            {
+                uri = new Uri(exchangeUriFinal);
+                runSpace = RunspaceFactory.CreateRunspace(host);
+                runSpace.Open();
+                ps = PowerShell.Create();
+                ps.Runspace = runSpace;
+                PSCommand psCommand = new PSCommand();
+                psCommand.AddCommand("New-PSSession");
+                psCommand.AddParameter("ConfigurationName", "Microsoft.Exchange");
+                psCommand.AddParameter("ConnectionUri", uri);
+                psCommand.AddParameter("Credential", creds);
+                psCommand.AddParameter("Authentication", isExoAuthToken ? "Basic" : "Kerberos");
+                System.Management.Automation.Remoting.PSSessionOption sessionOption = new System.Management.Automation.Remoting.PSSessionOption();
+                if (proxyConfigured)
+                    sessionOption.ProxyAccessType = System.Management.Automation.Remoting.ProxyAccessType.IEConfig;
+                psCommand.AddParameter("SessionOption", sessionOption);
+                ps.Commands = psCommand;
+                Collection<PSSession> sessions = ps.Invoke<PSSession>();
+                if (sessions.Count != 1)
+                {
+                    readError("prepareExchangeRemotePowerShell");
+                    runSpace.Close();
+                    return false;
+                }
+                psCommand = new PSCommand();
+                psCommand.AddCommand("Set-Variable");
+                psCommand.AddParameter("Name", "session");
+                psCommand.AddParameter("Value", sessions[0]);
+                ps.Commands = psCommand;
+                ps.Invoke();
+                psCommand = new PSCommand();
+                psCommand.AddScript("Import-PSSession -Session $session -AllowClobber");
+                psCommand.Commands.Add("Out-String");
+                ps.Commands = psCommand;
+                ps.Invoke();
+                readError("prepareExchangeRemotePowerShell");
+
+                runSpaceHash = new Hashtable();
+                runSpaceHash["powershell"] = ps;
+                runSpaceHash["pshost"] = host;
+                ExchangeRunSpaceCache.addRunSpaceHash(sessionIdFinal, runSpaceHash);
+                lock (ExchangeRunSpaceCache.sysobjStop)
+                {
+                    ExchangeRunSpaceCache.reportStopStatus[sessionIdFinal] = false;
+                }
+                useCachedRunSpace = true;
+                Log(2, "Exchange::Remote session opened for user: " + sessionIdFinal);
+                return true;
+            }
+            catch (Exception e)
+            {
+                Log(2, "Exchange::Unable to open the remote session: " + e.Message);
+                if (runSpace != null)
+                    runSpace.Dispose();
+                return false;
+            }
+        }
+
         List<string> colList = new System.Collections.Generic.List<string>();
 
         unsafe _jobject* nativeListenerClass;

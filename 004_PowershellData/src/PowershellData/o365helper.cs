@@ -62,6 +62,38 @@ namespace PowershellData
         {
             InitializeJNIIDs(jniEnv);
         }
+
+        /// <summary>
+        /// IDs are resolved later, by InitializeJNIIDs with the caller's JNIEnv.
+        /// </summary>
+        public CommonUtil()
+        {
+        }
+
+        /// <summary>
+        /// Keeps the caller's JNIEnv for the overloads that take none and, the first time in the
+        /// process, resolves the Java classes (held as global references) and method IDs: the
+        /// logger's static log(int, String), the error handler's addError with six Strings,
+        /// Hashtable.put and Properties.getProperty.
+        /// </summary>
+        unsafe public void InitializeJNIIDs(JNIEnv_* jniEnv)
+        {
+            env = jniEnv;
+            lock (initLock)
+            {
+                if (isInitialised)
+                    return;
+                loggerClass = Module1.FindGlobalClass(env, "powershelldata/NativeLogger");
+                loggerMethodID = Module1.GetMethod(env, loggerClass, "log", "(ILjava/lang/String;)V", true);
+                NativeErrClass = Module1.FindGlobalClass(env, "powershelldata/NativeError");
+                SetErrListID = Module1.GetMethod(env, NativeErrClass, "addError", "(Ljava/lang/String;Ljava/lang/String;Ljava/lang/String;Ljava/lang/String;Ljava/lang/String;Ljava/lang/String;)V", false);
+                jClHashtable = Module1.FindGlobalClass(env, "java/util/Hashtable");
+                jMtdPutHashtable = Module1.GetMethod(env, jClHashtable, "put", "(Ljava/lang/Object;Ljava/lang/Object;)Ljava/lang/Object;", false);
+                propClass = Module1.FindGlobalClass(env, "java/util/Properties");
+                propGetPropertyID = Module1.GetMethod(env, propClass, "getProperty", "(Ljava/lang/String;)Ljava/lang/String;", false);
+                isInitialised = true;
+            }
+        }
         /// <summary>
         /// Sends one log line to the Java logger. The text is marshalled as ANSI, so characters
         /// outside the code page may not survive. The local Java string ref is released right after
@@ -257,9 +289,10 @@ namespace PowershellData
 		                                    "{return $true}"+
 	                                    "return $false"+
                                 "}"+
-                                "$internetStatus = Test-InternetConnection;"+
+                                "$status = Test-InternetConnection;"+
+                                "$internetStatus = New-Object PSObject;"+
                                 "$internetStatus | Add-Member NoteProperty -Name 'hasInternet' -Value $status;"+
-                                "$status|select hasInternet;"; 
+                                "$internetStatus|select hasInternet;"; 
 
             command = new PSCommand();
             command.AddScript(psScript);

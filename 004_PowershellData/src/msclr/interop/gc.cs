@@ -10,6 +10,15 @@ namespace msclr.interop
         /// </summary>
         private unsafe sbyte* _ptr;
 
+        /// <summary>
+        /// Copies the string into unmanaged ANSI memory and hands the caller a pointer into it.
+        /// </summary>
+        public unsafe NativeStringHolder(sbyte** _to_object, String _from_object)
+        {
+            _ptr = (sbyte*)Marshal.StringToHGlobalAnsi(_from_object);
+            *_to_object = _ptr;
+        }
+
         private void Release()
         {
             FreeBuffer();

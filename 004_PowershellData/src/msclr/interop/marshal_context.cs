@@ -58,6 +58,26 @@ namespace msclr.interop
             return _to;
         }
 
+        /// <summary>
+        /// An ANSI copy of the string, freed when this context is disposed.
+        /// </summary>
+        public unsafe sbyte* MarshalAnsi(String _from)
+        {
+            sbyte* _to = null;
+            _clean_up_list.AddLast(new NativeStringHolder(&_to, _from));
+            return _to;
+        }
+
+        /// <summary>
+        /// A NUL-terminated UTF-16 copy of the string, freed when this context is disposed.
+        /// </summary>
+        public unsafe char* MarshalUnicode(String _from)
+        {
+            char* _to = null;
+            _clean_up_list.AddLast(new HGlobalStringHolder(&_to, _from));
+            return _to;
+        }
+
         public class ContextStateHolder
         {
         }
