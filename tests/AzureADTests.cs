@@ -14,13 +14,7 @@ namespace Tests
     {
         static object Tenant(string upn, string field) => Setup.Store($"($store.tenant.users.Values | ? UserPrincipalName -eq '{upn}').{field}");
 
-        // The licence as the AzureAD path names it: plans by id, the given plan names disabled.
-        static List<Hashtable> Licensing(string sku, params string[] disabled)
-        {
-            var plans = ((string)Setup.Store($"($store.tenant.skus['contoso:{sku}'].ServicePlans | % {{ $_.ServicePlanId + '|' + $_.TargetClass + '|' + $_.ServiceName }}) -join ','")).Split(',');
-            return new List<Hashtable> { new Hashtable { ["LicenseName"] = sku, ["ServicePlans"] = plans.Select(p => p.Split('|')).Select(p => new Hashtable {
-                ["ServicePlanName"] = p[0], ["TargetClass"] = p[1], ["IsDisabled"] = disabled.Contains(p[2]) }).ToList() } };
-        }
+        static List<Hashtable> Licensing(string sku, params string[] disabled) => O365Tests.Licensing("contoso:" + sku, sku, "ServicePlanId", disabled);
 
         [Fact]
         public void CreatesUserFromPasswordProfileWithLicence()

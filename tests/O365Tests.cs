@@ -56,11 +56,15 @@ namespace Tests
 
         public static List<string> Rows(string key) => rows.Select(r => r[key] as string).ToList();
 
-        public static List<Hashtable> Licensing(string sku, params string[] disabled)
+        // The licence as the caller names it, with the given plan names disabled: MSOnline names the
+        // SKU by its id and plans by name, AzureAD the SKU by part number and plans by id.
+        public static List<Hashtable> Licensing(string sku, params string[] disabled) => Licensing(sku, sku, "ServiceName", disabled);
+
+        public static List<Hashtable> Licensing(string storeSku, string licenseName, string planKey, string[] disabled)
         {
-            var plans = ((string)Setup.Store($"($store.tenant.skus['{sku}'].ServicePlans | % {{ $_.ServiceName + '|' + $_.TargetClass }}) -join ','")).Split(',');
-            return new List<Hashtable> { new Hashtable { ["LicenseName"] = sku, ["ServicePlans"] = plans.Select(p => p.Split('|')).Select(p => new Hashtable {
-                ["ServicePlanName"] = p[0], ["TargetClass"] = p[1], ["IsDisabled"] = disabled.Contains(p[0]) }).ToList() } };
+            var plans = ((string)Setup.Store($"($store.tenant.skus['{storeSku}'].ServicePlans | % {{ $_.{planKey} + '|' + $_.TargetClass + '|' + $_.ServiceName }}) -join ','")).Split(',');
+            return new List<Hashtable> { new Hashtable { ["LicenseName"] = licenseName, ["ServicePlans"] = plans.Select(p => p.Split('|')).Select(p => new Hashtable {
+                ["ServicePlanName"] = p[0], ["TargetClass"] = p[1], ["IsDisabled"] = disabled.Contains(p[2]) }).ToList() } };
         }
 
         [Theory]

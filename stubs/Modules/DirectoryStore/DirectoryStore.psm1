@@ -13,7 +13,8 @@ try {
 
 function Get-StubStore { [StubDirectory]::Data }
 
-# A user by key, sAMAccountName, DOMAIN\name, user principal name, name, alias, mail or GUID.
+# A user (or contact or group, by $Kind) by key, sAMAccountName, DOMAIN\name, user principal name,
+# name, distinguished name, GUID, or the alias or SMTP address of its Exchange recipient.
 function Find-StubUser([string] $Identity, [string] $Kind = 'users') {
     $store = [StubDirectory]::Data
     if (-not $Identity) { return $null }
@@ -21,8 +22,9 @@ function Find-StubUser([string] $Identity, [string] $Kind = 'users') {
     if ($name.Contains('\')) { $name = $name.Split('\')[-1] }
     foreach ($key in @($store[$Kind].Keys)) {
         $u = $store[$Kind][$key]
+        $mail = $u.Mailbox, $u.MailUser, $u.MailContact, $u.DistributionGroup | Where-Object { $_ } | Select-Object -First 1
         if ($key -eq $name -or $u.UserPrincipalName -eq $Identity -or $u.Name -eq $Identity -or $u.DisplayName -eq $Identity -or
-            $u.Alias -eq $Identity -or $u.PrimarySmtpAddress -eq $Identity -or $u.ObjectGuid -eq $Identity -or $u.DistinguishedName -eq $Identity) {
+            $u.ObjectGuid -eq $Identity -or $u.DistinguishedName -eq $Identity -or ($mail -and ($mail.Alias -eq $Identity -or $mail.PrimarySmtpAddress -eq $Identity))) {
             return $u
         }
     }

@@ -1,18 +1,11 @@
 # Stand-in for the recipient cmdlets that the Exchange 2007 (Admin) and 2010 (E2010) snap-ins
 # share, over the forest of the shared store; each of those two modules dot-sources this file.
 
-# A user, contact or group ($Kind) by key, name, distinguished name, sAMAccountName, UPN, alias or
-# SMTP address; an unknown one is an error.
+# A user, contact or group ($Kind), as Find-StubUser finds it; an unknown one is an error.
 function Get-ExRecipient([string] $Identity, [string[]] $Kind = @('users', 'contacts', 'groups')) {
-    $name = if ($Identity.Contains('\')) { $Identity.Split('\')[-1] } else { $Identity }
     foreach ($k in $Kind) {
-        $table = (Get-StubStore)[$k]
-        foreach ($key in @($table.Keys)) {
-            $r = $table[$key]
-            $mail = $r.Mailbox, $r.MailUser, $r.MailContact, $r.DistributionGroup | Where-Object { $_ } | Select-Object -First 1
-            if ($key -eq $name -or $r.Name -eq $Identity -or $r.DistinguishedName -eq $Identity -or $r.UserPrincipalName -eq $Identity -or
-                ($mail -and ($mail.Alias -eq $Identity -or $mail.PrimarySmtpAddress -eq $Identity))) { return $r }
-        }
+        $recipient = Find-StubUser $Identity $k
+        if ($recipient) { return $recipient }
     }
     Write-Error -Message "The operation couldn't be performed because object '$Identity' couldn't be found on '$([Environment]::MachineName)'." -Category ObjectNotFound -ErrorId 'ManagementObjectNotFoundException'
 }
