@@ -271,21 +271,21 @@ namespace PowershellData
                                     "[cmdletbinding()]Param()"+
                                     "try"+
                                     "{"+
-	                                    "if( (Invoke-Webrequest ('http://{0}/{1}' -f (Get-ItemProperty HKLM:SYSTEMCurrentControlSetServicesNlaSvcParametersInternet).ActiveWebProbeHost,(Get-ItemProperty HKLM:SYSTEMCurrentControlSetServicesNlaSvcParametersInternet).ActiveWebProbePath)).Content -eq (Get-ItemProperty HKLM:SYSTEMCurrentControlSetServicesNlaSvcParametersInternet).ActiveWebProbeContent )"+
+	                                    "if( (Invoke-Webrequest ('http://{0}/{1}' -f (Get-ItemProperty HKLM:\\SYSTEM\\CurrentControlSet\\Services\\NlaSvc\\Parameters\\Internet).ActiveWebProbeHost,(Get-ItemProperty HKLM:\\SYSTEM\\CurrentControlSet\\Services\\NlaSvc\\Parameters\\Internet).ActiveWebProbePath)).Content -eq (Get-ItemProperty HKLM:\\SYSTEM\\CurrentControlSet\\Services\\NlaSvc\\Parameters\\Internet).ActiveWebProbeContent )"+
 		                                    "{ return $true}"+
                                     "}"+
                                     "catch"+
                                     "{}"+
                                     "try"+
                                     "{"+
-	                                    "if( (Invoke-Webrequest ('http://{0}/{1}' -f (Get-ItemProperty HKLM:SYSTEMCurrentControlSetServicesNlaSvcParametersInternet).ActiveWebProbeHostV6,(Get-ItemProperty HKLM:SYSTEMCurrentControlSetServicesNlaSvcParametersInternet).ActiveWebProbePathV6)).Content -eq (Get-ItemProperty HKLM:SYSTEMCurrentControlSetServicesNlaSvcParametersInternet).ActiveWebProbeContentV6 )"+
+	                                    "if( (Invoke-Webrequest ('http://{0}/{1}' -f (Get-ItemProperty HKLM:\\SYSTEM\\CurrentControlSet\\Services\\NlaSvc\\Parameters\\Internet).ActiveWebProbeHostV6,(Get-ItemProperty HKLM:\\SYSTEM\\CurrentControlSet\\Services\\NlaSvc\\Parameters\\Internet).ActiveWebProbePathV6)).Content -eq (Get-ItemProperty HKLM:\\SYSTEM\\CurrentControlSet\\Services\\NlaSvc\\Parameters\\Internet).ActiveWebProbeContentV6 )"+
 		                                    "{ return $true }"+
                                     "}"+
                                     "catch"+
                                     "{ }"+
-                                    "if( (Resolve-DnsName -Type A -ErrorAction SilentlyContinue (Get-ItemProperty HKLM:SYSTEMCurrentControlSetServicesNlaSvcParametersInternet).ActiveDnsProbeHost).IPAddress -eq (Get-ItemProperty HKLM:SYSTEMCurrentControlSetServicesNlaSvcParametersInternet).ActiveDnsProbeContent )"+
+                                    "if( (Resolve-DnsName -Type A -ErrorAction SilentlyContinue (Get-ItemProperty HKLM:\\SYSTEM\\CurrentControlSet\\Services\\NlaSvc\\Parameters\\Internet).ActiveDnsProbeHost).IPAddress -eq (Get-ItemProperty HKLM:\\SYSTEM\\CurrentControlSet\\Services\\NlaSvc\\Parameters\\Internet).ActiveDnsProbeContent )"+
 		                                    "{return $true}"+
-                                    "if( (Resolve-DnsName -Type AAAA -ErrorAction SilentlyContinue (Get-ItemProperty HKLM:SYSTEMCurrentControlSetServicesNlaSvcParametersInternet).ActiveDnsProbeHostV6).IPAddress -eq (Get-ItemProperty HKLM:SYSTEMCurrentControlSetServicesNlaSvcParametersInternet).ActiveDnsProbeContentV6 )"+
+                                    "if( (Resolve-DnsName -Type AAAA -ErrorAction SilentlyContinue (Get-ItemProperty HKLM:\\SYSTEM\\CurrentControlSet\\Services\\NlaSvc\\Parameters\\Internet).ActiveDnsProbeHostV6).IPAddress -eq (Get-ItemProperty HKLM:\\SYSTEM\\CurrentControlSet\\Services\\NlaSvc\\Parameters\\Internet).ActiveDnsProbeContentV6 )"+
 		                                    "{return $true}"+
 	                                    "return $false"+
                                 "}"+

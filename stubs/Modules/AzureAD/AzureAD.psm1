@@ -83,7 +83,7 @@ function Get-AzureADTenantDetail {
 function Get-AzureADUser {
     [CmdletBinding()] param([string] $ObjectId, [object] $All)
     if (-not (Test-AzureADConnected)) { return }
-    if ($ObjectId) { $user = Find-AzureADUser $ObjectId; if ($user) { ConvertTo-AzureADUser $user }; return }
+    if ($PSBoundParameters.ContainsKey('ObjectId')) { $user = Find-AzureADUser $ObjectId; if ($user) { ConvertTo-AzureADUser $user }; return }
     foreach ($user in @((Get-Tenant).users.Values)) { ConvertTo-AzureADUser $user }
 }
 

@@ -84,7 +84,7 @@ function Get-MsolCompanyInformation {
 function Get-MsolUser {
     [CmdletBinding()] param([switch] $All, [string] $UserPrincipalName, [string] $ObjectId)
     if (-not (Test-TenantConnected Connect-MsolService)) { return }
-    if ($UserPrincipalName -or $ObjectId) {
+    if ($PSBoundParameters.ContainsKey('UserPrincipalName') -or $PSBoundParameters.ContainsKey('ObjectId')) {
         $user = Find-TenantUser $(if ($ObjectId) { $ObjectId } else { $UserPrincipalName })
         if (-not $user -or ($UserPrincipalName -and $user.UserPrincipalName -ne $UserPrincipalName)) {
             Write-Error -Message 'User Not Found.' -Category ObjectNotFound -ErrorId 'Microsoft.Online.Administration.Automation.UserNotFoundException'; return
