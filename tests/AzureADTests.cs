@@ -69,6 +69,25 @@ namespace Tests
         }
 
         [Fact]
+        public void SkipsLicenceOfSkuMissingFromTheSkuTable()
+        {
+            var o365 = Connect("AzureAD");
+            Assert.NotNull(o365.getO365UserProperties("UserPrincipalName", "jdoe@corp.example"));
+            // A SKU subscribed after this instance read the tenant's SKU table.
+            Setup.Store("$store.tenant.skus['contoso:TRIAL'] = @{ AccountSkuId = 'contoso:TRIAL'; SkuPartNumber = 'TRIAL'; SkuId = '0b5c2f3a-0000-4000-8000-0000000000aa'; ServicePlans = @() }; " +
+                "$u = $store.tenant.users.Values | ? UserPrincipalName -eq 'jdoe@corp.example'; $u.Licenses = @($u.Licenses) + @{ AccountSkuId = 'contoso:TRIAL'; DisabledPlans = @() }");
+            try
+            {
+                var licences = (ArrayList)o365.getO365UserProperties("UserPrincipalName", "jdoe@corp.example")["Licenses"];
+                Assert.Equal("ENTERPRISEPACK", ((Hashtable)licences.Cast<object>().Single())["LicenseName"]);
+            }
+            finally
+            {
+                Setup.Store("$store.tenant.skus.Remove('contoso:TRIAL'); $u = $store.tenant.users.Values | ? UserPrincipalName -eq 'jdoe@corp.example'; $u.Licenses = @($u.Licenses | ? AccountSkuId -ne 'contoso:TRIAL')");
+            }
+        }
+
+        [Fact]
         public void ChangesLicencesByEachOperation()
         {
             string added = Update("quinn@contoso.onmicrosoft.com", 1, "", Licensing("ENTERPRISEPACK", "MCOSTANDARD"), module: "AzureAD");

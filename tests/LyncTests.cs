@@ -45,6 +45,24 @@ namespace Tests
             Assert.Equal("true", lync.getValueFromList("IsSuccess", 0));
             Assert.Contains("Cannot find policy \"Unheard\"", lync.getValueFromList("IsSuccess", 1));
             Assert.Equal("LocalCalls", Setup.Store("$store.users.bwong.Lync.VoicePolicy"));
+
+            lync.setPolicyDetails("Client", "Grant-CsNoSuchPolicy", "Basic");
+            Assert.Equal("Success", lync.grantPolicyforUser("bwong", ""));
+            Assert.Contains("Grant-CsNoSuchPolicy", lync.getValueFromList("IsSuccess", 0));
+
+            // Across forests there is no local fallback, so nothing is granted.
+            var unreached = new LyncCSharp("CORP", "administrator", "Adm1n!Pass", "lync-forest", "https://localhost/ocspowershell", true);
+            unreached.setPolicyDetails("Voice", "Grant-CsVoicePolicy", "LocalCalls");
+            Assert.Equal("Success", unreached.grantPolicyforUser("bwong", ""));
+            Assert.Equal("Unable to connect", unreached.getValueFromList("IsSuccess", 0));
+        }
+
+        [Fact]
+        public void RunspaceCachedWithoutUserIsRebuiltForOne()
+        {
+            new LyncCSharp("CORP", null, null, "lync-anon", "https://localhost/ocspowershell", false);
+            var lync = new LyncCSharp("CORP", "administrator", "Adm1n!Pass", "lync-anon", "https://localhost/ocspowershell", false);
+            Assert.Equal("Success", lync.updatePoolsName());
         }
 
         [Fact]

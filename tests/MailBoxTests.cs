@@ -117,6 +117,18 @@ namespace Tests
         }
 
         [Fact]
+        public void ServerRunspaceOutlivesFailedSessionsAndAnotherUsersRebuild()
+        {
+            const string localRunspaces = "@(Get-Runspace | ? { -not $_.ConnectionInfo }).Count";
+            int before = (int)Setup.Store(localRunspaces);
+            var first = Remote("exch-d");
+            // Only the snap-in runspace stays; those opened for the failed remote sessions are released.
+            Assert.Equal(before + 1, Setup.Store(localRunspaces));
+            new MailBox9("CORP", "jdoe", "Jd0e!Pass", "exch-d", "Version 15.1", "https://localhost/powershell?serializationLevel=Full", false, false);
+            Assert.Contains("couldn't be found", first.disableMailBox("dc1", "nobody"));
+        }
+
+        [Fact]
         public void Exchange2007SessionSettingsThroughScript()
         {
             var mb = Remote("exch-2007", "Version 8.3");

@@ -22,6 +22,9 @@ namespace Tests
             Hashtable admt = migrate.executePowershellCMD("$null = 1", true);
             Assert.Equal("0", admt["STATUS"]);
             Assert.Equal("", admt["statusDescription"]);
+
+            // Each run releases the runspaces it opened.
+            Assert.Equal(migrate.executePowershellCMD("@(Get-Runspace).Count", false)["statusDescription"], migrate.executePowershellCMD("@(Get-Runspace).Count", false)["statusDescription"]);
         }
 
         [Fact]

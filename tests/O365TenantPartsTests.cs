@@ -119,10 +119,17 @@ namespace Tests
         [Fact]
         public void Part3ChangesLicences()
         {
-            Assert.Equal("", Part3(false).updateO365Licenses(Admin, Password, "victor@contoso.onmicrosoft.com", 1, "", Licensing("contoso:PROJECTPREMIUM"), IntPtr.Zero, "UserPrincipalName"));
+            var o365 = Part3(false);
+            Assert.Equal("", o365.updateO365Licenses(Admin, Password, "victor@contoso.onmicrosoft.com", 1, "", Licensing("contoso:PROJECTPREMIUM", "SHAREPOINT_PROJECT"), IntPtr.Zero, "UserPrincipalName"));
             Assert.Equal("contoso:PROJECTPREMIUM", ((Hashtable)((ArrayList)rows3.Single()["Licenses"])[0])["LicenseName"]);
+            // The next user on the same instance gets none of the earlier user's disabled plans.
+            Assert.Equal("", o365.updateO365Licenses(Admin, Password, "xena@contoso.onmicrosoft.com", 1, "", Licensing("contoso:PROJECTPREMIUM"), IntPtr.Zero, "UserPrincipalName"));
+            Assert.Null(Setup.Store("($store.tenant.users.Values | ? UserPrincipalName -eq 'xena@contoso.onmicrosoft.com').Licenses | ? AccountSkuId -eq 'contoso:PROJECTPREMIUM' | % DisabledPlans"));
             Assert.Contains("license_quota_exceeded", Part3(false).updateO365Licenses(Admin, Password, "victor@contoso.onmicrosoft.com", 1, "", Licensing("contoso:VISIOCLIENT"), IntPtr.Zero, "UserPrincipalName"));
-            Assert.Equal("", Part3(false).updateO365Licenses(Admin, Password, "victor@contoso.onmicrosoft.com", 4, "", new List<Hashtable>(), IntPtr.Zero, "UserPrincipalName"));
+            // A connection test drops the tenant's cached pool.
+            Assert.Equal("", AppDomainProcessor.getInstance().newO365CSharp(Admin).testConnection(Admin, Password));
+            rows3.Clear();
+            Assert.Equal("", o365.updateO365Licenses(Admin, Password, "victor@contoso.onmicrosoft.com", 4, "", new List<Hashtable>(), IntPtr.Zero, "UserPrincipalName"));
             Assert.Null(rows3.Single()["Licenses"]);
         }
 
@@ -175,9 +182,16 @@ namespace Tests
             Assert.Contains("\"IsLicensed\":\"True\"", o365.createO365User());
 
             rows8.Clear();
-            Assert.Equal("", new O365CSharp8(Admin, Password).updateO365Licenses(Admin, Password, "xena@contoso.onmicrosoft.com", 1, "", Licensing("contoso:ENTERPRISEPACK", "MCOSTANDARD"),
+            var licensing = new O365CSharp8(Admin, Password);
+            // A connection test drops the tenant's cached pool.
+            Assert.Equal("", new O365CSharp8().testConnection(Admin, Password));
+            Assert.Equal("", licensing.updateO365Licenses(Admin, Password, "xena@contoso.onmicrosoft.com", 1, "", Licensing("contoso:ENTERPRISEPACK", "MCOSTANDARD"),
                 (row, holder) => { rows8.Add(row); return false; }, IntPtr.Zero, "UserPrincipalName"));
             Assert.Equal(true, rows8.Single().Properties["IsLicensed"].Value);
+            // The next user on the same instance gets none of the earlier user's disabled plans.
+            Assert.Equal("", licensing.updateO365Licenses(Admin, Password, "asmith@corp.example", 1, "", Licensing("contoso:ENTERPRISEPACK"),
+                (row, holder) => false, IntPtr.Zero, "UserPrincipalName"));
+            Assert.Null(Setup.Store("($store.tenant.users.Values | ? UserPrincipalName -eq 'asmith@corp.example').Licenses | % DisabledPlans"));
             Assert.Contains("license_quota_exceeded", new O365CSharp8(Admin, Password).updateO365Licenses(Admin, Password, "xena@contoso.onmicrosoft.com", 1, "", Licensing("contoso:VISIOCLIENT"),
                 (row, holder) => false, IntPtr.Zero, "UserPrincipalName"));
         }

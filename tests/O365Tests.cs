@@ -78,6 +78,15 @@ namespace Tests
             Assert.Equal(refused, o365.testConnection(admin, "wrong", module));
         }
 
+        [Fact]
+        public void RequirementCheckFindsModulesThoughExecutionPolicyFails()
+        {
+            // Set-ExecutionPolicy is not supported on this platform and writes an error.
+            var o365 = new O365CSharp("AzureCloud", "https://localhost/powershell-liveid/");
+            Assert.Equal("AzureAD", o365.checkRequirement());
+            Assert.Equal("failure", o365.installMSOnlineModule());
+        }
+
         [Theory]
         [InlineData("MSOnline")]
         [InlineData("AzureAD")]
@@ -244,16 +253,20 @@ namespace Tests
         [Fact]
         public void ChangesLicencesByEachOperation()
         {
-            string added = Update("kate@contoso.onmicrosoft.com", 1, "FR", Licensing("contoso:ENTERPRISEPACK", "MCOSTANDARD"));
+            var o365 = Connect("MSOnline", false, "UserPrincipalName", "Licenses");
+            string added = o365.updateO365Licenses(Admin, Password, "kate@contoso.onmicrosoft.com", 1, "FR", Licensing("contoso:ENTERPRISEPACK", "MCOSTANDARD"), null, IntPtr.Zero, "UserPrincipalName");
             Assert.Contains("\"Services\":[[\"EXCHANGE_S_ENTERPRISE\", \"SHAREPOINTENTERPRISE\", \"YAMMER_ENTERPRISE\"]]", added);
             Assert.Contains("\"Licenses\":[\"contoso:ENTERPRISEPACK\"]", added);
             Assert.Equal(new[] { "kate@contoso.onmicrosoft.com" }, Rows("UserPrincipalName"));
-            Assert.Contains("specified_lic_already_assigned", Update("kate@contoso.onmicrosoft.com", 1, "", Licensing("contoso:ENTERPRISEPACK", "MCOSTANDARD")));
+            // The same instance keeps no option of its earlier change.
+            Assert.Contains("specified_lic_already_assigned", o365.updateO365Licenses(Admin, Password, "kate@contoso.onmicrosoft.com", 1, "", Licensing("contoso:ENTERPRISEPACK", "MCOSTANDARD"), null, IntPtr.Zero, "UserPrincipalName"));
 
             Assert.Contains("\"Licenses\":[\"contoso:PROJECTPREMIUM\"]", Update("mia@contoso.onmicrosoft.com", 2, "", Licensing("contoso:PROJECTPREMIUM")));
             Assert.Contains("[\"EXCHANGE_S_ENTERPRISE\", \"MCOSTANDARD\", \"YAMMER_ENTERPRISE\"]",
                 Update("b1000000-0000-4000-8000-000000000008", 3, "", Licensing("contoso:ENTERPRISEPACK", "EXCHANGE_S_ENTERPRISE", "MCOSTANDARD", "YAMMER_ENTERPRISE"), "ObjectId"));
-            Assert.Contains("\"Licenses\":[]", Update("lee@contoso.onmicrosoft.com", 4, "", new List<Hashtable>()));
+            // A connection test drops the tenant's cached pool.
+            Assert.Equal("", new O365CSharp("AzureCloud", "https://localhost/powershell-liveid/").testConnection(Admin, Password, "MSOnline"));
+            Assert.Contains("\"Licenses\":[]", o365.updateO365Licenses(Admin, Password, "lee@contoso.onmicrosoft.com", 4, "", new List<Hashtable>(), null, IntPtr.Zero, "UserPrincipalName"));
         }
 
         [Fact]

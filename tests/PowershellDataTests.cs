@@ -79,5 +79,15 @@ namespace Tests
             session.stopExchangeModuleOperation(null);
             Assert.True(ExchangeModuleAppDomain.CommonLogger.isReportStopping);
         }
+
+        [Fact]
+        public unsafe void MarshalledStringsSurviveASecondDispose()
+        {
+            var context = new msclr.interop.marshal_context();
+            Assert.Equal((sbyte)'a', *context.MarshalAnsi("a"));
+            Assert.Equal('b', *context.MarshalUnicode("b"));
+            context.Dispose();
+            context.Dispose();
+        }
     }
 }

@@ -259,6 +259,7 @@ namespace O365Management
 			 **/
         	bool reInitRunspaceFlag = false;
 			StringBuilder sb = new StringBuilder();
+			isReportStopping = false;
 			try{
 					//create a pipline and outputcollection to hold the out put values
 					PSDataCollection<PSObject> outputCollection = new PSDataCollection<PSObject>();
@@ -269,8 +270,7 @@ namespace O365Management
 					do{
 							System.Threading.Thread.Sleep(2500);
 							// isReportStopping is only refreshed for Exchange Online reports.
-							// Otherwise it keeps whatever value it last had, and a leftover true
-							// stops the report on the first poll.
+							// Otherwise only the data handler sets it, when the host asks to stop.
 							if(isExchOnlineReport)
 								isReportStopping = delegateHandler.callCheckIsCompleted(null, javaObjHolder);
 							if(isReportStopping){

@@ -741,6 +741,7 @@ namespace O365Management
 				psInstance.Commands.AddScript("Set-ExecutionPolicy -ExecutionPolicy RemoteSigned -Force -Scope process");
 				psInstance.Invoke();
 				psInstance.Commands.Clear();
+				psInstance.Streams.Error.Clear();
 				foreach (string module in requiredModules)
 				{
 					// The module names come from a fixed list and are inserted unquoted. AzureAD
@@ -778,6 +779,7 @@ namespace O365Management
 					// Commands are cleared so the next module's script does not run together with
 					// the previous one.
 					psInstance.Commands.Clear();
+					psInstance.Streams.Error.Clear();
 				}
 			}
 			catch (Exception ex)

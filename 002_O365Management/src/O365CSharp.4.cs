@@ -24,6 +24,7 @@ namespace O365Management {
 				powerShellInstance.Commands.AddScript(@"Set-ExecutionPolicy -ExecutionPolicy RemoteSigned -Force -Scope process");
 				powerShellInstance.Invoke();
 				powerShellInstance.Commands.Clear();
+				powerShellInstance.Streams.Error.Clear();
 
 				// Check the PowerShell version.
 				int psVersion = 0;
@@ -157,12 +158,15 @@ namespace O365Management {
 		{
 			this.tenantId = tenantId;
 			this.tenantPass = tenantPass;
-			// These lines run before the try, so a tenant missing from runSpaceCache throws to the
-			// caller instead of returning a JSON error.
+			// A tenant evicted from runSpaceCache, e.g. by a connection test, is initialized again.
+			if (runSpaceCache[tenantId] == null)
+				initialize(false);
 			Hashtable getRunSpaceObjects = (Hashtable)runSpaceCache[tenantId];
-			this.powerShellRunspacePool = (RunspacePool)getRunSpaceObjects["runspacePool"];
-			this.commandList = (Hashtable)getRunSpaceObjects["commandList"];
+			this.powerShellRunspacePool = (RunspacePool)getRunSpaceObjects?["runspacePool"];
+			this.commandList = (Hashtable)getRunSpaceObjects?["commandList"];
 			isRunspacePoolLoaded = true;
+			licenseOptionObjects.Clear();
+			licenseOptionAzureAD.Clear();
 			string errorString = "";
 			try {
 				Hashtable returnHash = getO365UserDetails(uniqueValue, uniqueValueParamName);

@@ -376,7 +376,7 @@ namespace O365Management
                                 string objectId = (string)hashtable["ObjectId"];
                                 if ((objectId != null) && (!userObjectIdsVsGroupIds.ContainsKey(objectId)))
                                 {
-                                    return;
+                                    continue;
                                 }
                                 hashtable["GroupID"] = serializeToJsonString((ArrayList)userObjectIdsVsGroupIds[objectId]);
                             }
@@ -387,12 +387,12 @@ namespace O365Management
                                 // upper-case values.
                                 if ((objectId != null) && (excludedObjects.Contains(objectId.ToUpper())))
                                 {
-                                    return;
+                                    continue;
                                 }
                             }
                             // The host returns true to stop the report. isReportStopping then
                             // makes this handler ignore the rest of this batch and every later
-                            // one.
+                            // one of this report.
                             bool isReportStop = delegateHandler.addOrUpdateData(hashtable, javaObjHolder);
                             if (isReportStop)
                             {

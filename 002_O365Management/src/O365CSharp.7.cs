@@ -854,7 +854,9 @@ namespace O365Management
 				else
 				{
 					log("Error occurred when fetching exchange objects: " + errorMsg);
-					return null;
+					isSessionExpired = errorMsg.Contains("PromptForCredential") || errorMsg.Contains("CommandNotFoundException");
+					if (!(retryOnSessionExpiry && isSessionExpired))
+						return null;
 				}
 			}
 			catch (Exception e)

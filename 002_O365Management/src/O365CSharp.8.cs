@@ -344,6 +344,8 @@ namespace O365Management
 										// plan of that SKU minus the disabled plan IDs. For
 										// example, plans {A, B, C} with B disabled give [A, C].
 										Hashtable accountSkuDeatils = (Hashtable)accountSkuDetails[accountSkuId];
+										if (accountSkuDeatils == null)
+											continue;
 										ArrayList serviceDetails = (ArrayList)accountSkuDeatils["ServiceDetails"];
 										foreach (Hashtable serviceDetail in serviceDetails)
 										{
@@ -549,6 +551,9 @@ namespace O365Management
 		public void clearTmpParams()
 		{
 			tmpParameters.Clear();
+			licenseOptionObjects.Clear();
+			licenseAccountSkuIds.Clear();
+			licenseOptionAzureAD.Clear();
 		}
 		/// <summary>
 		/// Values must carry a type prefix: "S:", "B:", "I:" or "P:". The prefix is read when the

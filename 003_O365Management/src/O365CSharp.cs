@@ -110,7 +110,10 @@ namespace O365Management
                 }
                 // Removes the whole tenant entry, including the stored password, so the next
                 // initialize rebuilds everything.
-                runSpaceCache.Remove(this.tenantId);
+                lock (lockObject)
+                {
+                    runSpaceCache.Remove(this.tenantId);
+                }
         }
 
         public O365CSharp(string tenantId, string tenantPass, AppDomain parentAppDomain, nint javaObjHolder)
@@ -438,7 +441,9 @@ namespace O365Management
                 }
                 else {
                     log("Error occurred when fetching exchange objects: " + errorString);
-                    return null;
+                    retry = errorString.Contains("PromptForCredential") || errorString.Contains("CommandNotFoundException");
+                    if(!(retry && retryOnSessionExpiry))
+                        return null;
                 }
 
             }
@@ -593,6 +598,7 @@ namespace O365Management
         {
             bool retry = false;
             StringBuilder errorString = new StringBuilder();
+            isReportStopping = false;
             try 
             {
                 PSDataCollection<PSObject> outputCollection = new PSDataCollection<PSObject>();
@@ -945,7 +951,7 @@ namespace O365Management
                 addExchangeOnlineToCache(tenantId, tenantPass);
                 Hashtable runspaceDetails = (Hashtable)runSpaceCache[tenantId];
                 // a static method..so assigning to non-static variable exchangeOnlineRunspace
-                exchangeOnlineRunspace = (RunspacePool)runspaceDetails["exchOnlineRunspace"];
+                exchangeOnlineRunspace = (RunspacePool)runspaceDetails?["exchOnlineRunspace"];
             }
             return exchangeOnlineRunspace;
         }
@@ -999,6 +1005,7 @@ namespace O365Management
                         if (importResults.Count != 1)
                         {
                             log("ERROR.. Number of PSSession returned is: " + importResults.Count);
+                            exchangeOnlineRunspace.Close();
                         }
                         else
                         {
@@ -1493,6 +1500,7 @@ namespace O365Management
                 PowerShell executeCommand = PowerShell.Create();
                 executeCommand.RunspacePool = powerShellRunspacePool;
                 executeCommand.AddCommand("Get-MsolUser");
+                executeCommand.AddParameter("All");
                 executeCommand.AddCommand("where-object");
                 // All users are fetched and then filtered in the pipeline. The ImmutableId is
                 // placed inside a double-quoted string, which is safe here only because base64
@@ -1655,8 +1663,13 @@ namespace O365Management
                 {
                     return "admp.reports.common.text.no_data_exchange_online_found";
                 }
+                // The first PowerShell object was disposed after its run, so its commands go to
+                // a new one.
+                PSCommand commands = powerShellObj.Commands;
+                powerShellObj = PowerShell.Create();
+                powerShellObj.Commands = commands;
                 powerShellObj.RunspacePool = exchangeOnlineRunspace;
-                createO365SharedMailbox(powerShellObj, false);
+                errorString = createO365SharedMailbox(powerShellObj, false);
             }
 
             return errorString;
@@ -1717,8 +1730,13 @@ namespace O365Management
                 {
                     return "admp.reports.common.text.no_data_exchange_online_found";
                 }
+                // The first PowerShell object was disposed after its run, so its commands go to
+                // a new one.
+                PSCommand commands = powerShellObj.Commands;
+                powerShellObj = PowerShell.Create();
+                powerShellObj.Commands = commands;
                 powerShellObj.RunspacePool = exchangeOnlineRunspace;
-                createO365ResourceMailbox(powerShellObj, false);
+                errorString = createO365ResourceMailbox(powerShellObj, false);
             }
             
             return errorString;
@@ -1827,6 +1845,8 @@ namespace O365Management
         public void clearTmpParams()
         {
             tmpParameters.Clear();
+            licenseOptionObjects.Clear();
+            licenseAccountSkuIds.Clear();
         }
         public string addParameter(string paramName, string paramValue)
         {
@@ -2292,9 +2312,10 @@ namespace O365Management
         {
             // Backslashes are escaped before quotes. If the order were reversed, the backslash
             // added in front of each quote would be doubled again. For example, a"b must become
-            // a\"b, not a\\"b. No other control characters are escaped.
+            // a\"b, not a\\"b. Carriage returns, newlines and tabs are escaped as well.
             inputStr=inputStr.Replace(@"\",@"\\");
             inputStr=inputStr.Replace("\"","\\\"");
+            inputStr=inputStr.Replace("\r","\\r").Replace("\n","\\n").Replace("\t","\\t");
             return inputStr;
         }
 
@@ -2386,9 +2407,13 @@ namespace O365Management
             this.tenantId = tenantId;
             this.tenantPass = tenantPass;
 
+            // A tenant evicted from the cache, e.g. by a connection test, is initialized again.
+            if(runSpaceCache[tenantId] == null)
+                initialize(false);
             Hashtable runspaceDetails = (Hashtable)runSpaceCache[tenantId];
-            powerShellRunspacePool = (RunspacePool)runspaceDetails["runspacePool"];
+            powerShellRunspacePool = (RunspacePool)runspaceDetails?["runspacePool"];
             isRunspacePoolLoaded = true;
+            licenseOptionObjects.Clear();
 
             string errorString = "";
             try

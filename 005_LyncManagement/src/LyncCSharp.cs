@@ -80,7 +80,7 @@ namespace LyncManagement
                     // A cached local runspace is rebuilt when the user differs or when it is more
                     // than one day old. When userName or domainName is null, the cached one is
                     // always reused.
-                    if (userName != null && domainName != null && (!cachedUserName.Equals(userName) || ((DateTime.Now - cachedTime).TotalDays > 1)))
+                    if (userName != null && domainName != null && (userName != cachedUserName || ((DateTime.Now - cachedTime).TotalDays > 1)))
                     {
                         reloadRunspace();
                     }
@@ -196,6 +196,7 @@ namespace LyncManagement
                         }
 
                         powershell.Streams.ClearStreams();
+                        powershell.Dispose();
 
                         throw new Exception(errorMessage);
                     }
@@ -256,6 +257,12 @@ namespace LyncManagement
                 {
                     log("RemotePowershell: Exception  -   " + e.Message);
                     log(e.ToString());
+                }
+                finally
+                {
+                    // A failed attempt releases the runspace it opened.
+                    if (!isRunspaceLoaded)
+                        powerShellRunspace?.Dispose();
                 }
             }
         }
@@ -346,6 +353,9 @@ namespace LyncManagement
 
             ICollection<PSObject> result = null;
 
+            // Another instance for this server may have rebuilt the shared runspace for its user.
+            if (isRunspaceLoaded && powerShellRunspace.RunspaceStateInfo.State != RunspaceState.Opened)
+                reloadRunspace();
             if (isRunspaceLoaded)
             {
                 if (useRemoteShell)
@@ -353,6 +363,8 @@ namespace LyncManagement
                 else
                     result = pipelineInvoke(shellCommand, errorList);
             }
+            else
+                errorList.Add("Unable to connect");
 
             return result;
 
@@ -396,6 +408,7 @@ namespace LyncManagement
             {
                 log("Exception -" + e.Message);
                 log(e.StackTrace);
+                errorList.Add(e.Message);
             }
 
             return result;
@@ -449,12 +462,15 @@ namespace LyncManagement
                     reloadRunspace();
                     resultList = executeRemoteCommand(shellcommand, errorList);
                 }
+                else
+                    errorList.Add(imex.Message);
 
             }
             catch (Exception rpe)
             {
                 log("RemotePowershell Execute Command: Exception  -   " + rpe.Message);
                 log(rpe.ToString());
+                errorList.Add(rpe.Message);
             }
 
             return resultList;

@@ -98,6 +98,7 @@ namespace Migration
             // each quote would be doubled again. For example a"b\ becomes a\"b\\.
             inputStr = inputStr.Replace("\\", "\\\\");
             inputStr = inputStr.Replace("\"", "\\\"");
+            inputStr = inputStr.Replace("\r", "\\r").Replace("\n", "\\n").Replace("\t", "\\t");
 
             return inputStr;
         }
@@ -156,7 +157,9 @@ namespace Migration
                     // A string that starts with "[" and ends with "]" is taken to be JSON that is
                     // already formatted, such as the output of serializeToJsonArray, and is
                     // inserted without quotes.
-                    if (val.GetType().ToString().EndsWith(".String") && val.ToString().StartsWith("[") && val.ToString().EndsWith("]"))
+                    if (val == null)
+                        jsonString += "null";
+                    else if (val.GetType().ToString().EndsWith(".String") && val.ToString().StartsWith("[") && val.ToString().EndsWith("]"))
                         jsonString += val.ToString();
                     else if (val.GetType().ToString().EndsWith(".String"))
                         jsonString = jsonString + "\"" + escapeStringForJson(hash[key].ToString()) + "\"";
@@ -199,7 +202,7 @@ namespace Migration
             StringBuilder errors = new StringBuilder(); //get the errors that are returned for the powershell we are executing
 
             //creates the powershell process to do the work
-            PowerShell ps = PowerShell.Create();
+            using PowerShell ps = PowerShell.Create();
             //add the powershell to run and the credentials we will run it as
             ps.AddScript((string)shellCommand).AddArgument(creds);
 
@@ -222,6 +225,10 @@ namespace Migration
 				// A terminating error replaces errorString with the exception message, and results
 				// stays null.
 				errorString = ex.Message;
+            }
+            finally
+            {
+                r.Dispose();
             }
 
             return results;

@@ -47,13 +47,13 @@ namespace O365Management
             // The entry is evicted before the test so the test always builds a fresh pool and
             // signs in with the given credentials. It is evicted again afterwards so a test
             // credential never stays cached for the reporting or management constructors.
-            runSpaceCache.Remove(tenantId);
+            lock (lockObject) runSpaceCache.Remove(tenantId);
             initialize();
             // This is the second connect call, because initialize() has already connected once.
             // The returned string is empty on success and otherwise holds the joined error text or
             // error keys.
             resultStr = connectMsolService();
-            runSpaceCache.Remove(tenantId);
+            lock (lockObject) runSpaceCache.Remove(tenantId);
             return resultStr;
         }
 
@@ -306,6 +306,7 @@ namespace O365Management
         private StringBuilder runO365Report(PowerShell powerShellObj, Boolean retryOnSessionExpiry) {
             Boolean isSessionExpired = false;
             StringBuilder resultData = new StringBuilder();
+            isReportStopping = false;
             try
             {
 
@@ -393,10 +394,9 @@ namespace O365Management
                     return resultData;
                 }
                 powerShellObj.Runspace = exchangeOnlineRunspace;
-                // Retry is passed as false so an expiry can cause at most one rebuild. The result
-                // of the retry is discarded. Its rows still reach the host through the delegate,
-                // but its errors are not added to resultData.
-                runO365Report(powerShellObj, false);
+                // Retry is passed as false so an expiry can cause at most one rebuild. Its rows
+                // reach the host through the delegate, and its errors are added to resultData.
+                resultData.Append(runO365Report(powerShellObj, false));
             }
 
             return resultData;
@@ -830,6 +830,8 @@ namespace O365Management
 
         public void clearTmpParams() {
             tmpParameters.Clear();
+            licenseOptionObjects.Clear();
+            licenseAccountSkuIds.Clear();
         }
 
         public String addParameter(String paramName, String paramValue) {
@@ -1286,13 +1288,13 @@ namespace O365Management
         }
 
         /// <summary>
-        /// Only backslash and double quote are escaped. Control characters such as newlines pass
-        /// through unchanged.
+        /// Backslash, double quote, carriage return, newline and tab are escaped.
         /// </summary>
         private static String escapeStringForJson(String inputStr)
         {
             inputStr = inputStr.Replace("\\", "\\\\");
             inputStr = inputStr.Replace("\"", "\\\"");
+            inputStr = inputStr.Replace("\r", "\\r").Replace("\n", "\\n").Replace("\t", "\\t");
             return inputStr;
         }
 
@@ -1336,12 +1338,15 @@ namespace O365Management
         {
             this.tenantId = tenantId;
             this.tenantPass = tenantPass;
-            // This assumes an earlier initialize has cached this tenant. The cached password is
-            // not checked, and the MSOnline session is not reconnected here.
+            // A cached tenant is used as it is: the cached password is not checked, and the
+            // MSOnline session is not reconnected here. An evicted tenant is initialized again.
+            if (runSpaceCache[tenantId] == null)
+                initialize();
             Hashtable runspaceDetails = (Hashtable)runSpaceCache[tenantId];
-            powerShellRunspacePool = (RunspacePool)runspaceDetails["runspacePool"];
+            powerShellRunspacePool = (RunspacePool)runspaceDetails?["runspacePool"];
             isRunspacePoolLoaded = true;
             String resultStr = "";
+            licenseOptionObjects.Clear();
 
             try
             {

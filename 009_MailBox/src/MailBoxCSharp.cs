@@ -132,7 +132,7 @@ namespace MailBox
                     {
                         // Reload the same runspace if the credential doesn't match with the cached one or runspace has been
                         // used for more than a day. (Credential and last used time is saved only.If it was saved previously.
-                        if ((userName != null && domainName != null && password != null) && (!rsUserName.Equals(userName) || (DateTime.Now - cachedTime).TotalDays > 1))
+                        if ((userName != null && domainName != null && password != null) && (userName != rsUserName || (DateTime.Now - cachedTime).TotalDays > 1))
                         {
                             reloadRunspace();
                         }
@@ -407,6 +407,7 @@ namespace MailBox
                             if (!errorMsg.Equals(""))
                                 log("Error:  Not able to create powershell.Invoke<PSSession> session :");
                         }
+                        powershell.Dispose();
 
                         throw new Exception(errorMsg);
                     }
@@ -471,6 +472,12 @@ namespace MailBox
                 catch (Exception exp)
                 {
                     log("RemotePowershell: Exception  -   " + exp.Message);
+                }
+                finally
+                {
+                    // A failed attempt releases the runspace it opened.
+                    if (!isRunspaceLoaded)
+                        r?.Dispose();
                 }
 
             }
@@ -538,6 +545,9 @@ namespace MailBox
         private String executeCommand(Object shellCommand)
         {
             String result = "";
+            // Another instance for this server may have rebuilt the shared runspace for its user.
+            if (isRunspaceLoaded && r.RunspaceStateInfo.State != RunspaceState.Opened)
+                reloadRunspace();
             if (isRunspaceLoaded)
             {
                 if(useRemoteShell)
@@ -766,6 +776,8 @@ namespace MailBox
                     reloadRunspace();
                     result = executeRemoteCommand(shellcommand);
                 }
+                else
+                    result = exp.Message;
             }
             catch (Exception exp)
             {

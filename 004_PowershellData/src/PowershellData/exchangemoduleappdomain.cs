@@ -63,6 +63,7 @@ namespace PowershellData
             PowerShell process;
             psCommand = null;
             Exception ex = null;
+            useCachedRunSpace = ExchangeModuleRunSpaceCache.getRunspaceHash(sessionId) != null;
             if (useCachedRunSpace)
             {
                 try
@@ -82,6 +83,7 @@ namespace PowershellData
                     CommonLogger.Log(1, "ExchangeModule::Grmcommands: " + psCommand);
                     process.Commands = psCommand;
                     process.Invoke();
+                    runSpace = process.Runspace;
 
                     sessionIdFinal = sessionId;
 

@@ -173,13 +173,11 @@ namespace PowershellData
 
         }
 
-        /// <summary>
-        /// The Java key string made here is never released, so each call leaves one local reference
-        /// until control returns to Java.
-        /// </summary>
         unsafe public void FillError(sbyte* key, sbyte* severityLevel, String errorCodeStr, sbyte* Module, String category, String message)
         {
-            this.FillError(Module1.Get_JString(env, key), severityLevel, errorCodeStr, Module, category, message);
+            _jstring* javaKey = Module1.Get_JString(env, key);
+            this.FillError(javaKey, severityLevel, errorCodeStr, Module, category, message);
+            Module1.Release_Object(env, (_jobject*)javaKey);
         }
 
         /// <summary>
@@ -227,7 +225,7 @@ namespace PowershellData
             command = new PSCommand();
             command.AddScript(psScript);
             command.AddParameter("moduleName", moduleName);
-            PowerShell powershell = PowerShell.Create();
+            using PowerShell powershell = PowerShell.Create();
             powershell.Commands = command;
             Collection<PSObject> psOutput = powershell.Invoke();
             if (psOutput.Count > 1)
@@ -323,6 +321,7 @@ namespace PowershellData
                 }
             }
             powershell.Streams.ClearStreams();
+            powershell.Dispose();
             return isInternet;
 
         }

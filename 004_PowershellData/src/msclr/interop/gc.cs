@@ -27,6 +27,7 @@ namespace msclr.interop
         private unsafe void FreeBuffer()
         {
             Module1.FreeNativeMemory((void*)_ptr);
+            _ptr = null;
         }
 
         /// <summary>
@@ -86,6 +87,7 @@ namespace msclr.interop
             if (_ip != IntPtr.Zero)
             {
                 Marshal.FreeHGlobal(_ip);
+                _ip = IntPtr.Zero;
             }
         }
 
