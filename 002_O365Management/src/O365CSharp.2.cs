@@ -297,6 +297,7 @@ namespace O365Management
 							{
 								log("Connection to Office 365 might have been lost: " + ex.Message);
 								sb.Append("admp.report.o365.disconnected");
+								powerShellObj.Dispose();
 								return sb;
 							}else if(ex.Message.Contains("runspace is 'Broken'"))
 							{

@@ -227,7 +227,7 @@ namespace O365Management
 					// then carries an empty errorString and an empty result.
 					if (UserPrincipalName.Length > 0)
 					{
-						PowerShell psInstance = PowerShell.Create();
+						using PowerShell psInstance = PowerShell.Create();
 						psInstance.RunspacePool = powerShellRunspacePool;
 
 						if (moduleName.Equals("AzureAD"))
@@ -267,7 +267,7 @@ namespace O365Management
 							{
 								pwdNeverExpiresFlag = true;
 							}
-							PowerShell psInstance2 = PowerShell.Create();
+							using PowerShell psInstance2 = PowerShell.Create();
 							psInstance2.RunspacePool = powerShellRunspacePool;
 
 							if (moduleName.Equals("AzureAD"))
@@ -341,7 +341,7 @@ namespace O365Management
 					string UserPrincipalName = userDetail["UserPrincipalName"].ToString();
 					if (UserPrincipalName.Length > 0)
 					{
-						PowerShell psInstance = PowerShell.Create();
+						using PowerShell psInstance = PowerShell.Create();
 						psInstance.RunspacePool = powerShellRunspacePool;
 
 						if (moduleName.Equals("AzureAD"))
@@ -411,7 +411,7 @@ namespace O365Management
 					sourceAnchor = Convert.ToBase64String(bytesGuid);
 				}
 
-				PowerShell psInstance = PowerShell.Create();
+				using PowerShell psInstance = PowerShell.Create();
 				psInstance.RunspacePool = powerShellRunspacePool;
 				// Every user is listed and then filtered by ImmutableId inside PowerShell, so the
 				// cost grows with tenant size. The anchor is passed through toSingleQuotedLiteral

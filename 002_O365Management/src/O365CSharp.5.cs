@@ -800,7 +800,7 @@ namespace O365Management
         {
             string returnerrstr = "";
             bool retry = false;
-            PowerShell ps = PowerShell.Create();
+            using PowerShell ps = PowerShell.Create();
             if (getExchangeOnlineRunspace() == null)
             {
                 // Returned when no pool could be built.

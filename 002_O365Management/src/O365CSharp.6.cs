@@ -90,7 +90,7 @@ namespace O365Management
             {
                 try
                 {
-                    PowerShell ps = PowerShell.Create();
+                    using PowerShell ps = PowerShell.Create();
                     ps.RunspacePool = exchangeOnlineRunspace;
                     Command updateMailbox = new Command("Set-Mailbox");
                     ps.Commands.AddCommand(updateMailbox);
@@ -108,7 +108,7 @@ namespace O365Management
                     ICollection<PSObject> executionResult = powershellInvoke(ps, ref jsonErrorString);
                     if (jsonErrorString.Length == 0)
                     {
-                        PowerShell getUpdatedMbs = PowerShell.Create();
+                        using PowerShell getUpdatedMbs = PowerShell.Create();
                         getUpdatedMbs.RunspacePool = exchangeOnlineRunspace;
                         Hashtable mbHash = null;
                         string errorString = "";
@@ -491,6 +491,7 @@ namespace O365Management
                 {
                     log("Session Expiry occurred during the execution");
                 }
+                errorString = e.Message;
             }
             return errorString;
         }
@@ -633,6 +634,7 @@ namespace O365Management
                 {
                     log("Session Expiry occurred during the execution of full permission");
                 }
+                errorString = e.Message;
             }
             return errorString;
         }
