@@ -119,11 +119,10 @@ namespace Tests
         [Fact]
         public void ServerRunspaceOutlivesFailedSessionsAndAnotherUsersRebuild()
         {
-            const string localRunspaces = "@(Get-Runspace | ? { -not $_.ConnectionInfo }).Count";
-            int before = (int)Setup.Store(localRunspaces);
+            object last = Setup.Store("(Get-Runspace | Measure-Object Id -Maximum).Maximum");
             var first = Remote("exch-d");
             // Only the snap-in runspace stays; those opened for the failed remote sessions are released.
-            Assert.Equal(before + 1, Setup.Store(localRunspaces));
+            Assert.Equal(1, Setup.Store($"@(Get-Runspace | ? {{ $_.Id -gt {last} -and -not $_.ConnectionInfo -and $_ -ne [runspace]::DefaultRunspace }}).Count"));
             new MailBox9("CORP", "jdoe", "Jd0e!Pass", "exch-d", "Version 15.1", "https://localhost/powershell?serializationLevel=Full", false, false);
             Assert.Contains("couldn't be found", first.disableMailBox("dc1", "nobody"));
         }

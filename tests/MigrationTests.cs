@@ -24,7 +24,9 @@ namespace Tests
             Assert.Equal("", admt["statusDescription"]);
 
             // Each run releases the runspaces it opened.
-            Assert.Equal(migrate.executePowershellCMD("@(Get-Runspace).Count", false)["statusDescription"], migrate.executePowershellCMD("@(Get-Runspace).Count", false)["statusDescription"]);
+            object last = Setup.Store("(Get-Runspace | Measure-Object Id -Maximum).Maximum");
+            migrate.executePowershellCMD("$null = 1", false);
+            Assert.Equal(0, Setup.Store($"@(Get-Runspace | ? {{ $_.Id -gt {last} -and $_ -ne [runspace]::DefaultRunspace }}).Count"));
         }
 
         [Fact]
