@@ -291,14 +291,14 @@ namespace MailBox
             try
             {
                 ICollection<PSObject> psObjects = null;
-                Command commandEnableMailbox = new Command("Enable-MailUser");
+                Command comm = new Command("Enable-MailUser");
                 Collection<string> errorList = new Collection<string>();
                 log("checking username:" + username);
-                commandEnableMailbox.Parameters.Add("Identity", username);
-                commandEnableMailbox.Parameters.Add("Alias", alias);
-                commandEnableMailbox.Parameters.Add("ExternalEmailAddress", externalEmail);
-                commandEnableMailbox.Parameters.Add("DomainController", dcName);
-                psObjects = pipelineInvoke(commandEnableMailbox, errorList);
+                comm.Parameters.Add("Identity", username);
+                comm.Parameters.Add("Alias", alias);
+                comm.Parameters.Add("ExternalEmailAddress", externalEmail);
+                comm.Parameters.Add("DomainController", dcName);
+                psObjects = pipelineInvoke(comm, errorList);
                 if (errorList != null && errorList.Count > 0)
                     foreach (string errString in errorList)
                         error += errString;
@@ -349,14 +349,14 @@ namespace MailBox
             try
             {
                 ICollection<PSObject> psObjects = null;
-                Command commandEnableMailbox = new Command("Enable-MailContact");
+                Command comm = new Command("Enable-MailContact");
 
                 log("checking contactName:" + contactName);
-                commandEnableMailbox.Parameters.Add("Identity", contactName);
-                commandEnableMailbox.Parameters.Add("Alias", alias);
-                commandEnableMailbox.Parameters.Add("ExternalEmailAddress", externalEmail);
-                commandEnableMailbox.Parameters.Add("DomainController", dcName);
-                psObjects = pipelineInvoke(commandEnableMailbox);
+                comm.Parameters.Add("Identity", contactName);
+                comm.Parameters.Add("Alias", alias);
+                comm.Parameters.Add("ExternalEmailAddress", externalEmail);
+                comm.Parameters.Add("DomainController", dcName);
+                psObjects = pipelineInvoke(comm);
                 if (psObjects != null)
                 {
                     foreach (PSObject psObject in psObjects)
@@ -400,14 +400,14 @@ namespace MailBox
             try
             {
                 ICollection<PSObject> psObjects = null;
-                Command commandEnableMailbox = new Command("enable-DistributionGroup");
+                Command comm = new Command("enable-DistributionGroup");
 
                 log("checking Group:" + groupName);
-                commandEnableMailbox.Parameters.Add("Identity", groupName);
-                commandEnableMailbox.Parameters.Add("Alias", alias);
+                comm.Parameters.Add("Identity", groupName);
+                comm.Parameters.Add("Alias", alias);
 
-                commandEnableMailbox.Parameters.Add("DomainController", dcName);
-                psObjects = pipelineInvoke(commandEnableMailbox);
+                comm.Parameters.Add("DomainController", dcName);
+                psObjects = pipelineInvoke(comm);
                 if (psObjects != null)
                 {
                     foreach (PSObject psObject in psObjects)
@@ -489,19 +489,19 @@ namespace MailBox
             try
             {
                 ICollection<PSObject> psObjects = null;
-                Command commandEnableMailbox = new Command("Get-EmailAddressPolicy");
-                psObjects = pipelineInvoke(commandEnableMailbox);
-                int Count = psObjects.Count;
+                Command comm = new Command("Get-EmailAddressPolicy");
+                psObjects = pipelineInvoke(comm);
+                int policyCount = psObjects.Count;
                 // Policies are updated in ascending Priority order: pass i looks for priority i+1,
                 // so with 3 policies the order is 1, 2, 3. The comparison is on strings, and a
                 // priority outside 1..Count is never applied. If Get-EmailAddressPolicy reported
-                // errors, psObjects is null and Count throws; the exception is logged.
-                for (int i = 0; i < Count; i++)
+                // errors, psObjects is null and reading its Count throws; the exception is logged.
+                for (int i = 0; i < policyCount; i++)
                 {
                     foreach (PSObject psObject in psObjects)
                     {
-                        PSPropertyInfo pinfo1 = psObject.Properties["Priority"];
-                        string priority = pinfo1.Value.ToString();
+                        PSPropertyInfo priorityInfo = psObject.Properties["Priority"];
+                        string priority = priorityInfo.Value.ToString();
                         if (priority == (i + 1).ToString())
                         {
                             PSPropertyInfo pinfo = psObject.Properties["Name"];
@@ -533,9 +533,9 @@ namespace MailBox
             try
             {
                 ICollection<PSObject> psObjects = null;
-                Command commandEnableMailbox = new Command("Update-EmailAddressPolicy");
-                commandEnableMailbox.Parameters.Add("Identity", policyName);
-                psObjects = pipelineInvoke(commandEnableMailbox);
+                Command comm = new Command("Update-EmailAddressPolicy");
+                comm.Parameters.Add("Identity", policyName);
+                psObjects = pipelineInvoke(comm);
             }
             catch (Exception e)
             {
