@@ -802,26 +802,24 @@ namespace MailBox
             String result = "";
             try
             {
-                Command mailBox = new Command("enable-Mailbox");
+                Command command = new Command("enable-Mailbox");
                 log("Creating mailbox:" + distinguishedName);
-                mailBox.Parameters.Add("Identity", distinguishedName);
+                command.Parameters.Add("Identity", distinguishedName);
 
-                // "0" means no database was chosen, so Exchange picks one automatically. The check
-                // uses reference equality on strings, which holds for equal string literals but
-                // not always for strings built at run time.
+                // "0" means no database was chosen, so Exchange picks one automatically.
                 if (homeMDB != "0")
                 {
-                    mailBox.Parameters.Add("Database", homeMDB);
+                    command.Parameters.Add("Database", homeMDB);
                     log("Mailbox Creation -- Manual DB Selected:" + homeMDB);
                 }
                 else
                 {
                     log("Mailbox Creation -- Mailbox DB Automatically Selected");
                 }
-                mailBox.Parameters.Add("DomainController", dcName);
-                mailBox.Parameters.Add("Alias", mailAlias);
+                command.Parameters.Add("DomainController", dcName);
+                command.Parameters.Add("Alias", mailAlias);
 
-                result = executeCommand(mailBox);
+                result = executeCommand(command);
             }
             catch (Exception exp)
             {
@@ -838,25 +836,25 @@ namespace MailBox
             String result = "";
             try
             {
-                Command mailBox = new Command("enable-Mailbox");
+                Command command = new Command("enable-Mailbox");
                 log("Creating mailbox:" + distinguishedName);
-                mailBox.Parameters.Add("Identity", distinguishedName);
+                command.Parameters.Add("Identity", distinguishedName);
                 // Archive is passed as true, so the same Enable-Mailbox cmdlet creates only the
                 // archive for an existing mailbox.
-                mailBox.Parameters.Add("Archive", true);
+                command.Parameters.Add("Archive", true);
 
                 if (homeMDB != "0")
                 {
-                    mailBox.Parameters.Add("ArchiveDatabase", homeMDB);
+                    command.Parameters.Add("ArchiveDatabase", homeMDB);
                     log("Mailbox Creation -- Manual DB Selected:" + homeMDB);
                 }
                 else
                 {
                     log("Mailbox Creation -- Mailbox DB Automatically Selected");
                 }
-                mailBox.Parameters.Add("DomainController", dcName);
+                command.Parameters.Add("DomainController", dcName);
 
-               result = executeCommand(mailBox);
+               result = executeCommand(command);
             }
             catch (Exception exp)
             {
@@ -878,12 +876,12 @@ namespace MailBox
             String result = "";
             try
             {
-                Command mailBox = new Command("Disable-Mailbox");
+                Command command = new Command("Disable-Mailbox");
                 log("Disabling Mailbox:" + username);
-                mailBox.Parameters.Add("Identity", username);
-                    mailBox.Parameters.Add("DomainController", dcName);
-                mailBox.Parameters.Add("Confirm", false);
-                    result = executeCommand(mailBox);
+                command.Parameters.Add("Identity", username);
+                    command.Parameters.Add("DomainController", dcName);
+                command.Parameters.Add("Confirm", false);
+                    result = executeCommand(command);
             }
             catch (Exception exp)
             {
@@ -912,13 +910,13 @@ namespace MailBox
             String result = "";
             try
             {
-                Command mailBox = new Command("Remove-Mailbox");
+                Command command = new Command("Remove-Mailbox");
                 log("Mailbox:" + username);
-                mailBox.Parameters.Add("Identity", username);
-                mailBox.Parameters.Add("DomainController", dcName);
-                mailBox.Parameters.Add("Confirm", false);
-                mailBox.Parameters.Add("Permanent", permanent);
-                result = executeCommand(mailBox);
+                command.Parameters.Add("Identity", username);
+                command.Parameters.Add("DomainController", dcName);
+                command.Parameters.Add("Confirm", false);
+                command.Parameters.Add("Permanent", permanent);
+                result = executeCommand(command);
             }
             catch (Exception exp)
             {
@@ -944,26 +942,26 @@ namespace MailBox
             String result = "";
             try
             {
-                Command mailBox = new Command("Enable-UMMailbox");
-                mailBox.Parameters.Add("Identity", samAccountName);
-                mailBox.Parameters.Add("UMMailboxPolicy", mailboxPolicy);
-                mailBox.Parameters.Add("Extensions", Extensions);
-                mailBox.Parameters.Add("PIN", Pin);
-                mailBox.Parameters.Add("IgnoreDefaultScope", true);
+                Command command = new Command("Enable-UMMailbox");
+                command.Parameters.Add("Identity", samAccountName);
+                command.Parameters.Add("UMMailboxPolicy", mailboxPolicy);
+                command.Parameters.Add("Extensions", Extensions);
+                command.Parameters.Add("PIN", Pin);
+                command.Parameters.Add("IgnoreDefaultScope", true);
                 // Any text containing "false" clears PIN expiry, and every other value, including
                 // empty, sets it.
                 if (pinExpired.Contains("false"))
-                    mailBox.Parameters.Add("PINExpired", false);
+                    command.Parameters.Add("PINExpired", false);
                 else
-                    mailBox.Parameters.Add("PINExpired", true);
+                    command.Parameters.Add("PINExpired", true);
                 if(!SIPResourceIdentifier.Equals(""))
-                    mailBox.Parameters.Add("SIPResourceIdentifier",SIPResourceIdentifier);
-                result = executeCommand(mailBox);
+                    command.Parameters.Add("SIPResourceIdentifier",SIPResourceIdentifier);
+                result = executeCommand(command);
                 // When this error appears, the runspace is rebuilt and the command is run once
                 // more, independent of reloadOnException.
                 if (result.Contains("The SMTP address has no mailbox associated with it")) {
                     reloadRunspace();
-                    result = executeCommand(mailBox);
+                    result = executeCommand(command);
                 }
             }
             catch (Exception exp)
@@ -988,13 +986,13 @@ namespace MailBox
             String result = "";
             try
             {
-                Command mailBox = new Command("Enable-MailUser");
+                Command command = new Command("Enable-MailUser");
                 log("MailEnabling User:" + username);
-                mailBox.Parameters.Add("Identity", username);
-                mailBox.Parameters.Add("Alias", alias);
-                mailBox.Parameters.Add("ExternalEmailAddress", externalEmail);
-                mailBox.Parameters.Add("DomainController", dcName);
-                result = executeCommand(mailBox);
+                command.Parameters.Add("Identity", username);
+                command.Parameters.Add("Alias", alias);
+                command.Parameters.Add("ExternalEmailAddress", externalEmail);
+                command.Parameters.Add("DomainController", dcName);
+                result = executeCommand(command);
             }
             catch (Exception exp)
             {
@@ -1017,13 +1015,13 @@ namespace MailBox
             String result = "";
             try
             {
-                Command mailBox = new Command("Enable-MailContact");
+                Command command = new Command("Enable-MailContact");
                 log("MailEnabling Contact:" + contactName);
-                mailBox.Parameters.Add("Identity", contactName);
-                mailBox.Parameters.Add("Alias", alias);
-                mailBox.Parameters.Add("ExternalEmailAddress", externalEmail);
-                mailBox.Parameters.Add("DomainController", dcName);
-                result = executeCommand(mailBox);
+                command.Parameters.Add("Identity", contactName);
+                command.Parameters.Add("Alias", alias);
+                command.Parameters.Add("ExternalEmailAddress", externalEmail);
+                command.Parameters.Add("DomainController", dcName);
+                result = executeCommand(command);
             }
             catch (Exception exp)
             {
@@ -1045,12 +1043,12 @@ namespace MailBox
             String result = "";
             try
             {
-                Command mailBox = new Command("enable-DistributionGroup");
+                Command command = new Command("enable-DistributionGroup");
                 log("checking Group:" + groupName);
-                mailBox.Parameters.Add("Identity", groupName);
-                mailBox.Parameters.Add("Alias", alias);
-                mailBox.Parameters.Add("DomainController", dcName);
-                result = executeCommand(mailBox);
+                command.Parameters.Add("Identity", groupName);
+                command.Parameters.Add("Alias", alias);
+                command.Parameters.Add("DomainController", dcName);
+                result = executeCommand(command);
             }
             catch (Exception exp)
             {
@@ -1097,18 +1095,18 @@ namespace MailBox
                 {
                     if (isEx2010)
                     {
-                        Command mailBox = new Command("Set-ADServerSettings");
+                        Command command = new Command("Set-ADServerSettings");
 
-                        mailBox.Parameters.Add("PreferredServer", dcName);
+                        command.Parameters.Add("PreferredServer", dcName);
                         // An empty gcName skips the global catalog setting; a null gcName throws
                         // and comes back as the error message.
                         if (gcName.Length > 0)
-                            mailBox.Parameters.Add("PreferredGlobalCatalog", gcName);
+                            command.Parameters.Add("PreferredGlobalCatalog", gcName);
 
                         if (useRemoteShell)
-                            result = executeRemoteCommand(mailBox);
+                            result = executeRemoteCommand(command);
                         else
-                            result = pipelineInvoke(mailBox);
+                            result = pipelineInvoke(command);
                     }
                     else
                     {
@@ -1118,14 +1116,14 @@ namespace MailBox
                         if (gcName.Length > 0)
                             iLen = 4;
 
-                        String[] mydata = new String[iLen];
-                        mydata[0] = "$global:AdminSessionADSettings = [Microsoft.Exchange.Data.Directory.AdminSessionADSettings]::Instance";
-                        mydata[1] = "$global:AdminSessionADSettings.ViewEntireForest = $false";
-                        mydata[2] = "$global:AdminSessionADSettings.PreferredDomainControllers=" + quoteForScript(dcName);
+                        String[] scripts = new String[iLen];
+                        scripts[0] = "$global:AdminSessionADSettings = [Microsoft.Exchange.Data.Directory.AdminSessionADSettings]::Instance";
+                        scripts[1] = "$global:AdminSessionADSettings.ViewEntireForest = $false";
+                        scripts[2] = "$global:AdminSessionADSettings.PreferredDomainControllers=" + quoteForScript(dcName);
                         if (gcName.Length > 0)
-                            mydata[3] = "$global:AdminSessionADSettings.PreferredGlobalCatalog=" + quoteForScript(gcName);
+                            scripts[3] = "$global:AdminSessionADSettings.PreferredGlobalCatalog=" + quoteForScript(gcName);
 
-                        result = pipelineInvoke(mydata);
+                        result = pipelineInvoke(scripts);
                     }
                 }
                 else
@@ -1187,19 +1185,19 @@ namespace MailBox
             String result = "";
             try
             {
-                Command mailBox = new Command("Add-mailboxpermission");
-                mailBox.Parameters.Add("Identity", distinguishedName);
-                mailBox.Parameters.Add("DomainController", dcName);
-                mailBox.Parameters.Add("User", objectName);
+                Command command = new Command("Add-mailboxpermission");
+                command.Parameters.Add("Identity", distinguishedName);
+                command.Parameters.Add("DomainController", dcName);
+                command.Parameters.Add("User", objectName);
                 // An access type of 1 means deny; any other value gives an allow entry.
                 if (accessType == 1)
                 {
-                    mailBox.Parameters.Add("Deny", true);
+                    command.Parameters.Add("Deny", true);
                 }
-                mailBox.Parameters.Add("AccessRights", accessRights);
+                command.Parameters.Add("AccessRights", accessRights);
                 // The inheritance is always "ALL"; the inheritanceType argument is not used.
-                mailBox.Parameters.Add("inheritanceType", "ALL");
-                result = executeCommand(mailBox);
+                command.Parameters.Add("inheritanceType", "ALL");
+                result = executeCommand(command);
             }
             catch (Exception exp)
             {
@@ -1222,17 +1220,17 @@ namespace MailBox
             String result = "";
             try
             {
-                Command mailBox = new Command("Remove-mailboxpermission");
-                mailBox.Parameters.Add("Identity", distinguishedName);
-                mailBox.Parameters.Add("DomainController", dcName);
-                mailBox.Parameters.Add("User", objectName);
+                Command command = new Command("Remove-mailboxpermission");
+                command.Parameters.Add("Identity", distinguishedName);
+                command.Parameters.Add("DomainController", dcName);
+                command.Parameters.Add("User", objectName);
                 // This removes the entry opposite to the one being set: the deny entry when an
                 // allow is added, and the allow entry when a deny is added.
                 if (accessType != 1)
-                    mailBox.Parameters.Add("Deny", true);
-                mailBox.Parameters.Add("AccessRights", accessRights);
-                mailBox.Parameters.Add("Confirm", false);
-                result = executeCommand(mailBox);
+                    command.Parameters.Add("Deny", true);
+                command.Parameters.Add("AccessRights", accessRights);
+                command.Parameters.Add("Confirm", false);
+                result = executeCommand(command);
                 // This message is logged regardless of the result text, so failures reported as
                 // text still log as success.
                 log("Successfully removed the existing deny/allow permission for the given rights"); 
@@ -1254,10 +1252,10 @@ namespace MailBox
             String result = "";
             try
             {
-                Command mailBox = new Command("Update-Recipient");
-                mailBox.Parameters.Add("Identity", name);
-                mailBox.Parameters.Add("DomainController", dcName);
-                result = executeCommand(mailBox);
+                Command command = new Command("Update-Recipient");
+                command.Parameters.Add("Identity", name);
+                command.Parameters.Add("DomainController", dcName);
+                result = executeCommand(command);
             }
             catch (Exception exp)
             {
@@ -1279,33 +1277,33 @@ namespace MailBox
             String result = "";
             try
             {
-                Command mailBox = null;
-                // An unknown recipient type leaves mailBox null, and the call below throws; the
+                Command command = null;
+                // An unknown recipient type leaves command null, and the call below throws; the
                 // catch returns that exception's message.
                 if (string.Compare(recipientType, "mailBox") == 0)
-                    mailBox = new Command("Set-Mailbox");
+                    command = new Command("Set-Mailbox");
                 else if (string.Compare(recipientType, "mail") == 0)
-                    mailBox = new Command("Set-MailUser");
+                    command = new Command("Set-MailUser");
                 else if (string.Compare(recipientType, "group") == 0)
-                    mailBox = new Command("Set-DistributionGroup");
+                    command = new Command("Set-DistributionGroup");
                 else if (string.Compare(recipientType, "mailContact") == 0)
-                    mailBox = new Command("Set-MailContact");
+                    command = new Command("Set-MailContact");
 
-                mailBox.Parameters.Add("Identity", name);
+                command.Parameters.Add("Identity", name);
                 if (isEx2010)
                 {
                     // For 2010 or later, IgnoreDefaultScope lets the command find recipients
                     // outside the session's default scope.
-                    mailBox.Parameters.Add("IgnoreDefaultScope", true);
+                    command.Parameters.Add("IgnoreDefaultScope", true);
                 }
 
                 // Only the exact text "true" hides the recipient; any other value shows it.
                 if (hideFromAddrList.Equals("true"))
-                    mailBox.Parameters.Add("HiddenFromAddressListsEnabled", true);
+                    command.Parameters.Add("HiddenFromAddressListsEnabled", true);
                 else
-                    mailBox.Parameters.Add("HiddenFromAddressListsEnabled", false);
+                    command.Parameters.Add("HiddenFromAddressListsEnabled", false);
 
-                result = executeCommand(mailBox);
+                result = executeCommand(command);
             }
             catch (Exception exp)
             {
@@ -1333,14 +1331,13 @@ namespace MailBox
                 if (isEx2010)
                     moveCmd = "New-MoveRequest";
 
-                Command mailBox = new Command(moveCmd);
-                Collection<String> resultArr = new Collection<String>();
+                Command command = new Command(moveCmd);
                 log("Migrating mailbox:" + identity);
-                mailBox.Parameters.Add("Identity", identity);
-                mailBox.Parameters.Add("DomainController", dcFqdn);
-                mailBox.Parameters.Add("TargetDatabase", homeMDB);
-                mailBox.Parameters.Add("Confirm", false);
-                result = executeCommand(mailBox);
+                command.Parameters.Add("Identity", identity);
+                command.Parameters.Add("DomainController", dcFqdn);
+                command.Parameters.Add("TargetDatabase", homeMDB);
+                command.Parameters.Add("Confirm", false);
+                result = executeCommand(command);
             }
             catch (Exception exp)
             {
