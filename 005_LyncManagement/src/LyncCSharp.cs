@@ -188,8 +188,8 @@ namespace LyncManagement
 
                         if (errors != null && errors.Count > 0)
                         {
-                            foreach (ErrorRecord error1 in errors)
-                                errorMessage += error1.Exception.ToString();
+                            foreach (ErrorRecord error in errors)
+                                errorMessage += error.Exception.ToString();
 
                             if (!errorMessage.Equals(""))
                                 log("Error:" + errorMessage);
@@ -324,11 +324,11 @@ namespace LyncManagement
             newCommand.AddScript(shellcommand);
             newCommand.Commands.Add("Out-String");
             powershell.Commands = newCommand;
-            Collection<PSObject> Result = powershell.Invoke();
+            Collection<PSObject> output = powershell.Invoke();
 
             StringBuilder stringBuilder = new StringBuilder();
 
-            foreach (PSObject obj in Result)
+            foreach (PSObject obj in output)
             {
                 stringBuilder.Append(obj.ToString());
             }
@@ -445,8 +445,8 @@ namespace LyncManagement
                 Collection<ErrorRecord> errors = powershell.Streams.Error.ReadAll();
                 if (errors != null && errors.Count > 0)
                 {
-                    foreach (ErrorRecord error1 in errors)
-                        errorList.Add(error1.Exception.ToString());
+                    foreach (ErrorRecord error in errors)
+                        errorList.Add(error.Exception.ToString());
                 }
                 powershell.Streams.ClearStreams();
             }
@@ -884,11 +884,11 @@ namespace LyncManagement
     public static class RunSpaceCache
     {
         private static Hashtable serverRunSpaceHash = null;
-        private static Object obj = new Object();
+        private static Object cacheLock = new Object();
 
         public static Hashtable getRunspaceHash(string serverName)
         {
-            lock (obj)
+            lock (cacheLock)
             {
                 // The table is created lazily here. addRunSpaceHash and removeRunSpaceHash rely on
                 // this having been called first.
@@ -902,7 +902,7 @@ namespace LyncManagement
 
         public static void addRunSpaceHash(string serverName, Hashtable runSpaceHash)
         {
-            lock (obj)
+            lock (cacheLock)
             {
                 // Hashtable.Add throws on a duplicate server name, so an existing entry must be
                 // removed before it is replaced.
@@ -912,7 +912,7 @@ namespace LyncManagement
 
         public static void removeRunSpaceHash(string serverName)
         {
-            lock (obj)
+            lock (cacheLock)
             {
                 try
                 {
