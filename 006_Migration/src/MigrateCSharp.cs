@@ -164,7 +164,7 @@ namespace Migration
                     else if (val.GetType().ToString().EndsWith(".String"))
                         jsonString = jsonString + "\"" + escapeStringForJson(hash[key].ToString()) + "\"";
                     else if (val.GetType().ToString().EndsWith(".Hashtable"))
-                        jsonString += serializeToJsonString((System.Collections.Hashtable)val);
+                        jsonString += serializeToJsonString((Hashtable)val);
                     else if (val.GetType().ToString().EndsWith(".ArrayList"))
                     {
                         jsonString += serializeToJsonString((ArrayList)val);
@@ -237,9 +237,7 @@ namespace Migration
         private ICollection<PSObject> executeCommand(Object shellCommand, ref string errorString)
         {
 
-            ICollection<PSObject> results = null;
-
-            results = pipelineInvoke(shellCommand, ref errorString);
+            ICollection<PSObject> results = pipelineInvoke(shellCommand, ref errorString);
             log("Powershell result :" + errorString);
 
             return results;
@@ -258,9 +256,7 @@ namespace Migration
                 // The UI culture is set to en-US before the caller's script runs, so the status
                 // text that callers read comes back in English regardless of the machine's
                 // language.
-                String newCmdText = "[Threading.Thread]::CurrentThread.CurrentUICulture = 'en-US';" + shellCmdlet;
-
-                shellCmdlet = newCmdText;
+                shellCmdlet = "[Threading.Thread]::CurrentThread.CurrentUICulture = 'en-US';" + shellCmdlet;
 
 
                 log("Cmdlet :" + shellCmdlet);
