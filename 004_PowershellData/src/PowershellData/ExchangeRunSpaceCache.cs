@@ -25,15 +25,13 @@ namespace PowershellData
         /// <summary>
         /// Returns null when the session has no entry.
         /// </summary>
-        public static Hashtable getRunspaceHash(String sesssionId)
+        public static Hashtable getRunspaceHash(String sessionId)
         {
             Hashtable returnObj = null;
-            Hashtable obj = null;
             try
             {
                 Monitor.Enter(sysobj);
-                obj = (Hashtable)userRunSpaceHash[sesssionId];
-                returnObj = obj;
+                returnObj = (Hashtable)userRunSpaceHash[sessionId];
             }
             catch (Exception) { }
             finally
@@ -47,12 +45,12 @@ namespace PowershellData
         /// Hashtable.Add throws on a duplicate key. That exception is swallowed, so the first
         /// runspace stays registered and the new one is not cached.
         /// </summary>
-        public static void addRunSpaceHash(String sesssionId, Hashtable runSpaceHash)
+        public static void addRunSpaceHash(String sessionId, Hashtable runSpaceHash)
         {
             try
             {
                 Monitor.Enter(sysobj);
-                userRunSpaceHash.Add(sesssionId, runSpaceHash);
+                userRunSpaceHash.Add(sessionId, runSpaceHash);
             }
             catch (Exception) { }
             finally
@@ -64,12 +62,12 @@ namespace PowershellData
         /// <summary>
         /// Removing a key that is not there does nothing.
         /// </summary>
-        public static void removeRunSpaceHash(String sesssionId)
+        public static void removeRunSpaceHash(String sessionId)
         {
             try
             {
                 Monitor.Enter(sysobj);
-                userRunSpaceHash.Remove(sesssionId);
+                userRunSpaceHash.Remove(sessionId);
             }
             catch (Exception) { }
             finally
@@ -94,22 +92,22 @@ namespace PowershellData
         /// <summary>
         /// Returns null when the session has no entry.
         /// </summary>
-        public static Hashtable getRunspaceHash(String sesssionId)
+        public static Hashtable getRunspaceHash(String sessionId)
         {
             lock (sysobj)
             {
-                return (Hashtable)userRunSpaceHash[sesssionId];
+                return (Hashtable)userRunSpaceHash[sessionId];
             }
         }
 
         /// <summary>
         /// Removing a key that is not there does nothing.
         /// </summary>
-        public static void removeRunSpaceHash(String sesssionId)
+        public static void removeRunSpaceHash(String sessionId)
         {
             lock (sysobj)
             {
-                userRunSpaceHash.Remove(sesssionId);
+                userRunSpaceHash.Remove(sessionId);
             }
         }
     }

@@ -22,7 +22,7 @@ namespace PowershellData
         public String azureEnvironment;
         public String sessionId;
         public String modulePath;
-        public unsafe JNIEnv_* envron;
+        public unsafe JNIEnv_* env;
         PowerShell ps = null;
         public static CommonUtil CommonLogger;
         Hashtable runSpaceCache;
@@ -59,10 +59,8 @@ namespace PowershellData
         /// </summary>
         public void removeRunSpace()
         {
-            PSCommand psCommand;
+            PSCommand psCommand = null;
             PowerShell process;
-            psCommand = null;
-            Exception ex = null;
             useCachedRunSpace = ExchangeModuleRunSpaceCache.getRunspaceHash(sessionId) != null;
             if (useCachedRunSpace)
             {
@@ -92,13 +90,13 @@ namespace PowershellData
                     {
                         CommonLogger.Log(1, "ExchangeModule::Going to dispose runspace for user: " + this.sessionIdFinal);
                         runSpace.Close();
-                        if (runSpace != null) { ((IDisposable)runSpace).Dispose(); }
+                        runSpace.Dispose();
                         runSpace = null;
                         CommonLogger.Log(1, "ExchangeModule::Session removed, runspace disposed for user:" + sessionIdFinal);
                     }
                     if (process != null)
                     {
-                        if(process !=null){((IDisposable)process).Dispose(); }
+                        process.Dispose();
                         process = null;
                         CommonLogger.Log(1, "ExchangeModule::Session removed, powershell object disposed for user:" + this.sessionIdFinal);
                     }
@@ -106,8 +104,7 @@ namespace PowershellData
                 }
                 catch (Exception e)
                 {
-                    ex = e;
-                    CommonLogger.Log(2, "Error occured while removing runspace" + ex.StackTrace);
+                    CommonLogger.Log(2, "Error occured while removing runspace" + e.StackTrace);
                 }
             }
         }
@@ -128,9 +125,8 @@ namespace PowershellData
         /// </summary>
         unsafe public Boolean hasCmdlet(JNIEnv_* env, PowerShell ps, String cmdletName, _jobject* nativeException)
         {
-            PSCommand Grmcommands = null;
+            PSCommand psCommand = null;
             Boolean hasCmd = false;
-            Exception ex = null;
             Collection<ErrorRecord> psError = null;
             Collection<PSObject> psOutput = null;
             CommonLogger = new CommonUtil();
@@ -140,14 +136,12 @@ namespace PowershellData
             {
 
 
-                Grmcommands = new PSCommand();
-
-                Grmcommands = new PSCommand();
+                psCommand = new PSCommand();
                 // The name is passed as a parameter, not put into the script text, so it is never
                 // parsed as code.
-                Grmcommands.AddScript("param($cmdletName) Get-Command -Name $cmdletName;");
-                Grmcommands.AddParameter("cmdletName", cmdletName);
-                ps.Commands = Grmcommands;
+                psCommand.AddScript("param($cmdletName) Get-Command -Name $cmdletName;");
+                psCommand.AddParameter("cmdletName", cmdletName);
+                ps.Commands = psCommand;
                 psOutput = ps.Invoke();
                 // ReadAll empties the error stream, so errors from this lookup do not carry into
                 // the next command.
@@ -163,9 +157,8 @@ namespace PowershellData
                 ps.Streams.ClearStreams();
 
             }
-            catch (Exception ec)
+            catch (Exception ex)
             {
-                ex = ec;
                 CommonLogger.Log(2, "O365Powershell - Unable to execute hasCmdlet() : Message - " + ex.Message + " StackTrace - " + ex.StackTrace);
             }
 

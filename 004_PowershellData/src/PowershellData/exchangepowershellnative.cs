@@ -160,7 +160,7 @@ namespace PowershellData
             }
         }
 
-        List<string> colList = new System.Collections.Generic.List<string>();
+        List<string> colList = new List<string>();
 
         unsafe _jobject* nativeListenerClass;
         unsafe _jmethodID* updateDataID = null;
@@ -173,10 +173,8 @@ namespace PowershellData
         /// </summary>
         public void removeRunSpace()
         {
-            PSCommand psCommand;
+            PSCommand psCommand = null;
             CustomPSHost cphost = null;
-            psCommand = null;
-            Exception ex = null;
             if (useCachedRunSpace)
             {
                 try
@@ -199,13 +197,13 @@ namespace PowershellData
                     {
                         Log(2, "Exchange::Going to dispose runspace for user: " + this.sessionIdFinal);
                         runSpace.Close();
-                        if (runSpace != null) { ((IDisposable)runSpace).Dispose(); }
+                        runSpace.Dispose();
                         runSpace = null;
                         Log(2, "Exchange::Session removed, runspace disposed for user:" + this.sessionIdFinal);
                     }
                     if (ps != null)
                     {
-                        ((IDisposable)ps).Dispose();
+                        ps.Dispose();
                         ps = null;
                         Log(2, "Exchange::Session removed, powershell object disposed for user:" + this.sessionIdFinal);
                     }
@@ -224,14 +222,13 @@ namespace PowershellData
                         if (ExchangeRunSpaceCache.reportStopStatus[sessionIdFinal] != null)
                         {
                             
-                            ExchangeRunSpaceCache.reportStopStatus.Remove((String)sessionIdFinal);
+                            ExchangeRunSpaceCache.reportStopStatus.Remove(sessionIdFinal);
 
                         }
                     }
                     catch (Exception e)
                     {
-                        ex = e;
-                        Log(2, "Exchange Stop object remove error: Message : " + ex.Message + " .StackTrace : " + ex.StackTrace);
+                        Log(2, "Exchange Stop object remove error: Message : " + e.Message + " .StackTrace : " + e.StackTrace);
                     }
                     finally
                     {
@@ -301,7 +298,6 @@ namespace PowershellData
         // Method to stop the report generation
         public void stopExchangeOperation()
         {
-            Exception excep = null;
             try
             {
                 // The same lock as the entry removal in removeRunSpace, so a flag cannot be set on
@@ -319,8 +315,7 @@ namespace PowershellData
             }
             catch (Exception ex)
             {
-                excep = ex;
-                Log(2, "Exchange Stop error: Message : " + (excep.Message) + " .StackTrace : " + excep.StackTrace);
+                Log(2, "Exchange Stop error: Message : " + ex.Message + " .StackTrace : " + ex.StackTrace);
             }
             finally
             {

@@ -101,8 +101,7 @@ namespace PowershellData
         /// </summary>
         unsafe public void Log(Int32 level, String log, JNIEnv_* jniEnv)
         {
-            marshal_context ctx = null;
-            ctx = new marshal_context();
+            marshal_context ctx = new marshal_context();
             _jstring* javalog = Module1.Get_JString(jniEnv, ctx.MarshalAnsi(log));
             Module1.InvokeVoidMethod(jniEnv, loggerClass, loggerMethodID, level, javalog);
             Module1.Release_Object(jniEnv, (_jobject*)javalog);
@@ -119,15 +118,14 @@ namespace PowershellData
         /// Doubles single quotes for PowerShell single-quoted strings, so "O'Neil" becomes
         /// "O''Neil". Any other escapeChar returns null, not the input.
         /// </summary>
-        public string EscapeString(string escapedString, string escapeChar)
+        public string EscapeString(string unescapedString, string escapeChar)
         {
-            string escapedString1 = null;
-            escapedString1 = null;
+            string escapedString = null;
             if (escapeChar.Equals("'"))
             {
-                escapedString1 = escapedString.Replace("'", "''");
+                escapedString = unescapedString.Replace("'", "''");
             }
-            return escapedString1;
+            return escapedString;
         }
         unsafe public void setErrorObject(_jobject* obj)
         {
@@ -260,8 +258,6 @@ namespace PowershellData
             PSCommand command = null;
             PowerShell powershell = null;
             Collection<PSObject> psOutput = null;
-            IEnumerator<PSObject> psOutputIEnumerator = null;
-            PSObject obj = null;
             Object value = null;
 
             String psScript = "function Test-InternetConnection "+
@@ -301,11 +297,9 @@ namespace PowershellData
             if (psOutput.Count > 1)
                 isInternet = false;
             else {
-                psOutputIEnumerator = psOutput.GetEnumerator();
                 foreach (PSObject psObj in psOutput)
                 {
-                    obj = psObj;
-                    value = obj.Properties["hasInternet"].Value;
+                    value = psObj.Properties["hasInternet"].Value;
 
                     if (value != null)
                     {
@@ -446,8 +440,7 @@ namespace PowershellData
             get
             {
                 // No raw UI is provided. Scripts that use $Host.UI.RawUI will get null.
-                PSHostRawUserInterface rawUi = null;
-                return rawUi;
+                return null;
             }
         }
 
@@ -471,14 +464,12 @@ namespace PowershellData
 
         public override String ReadLine()
         {
-            String stdinText = null;
-            return stdinText;
+            return null;
         }
 
         public override SecureString ReadLineAsSecureString()
         {
-            SecureString stdinSecureText = null;
-            return stdinSecureText;
+            return null;
         }
 
         public override void Write(ConsoleColor foregroundColor, ConsoleColor backgroundColor, String value)
@@ -511,16 +502,14 @@ namespace PowershellData
 
         public override Dictionary<String, PSObject> Prompt(String caption, String message, Collection<FieldDescription> descriptions)
         {
-            Dictionary<String, PSObject> promptReults = null;
-            return promptReults;
+            return null;
         }
 
         public override Int32 PromptForChoice(String caption, String message, Collection<ChoiceDescription> choices, Int32 defaultChoice)
         {
             // Always chooses index 1, whatever the default is, so a confirmation prompt is
             // answered without waiting.
-            Int32 choiceResult = 1;
-            return choiceResult;
+            return 1;
         }
 
         public override void WriteProgress(Int64 sourceId, ProgressRecord record)

@@ -71,8 +71,7 @@ namespace msclr.interop
         /// </summary>
         public unsafe HGlobalStringHolder(char** _to_object, String _from_object)
         {
-            IntPtr ip = Marshal.StringToHGlobalUni(_from_object);
-            _ip = ip;
+            _ip = Marshal.StringToHGlobalUni(_from_object);
             *_to_object = (char*)_ip.ToPointer();
         }
 

@@ -54,8 +54,7 @@ namespace msclr.interop
         {
             // The returned managed string is a copy, so it stays valid after this context is
             // disposed.
-            String _to = marshal_context.StringMarshaller.marshal_as(_from, _clean_up_list);
-            return _to;
+            return StringMarshaller.marshal_as(_from, _clean_up_list);
         }
 
         /// <summary>
@@ -86,8 +85,7 @@ namespace msclr.interop
         {
             public static unsafe String marshal_as(char** _from, LinkedList<Object> _clean_up_list)
             {
-                String _to = Module1.CharPtrToString(_from);
-                return _to;
+                return Module1.CharPtrToString(_from);
             }
         }
 
