@@ -274,45 +274,45 @@ namespace O365Management
 								var count = type.GetProperty("Count");
 								int licenceCount = (int)count.GetValue(licenses, null);
 								var itemProp = type.GetProperty("Item");
-								ArrayList licenses1 = new ArrayList();
+								ArrayList licenseList = new ArrayList();
 								for (int i = 0; i < licenceCount; i++)
 								{
 									dynamic license = itemProp.GetValue(licenses, new object[] { i });
-									var type1 = license.GetType();
-									var prop1 = type1.GetProperty("AccountSkuId");
-									dynamic accountSkuId = prop1.GetValue(license, null);
-									var prop2 = type1.GetProperty("ServiceStatus");
-									dynamic serviceStatuses = prop2.GetValue(license, null);
-									var type2 = serviceStatuses.GetType();
-									var count2 = type2.GetProperty("Count");
-									var itemProp2 = type2.GetProperty("Item");
-									int serviceStatusCount = (int)count2.GetValue(serviceStatuses, null);
+									var licenseType = license.GetType();
+									var accountSkuIdProp = licenseType.GetProperty("AccountSkuId");
+									dynamic accountSkuId = accountSkuIdProp.GetValue(license, null);
+									var serviceStatusProp = licenseType.GetProperty("ServiceStatus");
+									dynamic serviceStatuses = serviceStatusProp.GetValue(license, null);
+									var serviceStatusListType = serviceStatuses.GetType();
+									var serviceStatusCountProp = serviceStatusListType.GetProperty("Count");
+									var serviceStatusItemProp = serviceStatusListType.GetProperty("Item");
+									int serviceStatusCount = (int)serviceStatusCountProp.GetValue(serviceStatuses, null);
 									ArrayList provisionedPlanNames = new ArrayList();
 									for (int j = 0; j < serviceStatusCount; j++)
 									{
-										dynamic ServiceStatus = itemProp2.GetValue(serviceStatuses, new object[] { j });
-										var type3 = ServiceStatus.GetType();
-										var prop3 = type3.GetProperty("ServicePlan");
-										dynamic servicePlan = prop3.GetValue(ServiceStatus, null);
-										var type4 = servicePlan.GetType();
-										dynamic TargetClass = type4.GetProperty("TargetClass").GetValue(servicePlan, null).ToString();
+										dynamic ServiceStatus = serviceStatusItemProp.GetValue(serviceStatuses, new object[] { j });
+										var serviceStatusType = ServiceStatus.GetType();
+										var servicePlanProp = serviceStatusType.GetProperty("ServicePlan");
+										dynamic servicePlan = servicePlanProp.GetValue(ServiceStatus, null);
+										var servicePlanType = servicePlan.GetType();
+										dynamic TargetClass = servicePlanType.GetProperty("TargetClass").GetValue(servicePlan, null).ToString();
 										// Only provisioned service plans are listed under each
 										// license.
 										if (isProvisioned(ServiceStatus))
 										{
-											var prop4 = type4.GetProperty("ServiceName");
-											dynamic name = prop4.GetValue(servicePlan, null);
+											var serviceNameProp = servicePlanType.GetProperty("ServiceName");
+											dynamic name = serviceNameProp.GetValue(servicePlan, null);
 											provisionedPlanNames.Add(name);
 										}
 									}
 									Hashtable licenseObj = new Hashtable();
 									licenseObj.Add("LicenseName", accountSkuId);
 									licenseObj.Add("ServicePlanList", provisionedPlanNames);
-									licenses1.Add(licenseObj);
+									licenseList.Add(licenseObj);
 								}
-								if (licenses1.Count > 0)
+								if (licenseList.Count > 0)
 								{
-									returnHash[item] = licenses1;
+									returnHash[item] = licenseList;
 								}
 							}
 							else if (attribute.Equals("AssignedLicenses", StringComparison.OrdinalIgnoreCase))
@@ -325,7 +325,7 @@ namespace O365Management
 								returnHash["IsLicensed"] = "false";
 								var count = type.GetProperty("Count");
 								int licenceCount = (int)count.GetValue(AssignedLicenses, null);
-								ArrayList licenses1 = new ArrayList();
+								ArrayList licenseList = new ArrayList();
 								if(licenceCount > 0)
 								{
 									returnHash["IsLicensed"] = "true";
@@ -334,33 +334,33 @@ namespace O365Management
 									{
 										ArrayList provisionedPlanNames = new ArrayList();
 										dynamic license = itemProp.GetValue(AssignedLicenses, new object[] { i });
-										var type1 = license.GetType();
-										var prop1 = type1.GetProperty("SkuId");
-										dynamic accountSkuId = prop1.GetValue(license, null);
-										var prop2 = type1.GetProperty("DisabledPlans");
-										List<string> disabledPlans = (List<string>)prop2.GetValue(license, null);
+										var licenseType = license.GetType();
+										var skuIdProp = licenseType.GetProperty("SkuId");
+										dynamic accountSkuId = skuIdProp.GetValue(license, null);
+										var disabledPlansProp = licenseType.GetProperty("DisabledPlans");
+										List<string> disabledPlans = (List<string>)disabledPlansProp.GetValue(license, null);
 										// The SkuId is looked up in the table filled by
 										// getAccountSkuDetailsForAzureAD. The plan list is every
 										// plan of that SKU minus the disabled plan IDs. For
 										// example, plans {A, B, C} with B disabled give [A, C].
-										Hashtable accountSkuDeatils = (Hashtable)accountSkuDetails[accountSkuId];
-										if (accountSkuDeatils == null)
+										Hashtable skuDetails = (Hashtable)accountSkuDetails[accountSkuId];
+										if (skuDetails == null)
 											continue;
-										ArrayList serviceDetails = (ArrayList)accountSkuDeatils["ServiceDetails"];
+										ArrayList serviceDetails = (ArrayList)skuDetails["ServiceDetails"];
 										foreach (Hashtable serviceDetail in serviceDetails)
 										{
 											String serviceId = (String)serviceDetail["ServicePlanId"];
 											if (!disabledPlans.Contains(serviceId))
-												provisionedPlanNames.Add((String)serviceDetail["ServicePlan"]);
+												provisionedPlanNames.Add(serviceDetail["ServicePlan"]);
 										}
 										Hashtable licenseObj = new Hashtable();
-										licenseObj.Add("LicenseName", (String)accountSkuDeatils["LicenseName"]);
+										licenseObj.Add("LicenseName", skuDetails["LicenseName"]);
 										licenseObj.Add("ServicePlanList", provisionedPlanNames);
-										licenses1.Add(licenseObj);
+										licenseList.Add(licenseObj);
 									}
-									if (licenses1.Count > 0)
+									if (licenseList.Count > 0)
 									{
-										returnHash[item] = licenses1;
+										returnHash[item] = licenseList;
 									}
 								}
 
@@ -494,10 +494,10 @@ namespace O365Management
 					for (int i = 0; i < serviceCount; i++)
 					{
 						dynamic serviceDetail = itemProp.GetValue(ServicePlans, new object[] { i });
-						var type1 = serviceDetail.GetType();
-						String serviceName = type1.GetProperty("ServicePlanName").GetValue(serviceDetail, null).ToString();
+						var servicePlanType = serviceDetail.GetType();
+						String serviceName = servicePlanType.GetProperty("ServicePlanName").GetValue(serviceDetail, null).ToString();
 						
-						String servicePlanId = type1.GetProperty("ServicePlanId").GetValue(serviceDetail, null).ToString();
+						String servicePlanId = servicePlanType.GetProperty("ServicePlanId").GetValue(serviceDetail, null).ToString();
 						Hashtable serviceDet = new Hashtable();
 						serviceDet.Add("ServicePlan", serviceName);
 						serviceDet.Add("ServicePlanId", servicePlanId);

@@ -113,7 +113,7 @@ namespace O365Management
 		 **/
 		public string getO365OtherReports(int filter, bool isDirSyncEnabled)
 		{
-			DateTime t1 = DateTime.Now;
+			DateTime startTime = DateTime.Now;
 			isExchOnlineReport = true;
 			string script = "";
 
@@ -192,8 +192,8 @@ namespace O365Management
 					}
 				}
 
-				DateTime t2 = DateTime.Now;
-				log("Report Duration: " + (t2 - t1).TotalMilliseconds);
+				DateTime endTime = DateTime.Now;
+				log("Report Duration: " + (endTime - startTime).TotalMilliseconds);
 				return sb.ToString();
 
 
@@ -701,13 +701,13 @@ namespace O365Management
 
 						string serviceName =  servicePlanType.GetProperty("ServiceName").GetValue(servicePlan,null).ToString();
 						string servicePlanId = servicePlanType.GetProperty("ServicePlanId").GetValue(servicePlan,null).ToString();
-						string serviceType1 = servicePlanType.GetProperty("ServiceType").GetValue(servicePlan,null).ToString();
+						string planServiceType = servicePlanType.GetProperty("ServiceType").GetValue(servicePlan,null).ToString();
 						string appliesTo = servicePlanType.GetProperty("TargetClass").GetValue(servicePlan,null).ToString();
 
 						Hashtable servicePlanHash = new Hashtable();
 						servicePlanHash.Add("ServiceName",serviceName);
 						servicePlanHash.Add("ServicePlanId", servicePlanId);
-						servicePlanHash.Add("ServiceType", serviceType1);
+						servicePlanHash.Add("ServiceType", planServiceType);
 						servicePlanHash.Add("TargetClass", appliesTo);
 
 						servicePlanList.Add(servicePlanHash);

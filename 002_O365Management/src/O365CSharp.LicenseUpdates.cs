@@ -29,7 +29,7 @@ namespace O365Management {
 				// Check the PowerShell version.
 				int psVersion = 0;
 				powerShellInstance.Commands.AddScript(@"$PSVersiontable.PSversion.Major");
-				Collection<PSObject> results1 = powerShellInstance.Invoke();
+				Collection<PSObject> versionResults = powerShellInstance.Invoke();
 				if (powerShellInstance.Streams.Error.Count > 0) {
 					StringBuilder errorMessages = new StringBuilder();
 					foreach(ErrorRecord err in powerShellInstance.Streams.Error) {
@@ -39,12 +39,12 @@ namespace O365Management {
 					// An error here leaves psVersion at 0, so the method reports "lowerversion"
 					// rather than "failure".
 					log("Error in checking powershell version " + errorMessages.ToString());
-				} else if (results1.Count > 0) {
-					foreach (PSObject obj1 in results1) {
-						log("ps version- "+obj1.ToString());
+				} else if (versionResults.Count > 0) {
+					foreach (PSObject versionObj in versionResults) {
+						log("ps version- "+versionObj.ToString());
 						// If several values come back, the last one wins. A non-numeric value
 						// throws, and the method returns "failure".
-						psVersion = Convert.ToInt32(obj1.BaseObject.ToString());
+						psVersion = Convert.ToInt32(versionObj.BaseObject.ToString());
 					}
 				}
 
@@ -55,7 +55,7 @@ namespace O365Management {
 					// Install NuGet package provider
 					powerShellInstance.Commands.AddScript(@"Install-PackageProvider -Name NuGet -MinimumVersion 2.8.5.201 -Force -Scope CurrentUser");
 					log("before install-package");
-					Collection<PSObject> results2 = powerShellInstance.Invoke();
+					powerShellInstance.Invoke();
 
 					if (powerShellInstance.Streams.Error.Count > 0) {
 						StringBuilder errorMessages = new StringBuilder();
@@ -71,7 +71,7 @@ namespace O365Management {
 
 						// Install MSOnline now.
 						powerShellInstance.AddScript(@"Install-Module MSOnline -Force -Scope CurrentUser");
-						Collection<PSObject> results3 = powerShellInstance.Invoke();
+						Collection<PSObject> installResults = powerShellInstance.Invoke();
 						if (powerShellInstance.Streams.Error.Count > 0) {
 							StringBuilder errorMessages = new StringBuilder();
 							foreach(ErrorRecord err in powerShellInstance.Streams.Error) {
@@ -83,9 +83,9 @@ namespace O365Management {
 							// MSOnline module installed successfully.
 							log("MSOnline module intalled successfully");
 							errorString = "success";
-							if (results3.Count > 0) {
-								foreach (PSObject obj3 in results3) {
-									log("result string while installing msonline module--"+obj3.ToString());
+							if (installResults.Count > 0) {
+								foreach (PSObject installResult in installResults) {
+									log("result string while installing msonline module--"+installResult.ToString());
 								}
 							}
 						}
@@ -413,25 +413,25 @@ namespace O365Management {
 					if(licCount > 0) {
 						for (int i = 0; i < licCount; i++) {
 							object lHash = pi.GetValue(lHashArrayList, new object[] { i });
-							Type t1 = lHash.GetType();
-							string licenseName = (string)t1.GetProperty("AccountSkuId").GetValue(lHash, null);
+							Type licenseType = lHash.GetType();
+							string licenseName = (string)licenseType.GetProperty("AccountSkuId").GetValue(lHash, null);
 							Hashtable license = new Hashtable();
 							List<Hashtable> servicePlanList = new List<Hashtable>();
 							license["LicenseName"] = licenseName;
 							license["ServicePlans"] = servicePlanList;
-							PropertyInfo ssPI = t1.GetProperty("ServiceStatus");
-							Type t2 = ssPI.GetValue(lHash, null).GetType();
-							PropertyInfo ssPropInfo = t2.GetProperty("Item");
+							PropertyInfo ssPI = licenseType.GetProperty("ServiceStatus");
+							Type serviceStatusListType = ssPI.GetValue(lHash, null).GetType();
+							PropertyInfo ssPropInfo = serviceStatusListType.GetProperty("Item");
 							object ssHashArray = ssPI.GetValue(lHash, null);
-							int ssCount = (int) t2.GetProperty("Count").GetValue(ssHashArray, null);
+							int ssCount = (int) serviceStatusListType.GetProperty("Count").GetValue(ssHashArray, null);
 							if(ssCount > 0) {
 								for (int j = 0; j < ssCount; j++) {
 									object ssHash = ssPropInfo.GetValue(ssHashArray, new object[] { j });
-									Type t3 = ssHash.GetType();
-									object sPlanObj = t3.GetProperty("ServicePlan").GetValue(ssHash, null);
-									Type t4 = sPlanObj.GetType();
-									string servicePlanName = (string)t4.GetProperty("ServiceName").GetValue(sPlanObj, null);
-									string targetClass = t4.GetProperty("TargetClass").GetValue(sPlanObj, null).ToString();
+									Type serviceStatusType = ssHash.GetType();
+									object sPlanObj = serviceStatusType.GetProperty("ServicePlan").GetValue(ssHash, null);
+									Type servicePlanType = sPlanObj.GetType();
+									string servicePlanName = (string)servicePlanType.GetProperty("ServiceName").GetValue(sPlanObj, null);
+									string targetClass = servicePlanType.GetProperty("TargetClass").GetValue(sPlanObj, null).ToString();
 									// A plan counts as disabled unless isProvisioned says
 									// otherwise.
 									Boolean isDisabled = true;
@@ -476,9 +476,9 @@ namespace O365Management {
 						for (int i = 0; i < licCount; i++) {
 							Hashtable license = new Hashtable();
 							object lHash = pi.GetValue(lHashArrayList, new object[] { i });
-							Type t1 = lHash.GetType();
-							string skuId = (string)t1.GetProperty("SkuId").GetValue(lHash, null);
-							List<string> disabledPlans = (List<string>) t1.GetProperty("DisabledPlans").GetValue(lHash, null);
+							Type licenseType = lHash.GetType();
+							string skuId = (string)licenseType.GetProperty("SkuId").GetValue(lHash, null);
+							List<string> disabledPlans = (List<string>) licenseType.GetProperty("DisabledPlans").GetValue(lHash, null);
 
 							// One subscribed-SKU query runs per assigned license, on its own
 							// PowerShell instance rather than the runspace pool.
@@ -488,28 +488,28 @@ namespace O365Management {
 							string escapedSkuId = (skuId ?? "").Replace("'", "''");
 							powerShellInstance.AddScript("Get-AzureADSubscribedSku | where-object {$_.SkuId -eq '"+ escapedSkuId + "'}");
 							string AzureADSubscribedSkuError = "";
-							ICollection<PSObject> ub = executeCommand(powerShellInstance, ref AzureADSubscribedSkuError);
+							ICollection<PSObject> skus = executeCommand(powerShellInstance, ref AzureADSubscribedSkuError);
 
 							// With no matching SKU the license is still added, but as an empty
 							// hashtable with no LicenseName or ServicePlans.
-							if(AzureADSubscribedSkuError.Length == 0 && ub != null) {
-								foreach(PSObject ub1 in ub) {
-									license["LicenseName"] = getPSObjectMemberAsString(ub1, "SkuPartNumber");
-									Type servicePlanlList = ub1.Members["ServicePlans"].Value.GetType();
-									object servicePlanObj = Activator.CreateInstance(servicePlanlList);
-									servicePlanObj = ub1.Members["ServicePlans"].Value;
-									PropertyInfo pc = servicePlanlList.GetProperty("Count");
+							if(AzureADSubscribedSkuError.Length == 0 && skus != null) {
+								foreach(PSObject sku in skus) {
+									license["LicenseName"] = getPSObjectMemberAsString(sku, "SkuPartNumber");
+									Type servicePlanListType = sku.Members["ServicePlans"].Value.GetType();
+									object servicePlanObj = Activator.CreateInstance(servicePlanListType);
+									servicePlanObj = sku.Members["ServicePlans"].Value;
+									PropertyInfo pc = servicePlanListType.GetProperty("Count");
 									int sPCount = (int) pc.GetValue(servicePlanObj, null);
-									PropertyInfo spPI = servicePlanlList.GetProperty("Item");
+									PropertyInfo spPI = servicePlanListType.GetProperty("Item");
 									List<Hashtable> servicePlanList = new List<Hashtable>();
 									license["ServicePlans"] = servicePlanList;
 									for (int j = 0; j < sPCount; j++) {
 										Hashtable servicePlan = new Hashtable();
 										object spObj = spPI.GetValue(servicePlanObj, new object[] { j });
-										Type t2 = spObj.GetType();
-										string servicePlanName = (string)t2.GetProperty("ServicePlanName").GetValue(spObj, null).ToString();
-										string servicePlanId = (string)t2.GetProperty("ServicePlanId").GetValue(spObj, null).ToString();
-										string appliesTo = (string)t2.GetProperty("AppliesTo").GetValue(spObj, null).ToString();
+										Type servicePlanType = spObj.GetType();
+										string servicePlanName = servicePlanType.GetProperty("ServicePlanName").GetValue(spObj, null).ToString();
+										string servicePlanId = servicePlanType.GetProperty("ServicePlanId").GetValue(spObj, null).ToString();
+										string appliesTo = servicePlanType.GetProperty("AppliesTo").GetValue(spObj, null).ToString();
 										// ServicePlanName holds the plan ID rather than its name,
 										// so it can be matched against DisabledPlans, which lists
 										// IDs. Callers reading plan names under AzureAD get IDs.

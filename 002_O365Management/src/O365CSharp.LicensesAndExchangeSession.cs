@@ -590,7 +590,7 @@ namespace O365Management
                         log("Successfully Initialized the Remote Powershell for Exchange Online Management");
                     }
                 }
-                Hashtable rspace1 = (Hashtable)runSpaceCache[tenantId];
+                Hashtable tenantCache = (Hashtable)runSpaceCache[tenantId];
                 if (addToCache)
                 {
                     // Any earlier pool and session for this tenant are closed and dropped before
@@ -600,8 +600,8 @@ namespace O365Management
                     removeCurrentExchOnlinePool(tenantId);
                     if (isInitialized)
                     {
-                        rspace1["exchOnlineRunspace"] = powershell.RunspacePool;
-                        rspace1["exchOnlineSession"] = exchangeSession[0];
+                        tenantCache["exchOnlineRunspace"] = powershell.RunspacePool;
+                        tenantCache["exchOnlineSession"] = exchangeSession[0];
                     }
                 }
 
@@ -668,14 +668,14 @@ namespace O365Management
         /// </summary>
         static void removeCurrentExchOnlinePool(string tenantId)
         {
-            Hashtable rspace1 = (Hashtable)runSpaceCache[tenantId];
-            if (rspace1 != null)
+            Hashtable tenantCache = (Hashtable)runSpaceCache[tenantId];
+            if (tenantCache != null)
             {
-                RunspacePool pool = (RunspacePool)rspace1["exchOnlineRunspace"];
+                RunspacePool pool = (RunspacePool)tenantCache["exchOnlineRunspace"];
                 if (pool != null)
                 {
-                    PSSession py = (PSSession)rspace1["exchOnlineSession"];
-                    if (py != null)
+                    PSSession session = (PSSession)tenantCache["exchOnlineSession"];
+                    if (session != null)
                     {
                         try
                         {
@@ -684,7 +684,7 @@ namespace O365Management
                             PowerShell ps = PowerShell.Create();
                             PSCommand command = new PSCommand();
                             command.AddCommand("Remove-PSSession");
-                            command.AddParameter("Session", py);
+                            command.AddParameter("Session", session);
                             ps.Commands = command;
                             ps.Invoke();
                             log("Removed previous session");
@@ -698,7 +698,7 @@ namespace O365Management
                         {
                             // Removed in finally, so even a failed Remove-PSSession never leaves
                             // the old session in the cache.
-                            rspace1.Remove("exchOnlineSession");
+                            tenantCache.Remove("exchOnlineSession");
                         }
                     }
                     try
@@ -714,7 +714,7 @@ namespace O365Management
                     {
                         // Removed in finally, so even a failed close never leaves the old pool in
                         // the cache.
-                        rspace1.Remove("exchOnlineRunspace");
+                        tenantCache.Remove("exchOnlineRunspace");
                     }
                 }
             }
@@ -760,7 +760,7 @@ namespace O365Management
         /// </summary>
         public void refreshObjects(string cmdlet, string filterScript, Hashtable paramHash)
         {
-            DateTime T1 = DateTime.Now;
+            DateTime startTime = DateTime.Now;
             ArrayList returnList = new ArrayList();
             StringBuilder sb = new StringBuilder();
             try
@@ -789,8 +789,8 @@ namespace O365Management
             {
                 log("exception in refresh objects" + e.Message);
             }
-            DateTime T2 = DateTime.Now;
-            log("Exchange Command Duration: " + T2.Subtract(T1).TotalMilliseconds);
+            DateTime endTime = DateTime.Now;
+            log("Exchange Command Duration: " + endTime.Subtract(startTime).TotalMilliseconds);
         }
 
         /// <summary>
