@@ -77,15 +77,15 @@ namespace O365Management
 
         public O365CSharp newO365CSharp(String tenantId)
         {
-            O365CSharp newMemb;
+            O365CSharp o365CSharp;
 
             try
             {
                 // The object lives in the tenant domain and the caller gets a proxy to it.
                 AppDomain appDomain = getAppDomain(tenantId);
-                newMemb = ((O365CSharp)appDomain.CreateInstanceFromAndUnwrap(typeof(O365CSharp).Assembly.Location, typeof(O365CSharp).FullName, false, BindingFlags.Default, null, new object[] { }, null, null));
+                o365CSharp = ((O365CSharp)appDomain.CreateInstanceFromAndUnwrap(typeof(O365CSharp).Assembly.Location, typeof(O365CSharp).FullName, false, BindingFlags.Default, null, new object[] { }, null, null));
 
-                return newMemb;
+                return o365CSharp;
             }
             catch (Exception e)
             {
@@ -96,19 +96,19 @@ namespace O365Management
 
             // On failure the object is built in the current domain, so the tenant isolation is
             // lost for it.
-            return new O365CSharp(); ;
+            return new O365CSharp();
         }
 
         public O365CSharp newO365CSharp(String tenantId, String tenantPass, bool connectToOffice365)
         {
-            O365CSharp newMemb;
+            O365CSharp o365CSharp;
 
             try
             {
                 AppDomain appDomain = getAppDomain(tenantId);
-                newMemb = ((O365CSharp)appDomain.CreateInstanceFromAndUnwrap(typeof(O365CSharp).Assembly.Location, typeof(O365CSharp).FullName, false, BindingFlags.Default, null, new object[] { tenantId, tenantPass, connectToOffice365 }, null, null));
+                o365CSharp = ((O365CSharp)appDomain.CreateInstanceFromAndUnwrap(typeof(O365CSharp).Assembly.Location, typeof(O365CSharp).FullName, false, BindingFlags.Default, null, new object[] { tenantId, tenantPass, connectToOffice365 }, null, null));
 
-                return newMemb;
+                return o365CSharp;
             }
             catch (Exception e)
             {
@@ -117,12 +117,12 @@ namespace O365Management
                 O365CSharp.log(e.StackTrace);
             }
 
-            return new O365CSharp(tenantId, tenantPass, connectToOffice365); ;
+            return new O365CSharp(tenantId, tenantPass, connectToOffice365);
         }
 
         public O365CSharp newO365CSharp(String tenantId, CppDelegateHandler.CppAddUpdateDelegate addOrUpdateDelegate, bool isAdd)
         {
-            O365CSharp newMemb;
+            O365CSharp o365CSharp;
 
             try
             {
@@ -140,12 +140,12 @@ namespace O365Management
                 // Passing the current domain gives the remote object a way to reach objects in
                 // this domain.
                 AppDomain appDomain = getAppDomain(tenantId);
-                newMemb = ((O365CSharp)appDomain.CreateInstanceFromAndUnwrap(typeof(O365CSharp).Assembly.Location, typeof(O365CSharp).FullName, false, BindingFlags.Default, null, new object[] { AppDomain.CurrentDomain }, null, null));
+                o365CSharp = ((O365CSharp)appDomain.CreateInstanceFromAndUnwrap(typeof(O365CSharp).Assembly.Location, typeof(O365CSharp).FullName, false, BindingFlags.Default, null, new object[] { AppDomain.CurrentDomain }, null, null));
                 // Must follow creation, because it is a call on the new object that fixes add or
                 // update mode.
-                newMemb.createParentDelegateObject(isAdd);
+                o365CSharp.createParentDelegateObject(isAdd);
 
-                return newMemb;
+                return o365CSharp;
             }
             catch (Exception e)
             {
@@ -156,14 +156,14 @@ namespace O365Management
 
             // The fallback object is built in this domain and linked to the callback like the
             // tenant-domain one.
-            newMemb = new O365CSharp(AppDomain.CurrentDomain);
-            newMemb.createParentDelegateObject(isAdd);
-            return newMemb;
+            o365CSharp = new O365CSharp(AppDomain.CurrentDomain);
+            o365CSharp.createParentDelegateObject(isAdd);
+            return o365CSharp;
         }
 
         public O365CSharp newO365CSharp(String tenantId, String tenantPass, CppDelegateHandler.CppAddUpdateDelegate addOrUpdateDelegate, bool isAdd)
         {
-            O365CSharp newMemb;
+            O365CSharp o365CSharp;
 
             try
             {
@@ -178,10 +178,10 @@ namespace O365Management
 
                 // The password is not among the constructor arguments here.
                 AppDomain appDomain = getAppDomain(tenantId);
-                newMemb = ((O365CSharp)appDomain.CreateInstanceFromAndUnwrap(typeof(O365CSharp).Assembly.Location, typeof(O365CSharp).FullName, false, BindingFlags.Default, null, new object[] { AppDomain.CurrentDomain, tenantId }, null, null));
-                newMemb.createParentDelegateObject(isAdd);
+                o365CSharp = ((O365CSharp)appDomain.CreateInstanceFromAndUnwrap(typeof(O365CSharp).Assembly.Location, typeof(O365CSharp).FullName, false, BindingFlags.Default, null, new object[] { AppDomain.CurrentDomain, tenantId }, null, null));
+                o365CSharp.createParentDelegateObject(isAdd);
 
-                return newMemb;
+                return o365CSharp;
             }
             catch (Exception e)
             {
@@ -190,14 +190,14 @@ namespace O365Management
                 O365CSharp.log(e.StackTrace);
             }
 
-            newMemb = new O365CSharp(tenantId, tenantPass, AppDomain.CurrentDomain, IntPtr.Zero);
-            newMemb.createParentDelegateObject(isAdd);
-            return newMemb;
+            o365CSharp = new O365CSharp(tenantId, tenantPass, AppDomain.CurrentDomain, IntPtr.Zero);
+            o365CSharp.createParentDelegateObject(isAdd);
+            return o365CSharp;
         }
 
         public O365CSharp newO365CSharp(String tenantId, String tenantPass, CppDelegateHandler.CppAddUpdateDelegate addOrUpdateDelegate, IntPtr javaObjHolder, bool isAdd)
         {
-            O365CSharp newMemb;
+            O365CSharp o365CSharp;
 
             try
             {
@@ -214,11 +214,11 @@ namespace O365Management
                 // The native handle crosses into the tenant domain as a raw pointer; it keeps its
                 // meaning because both domains share one process.
                 AppDomain appDomain = getAppDomain(tenantId);
-                newMemb = ((O365CSharp)appDomain.CreateInstanceFromAndUnwrap(typeof(O365CSharp).Assembly.Location, typeof(O365CSharp).FullName, false, BindingFlags.Default, null, new object[] { tenantId, tenantPass, AppDomain.CurrentDomain, javaObjHolder }, null, null));
-                newMemb.createParentDelegateObject(isAdd);
+                o365CSharp = ((O365CSharp)appDomain.CreateInstanceFromAndUnwrap(typeof(O365CSharp).Assembly.Location, typeof(O365CSharp).FullName, false, BindingFlags.Default, null, new object[] { tenantId, tenantPass, AppDomain.CurrentDomain, javaObjHolder }, null, null));
+                o365CSharp.createParentDelegateObject(isAdd);
                 O365CSharp.log("Appdomain member created..");
 
-                return newMemb;
+                return o365CSharp;
             }
             catch (Exception e)
             {
@@ -228,21 +228,21 @@ namespace O365Management
             }
 
             // The fallback keeps the handle and is linked to the callback like the tenant-domain one.
-            newMemb = new O365CSharp(tenantId, tenantPass, AppDomain.CurrentDomain, javaObjHolder);
-            newMemb.createParentDelegateObject(isAdd);
-            return newMemb;
+            o365CSharp = new O365CSharp(tenantId, tenantPass, AppDomain.CurrentDomain, javaObjHolder);
+            o365CSharp.createParentDelegateObject(isAdd);
+            return o365CSharp;
         }
 
         public O365CSharp newO365CSharp(String tenantId, String tenantPass)
         {
-            O365CSharp newMemb;
+            O365CSharp o365CSharp;
 
             try
             {
                 AppDomain appDomain = getAppDomain(tenantId);
-                newMemb = ((O365CSharp)appDomain.CreateInstanceFromAndUnwrap(typeof(O365CSharp).Assembly.Location, typeof(O365CSharp).FullName, false, BindingFlags.Default, null, new object[] { tenantId, tenantPass }, null, null));
+                o365CSharp = ((O365CSharp)appDomain.CreateInstanceFromAndUnwrap(typeof(O365CSharp).Assembly.Location, typeof(O365CSharp).FullName, false, BindingFlags.Default, null, new object[] { tenantId, tenantPass }, null, null));
 
-                return newMemb;
+                return o365CSharp;
             }
             catch (Exception e)
             {

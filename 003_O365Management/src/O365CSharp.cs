@@ -270,7 +270,7 @@ namespace O365Management
         /// <returns></returns>
         public String getO365Users(int filter)
         {
-            var time1 = DateTime.Now;
+            var startTime = DateTime.Now;
             StringBuilder errorString = new StringBuilder();
             PowerShell shellCommand;
             reportFilter = filter;
@@ -354,8 +354,8 @@ namespace O365Management
                 log("Exception in getO365Users in csharp: " + e);
                 errorString.Append(e.Message);
             }
-            var time2 = DateTime.Now;
-            log("Report Duration: " + (time2-time1).TotalMilliseconds);
+            var endTime = DateTime.Now;
+            log("Report Duration: " + (endTime-startTime).TotalMilliseconds);
             return errorString.ToString();
         }
         /// <summary>
@@ -411,7 +411,7 @@ namespace O365Management
 
         private ArrayList getMailboxObjects(string[] recipientTypes, string returnParam, bool retryOnSessionExpiry)
         {
-            var time1 = DateTime.Now;
+            var startTime = DateTime.Now;
 
             ArrayList mailboxObjects = new ArrayList();
             string errorString = "";
@@ -477,8 +477,8 @@ namespace O365Management
                 // The retry passes false, so there is at most one rebuild per call.
                 mailboxObjects = getMailboxObjects(recipientTypes, returnParam, false);
             }
-            var time2 = DateTime.Now;
-            log("Exchange Command Duration: " + (time2 - time1).TotalMilliseconds);
+            var endTime = DateTime.Now;
+            log("Exchange Command Duration: " + (endTime - startTime).TotalMilliseconds);
             return mailboxObjects;
         }
 
@@ -803,34 +803,34 @@ namespace O365Management
                                 int itemsCount = (int)itemsCountProp.GetValue(toIterate, null);
                                 PropertyInfo item = type.GetProperty("Item");
                                 ArrayList licenses = new ArrayList();
-                                for(int cxx = 0; cxx < itemsCount; ++cxx)
+                                for(int licenseIndex = 0; licenseIndex < itemsCount; ++licenseIndex)
                                 {
-                                    object singleItem = item.GetValue(toIterate, new object[] {cxx});
+                                    object singleItem = item.GetValue(toIterate, new object[] {licenseIndex});
 
-                                    Type acct_type = singleItem.GetType();
-                                    PropertyInfo skuIDProp = acct_type.GetProperty("AccountSkuId");
-                                    string ID = (string)skuIDProp.GetValue(singleItem, null);
+                                    Type licenseType = singleItem.GetType();
+                                    PropertyInfo skuIDProp = licenseType.GetProperty("AccountSkuId");
+                                    string accountSkuId = (string)skuIDProp.GetValue(singleItem, null);
 
-                                    PropertyInfo serviceStatusProp = acct_type.GetProperty("ServiceStatus");
+                                    PropertyInfo serviceStatusProp = licenseType.GetProperty("ServiceStatus");
                                     object serviceStatusObj = serviceStatusProp.GetValue(singleItem, null);
 
-                                    Type type1 = serviceStatusObj.GetType();
-                                    PropertyInfo itemsCountProp1 = type1.GetProperty("Count");
-                                    PropertyInfo item1 = type1.GetProperty("Item");
+                                    Type serviceStatusListType = serviceStatusObj.GetType();
+                                    PropertyInfo serviceStatusCountProp = serviceStatusListType.GetProperty("Count");
+                                    PropertyInfo serviceStatusItemProp = serviceStatusListType.GetProperty("Item");
 
-                                    int itemsCount1 = (int)itemsCountProp1.GetValue(serviceStatusObj, null);
+                                    int serviceStatusCount = (int)serviceStatusCountProp.GetValue(serviceStatusObj, null);
                                     ArrayList servicePlanList = new ArrayList();
-                                    for(int cxx1 = 0; cxx1 < itemsCount1; ++cxx1)
+                                    for(int planIndex = 0; planIndex < serviceStatusCount; ++planIndex)
                                     {
-                                        object item1Obj = item1.GetValue(serviceStatusObj, new object[] {cxx1});
-                                        Type servicePlanStatusType = item1Obj.GetType();
+                                        object serviceStatus = serviceStatusItemProp.GetValue(serviceStatusObj, new object[] {planIndex});
+                                        Type servicePlanStatusType = serviceStatus.GetType();
                                         PropertyInfo servicePlanProp = servicePlanStatusType.GetProperty("ServicePlan");
-                                        object servicePlanObj = servicePlanProp.GetValue(item1Obj, null);
+                                        object servicePlanObj = servicePlanProp.GetValue(serviceStatus, null);
                                         Type servicePlanType = servicePlanObj.GetType();
                                         string targetClass = servicePlanType.GetProperty("TargetClass").GetValue(servicePlanObj, null).ToString();
                                         // Only provisioned service plans are listed. The
                                         // TargetClass read just above is not used in the row.
-                                        if(isProvisioned(item1Obj))
+                                        if(isProvisioned(serviceStatus))
                                         {
                                             PropertyInfo serviceNameProp = servicePlanType.GetProperty("ServiceName");
                                             string serviceName = (string)serviceNameProp.GetValue(servicePlanObj, null);
@@ -839,7 +839,7 @@ namespace O365Management
 
                                     }
                                     Hashtable licenseInfo = new Hashtable();
-                                    licenseInfo.Add("LicenseName", ID);
+                                    licenseInfo.Add("LicenseName", accountSkuId);
                                     licenseInfo.Add("ServicePlanList", servicePlanList);
 
                                     licenses.Add(licenseInfo);
@@ -1376,15 +1376,15 @@ namespace O365Management
                             {
                                 pwdNeverExpiresVal = true;
                             }
-                            PowerShell executeCommand2 = PowerShell.Create();
-                            executeCommand2.RunspacePool = powerShellRunspacePool;
-                            executeCommand2.AddCommand("Set-MsolUser");
-                            executeCommand2.AddParameter("UserPrincipalName", userPrincipalName);
-                            executeCommand2.AddParameter("PasswordNeverExpires", pwdNeverExpiresVal);                        
-                            executeCommand2.Streams.Error.Clear();
-                            executeCommand2.Streams.Warning.Clear();
-                            executeCommand2.Invoke();
-                            foreach(var error in executeCommand2.Streams.Error)
+                            PowerShell setExpiryCommand = PowerShell.Create();
+                            setExpiryCommand.RunspacePool = powerShellRunspacePool;
+                            setExpiryCommand.AddCommand("Set-MsolUser");
+                            setExpiryCommand.AddParameter("UserPrincipalName", userPrincipalName);
+                            setExpiryCommand.AddParameter("PasswordNeverExpires", pwdNeverExpiresVal);                        
+                            setExpiryCommand.Streams.Error.Clear();
+                            setExpiryCommand.Streams.Warning.Clear();
+                            setExpiryCommand.Invoke();
+                            foreach(var error in setExpiryCommand.Streams.Error)
                             {
                                 errorString += error.ToString();
                             }
