@@ -134,11 +134,9 @@ namespace O365Management
             nint[] ptrArray = new nint[size];
             Marshal.Copy(ptr, ptrArray, 0, size);
             this.attributeList.Clear();
-            string tem;
             for (int i = 0; i < size; i++)
             {
-                tem = Marshal.PtrToStringUni(ptrArray[i]);
-                this.attributeList.Add(tem);
+                this.attributeList.Add(Marshal.PtrToStringUni(ptrArray[i]));
             }
             // Services is dropped from the requested attributes, so getPSOHash never looks it up.
             this.attributeList.Remove("Services");
@@ -149,11 +147,9 @@ namespace O365Management
             nint[] ptrArray = new nint[size];
             Marshal.Copy(ptr, ptrArray, 0, size);
             this.selectedGroupsList.Clear();
-            string tem;
             for (int i = 0; i < size; i++)
             {
-                tem = Marshal.PtrToStringUni(ptrArray[i]);
-                this.selectedGroupsList.Add(tem);
+                this.selectedGroupsList.Add(Marshal.PtrToStringUni(ptrArray[i]));
             }
         }
 
@@ -2325,7 +2321,7 @@ namespace O365Management
             // A missing member and a null value both give "".
             if (!(psobject.Members[key] == null || psobject.Members[key].Value == null))
             {
-                resultStr = ((object)psobject.Members[key].Value).ToString();
+                resultStr = psobject.Members[key].Value.ToString();
             }
             return resultStr;
         }
