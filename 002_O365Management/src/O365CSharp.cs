@@ -252,11 +252,9 @@ namespace O365Management
             IntPtr[] ptrArray = new IntPtr[size];
             Marshal.Copy(ptr, ptrArray, 0, size);
             attributeList.Clear();
-            String str;
             for (int i = 0; i < size; i++)
             {
-                str = Marshal.PtrToStringUni(ptrArray[i]);
-                attributeList.Add(str);
+                attributeList.Add(Marshal.PtrToStringUni(ptrArray[i]));
             }
             attributeList.Remove("Services");
         }
@@ -266,11 +264,9 @@ namespace O365Management
             IntPtr[] ptrArray = new IntPtr[size];
             Marshal.Copy(ptr, ptrArray, 0, size);
             selectedGroupsList.Clear();
-            String str;
             for (int i = 0; i < size; i++)
             {
-                str = Marshal.PtrToStringUni(ptrArray[i]);
-                selectedGroupsList.Add(str);
+                selectedGroupsList.Add(Marshal.PtrToStringUni(ptrArray[i]));
             }
         }
 
