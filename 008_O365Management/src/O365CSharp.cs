@@ -630,7 +630,7 @@ namespace O365Management
                         objData["LockedOutUnits"] = getPSObjectMemberAsString(psobj, "LockedOutUnits");
                         objData["TargetClass"] = getPSObjectMemberAsString(psobj, "TargetClass");
 
-                        #region SerivePlans
+                        #region ServicePlans
                         // ServiceStatus is read through reflection because its element type
                         // belongs to the MSOnline assembly. This code does not reference that
                         // assembly.
@@ -639,7 +639,7 @@ namespace O365Management
                         // Activator.CreateInstance still needs a public parameterless constructor
                         // for that type, or it throws and aborts the whole listing.
                         Object serviceObj = Activator.CreateInstance(serviceObjType);
-                        serviceObj = (Object)(psobj.Members["ServiceStatus"].Value);
+                        serviceObj = psobj.Members["ServiceStatus"].Value;
                         PropertyInfo countProperty = serviceObjType.GetProperty("Count");
                         int count = (int)countProperty.GetValue(serviceObj, null);
                         PropertyInfo itemProperty = serviceObjType.GetProperty("Item");
@@ -1487,7 +1487,7 @@ namespace O365Management
                     {
                         for (int j = 0; j < count_Licenses; j++)
                         {
-                            Object license = (Object)itemProperty.GetValue(licenseObj, new object[] { j }); 
+                            Object license = itemProperty.GetValue(licenseObj, new object[] { j }); 
 
                             Type subLicenseType = license.GetType();
                             String accountSkuId = (String)subLicenseType.GetProperty("AccountSkuId").GetValue(license, null);
@@ -1505,7 +1505,7 @@ namespace O365Management
                             {
                                 for (int k = 0; k < serPlancount; k++)
                                 {
-                                    Object serviceDetail = (Object)serviceItemProperty.GetValue(licenseDetailObj, new object[] { k });
+                                    Object serviceDetail = serviceItemProperty.GetValue(licenseDetailObj, new object[] { k });
                                     /*Recognizing the serviceName/ServiceType*/
                                     Type serviceTypeVal = serviceDetail.GetType();
                                     // Provisioning status values 1 and 3 count as enabled, and
@@ -1519,10 +1519,10 @@ namespace O365Management
                                     Object servicePlan = serviceTypeVal.GetProperty("ServicePlan").GetValue(serviceDetail, null);
                                     Type spTypeClass = servicePlan.GetType();
                                     String spName = (String)spTypeClass.GetProperty("ServiceName").GetValue(servicePlan, null);
-                                    String serviceType = spTypeClass.GetProperty("TargetClass").GetValue(servicePlan, null).ToString();
+                                    String targetClass = spTypeClass.GetProperty("TargetClass").GetValue(servicePlan, null).ToString();
                                     Hashtable subHash = new Hashtable();
                                     subHash["ServicePlanName"] = spName;
-                                    subHash["TargetClass"] = serviceType;
+                                    subHash["TargetClass"] = targetClass;
                                     subHash["IsDisabled"] = isDisabled;
                                     subData.Add(subHash);
                                 }
