@@ -441,7 +441,7 @@ namespace O365Management
         #region Http Request Handler Modules
 
         private static RunspacePool initializeRunspacePool(String tenantId, String tenantPass) {
-            RunspacePool getRunspacePool = null;
+            RunspacePool runspacePool = null;
             try{            
                 // All instances share lockObject, so pool creation for every tenant is serialized.
                 // The cache write and the Exchange setup happen under the same lock, which means
@@ -451,17 +451,17 @@ namespace O365Management
                     InitialSessionState localSession = InitialSessionState.CreateDefault();
                     localSession.ImportPSModule(new string[] { "MSOnline" });
                     log("About to re-initialize O365");
-                    getRunspacePool = RunspaceFactory.CreateRunspacePool(localSession);
+                    runspacePool = RunspaceFactory.CreateRunspacePool(localSession);
                     // The pool holds at most two runspaces. Connect-MsolService state is per
                     // runspace, which is why callers reconnect before commands.
-                    getRunspacePool.SetMinRunspaces(1);
-                    getRunspacePool.SetMaxRunspaces(2);
-                    getRunspacePool.Open();
+                    runspacePool.SetMinRunspaces(1);
+                    runspacePool.SetMaxRunspaces(2);
+                    runspacePool.Open();
                     log("Successfully Initialized Local runspace..for MSOnline");
                     Hashtable runspaceDetails = (Hashtable)runSpaceCache[tenantId];
                     if (runspaceDetails == null)
                         runspaceDetails = new Hashtable();
-                    runspaceDetails["runspacePool"] = getRunspacePool;
+                    runspaceDetails["runspacePool"] = runspacePool;
                     runspaceDetails["tenantPass"] = tenantPass;
                     runSpaceCache[tenantId] = runspaceDetails;
                     log("Initialized Local RunspacePool..");
@@ -481,7 +481,7 @@ namespace O365Management
             {
                 log(ge.ToString());
             }
-            return getRunspacePool;
+            return runspacePool;
         }
         
         /// <summary>
