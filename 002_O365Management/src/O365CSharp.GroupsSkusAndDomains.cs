@@ -265,7 +265,7 @@ namespace O365Management
 					PSDataCollection<PSObject> outputCollection = new PSDataCollection<PSObject>();
 					outputCollection.DataAdded += new EventHandler<DataAddedEventArgs>(outputCollection_DataAdded);
 					//just run the pipeline	
-					IAsyncResult ayncResult = powerShellObj.BeginInvoke<PSObject, PSObject>(null,outputCollection);
+					IAsyncResult asyncResult = powerShellObj.BeginInvoke<PSObject, PSObject>(null,outputCollection);
 				
 					do{
 							System.Threading.Thread.Sleep(2500);
@@ -277,23 +277,23 @@ namespace O365Management
 								powerShellObj.Stop();
 								break;
 							}
-					}while(!ayncResult.IsCompleted);
+					}while(!asyncResult.IsCompleted);
 
 
 				// After Stop, EndInvoke is skipped.
 				if(!isReportStopping)
-					powerShellObj.EndInvoke(ayncResult) ;
+					powerShellObj.EndInvoke(asyncResult) ;
 
 				if(powerShellObj.Streams.Error.Count > 0)
 				{
 					foreach(ErrorRecord err in powerShellObj.Streams.Error  )
 					{
 						try{
-							string eventName = err.Exception.GetType().ToString();
+							string errorType = err.Exception.GetType().ToString();
 							Exception ex = err.Exception;
 							// A lost endpoint or communication failure returns the disconnected
 							// key at once, and the remaining errors are not examined.
-							if( eventName.Equals("System.ServiceModel.EndpointNotFoundException") || eventName.Equals("System.ServiceModel.CommunicationException"))
+							if( errorType.Equals("System.ServiceModel.EndpointNotFoundException") || errorType.Equals("System.ServiceModel.CommunicationException"))
 							{
 								log("Connection to Office 365 might have been lost: " + ex.Message);
 								sb.Append("admp.report.o365.disconnected");
@@ -304,13 +304,13 @@ namespace O365Management
 								log("runspace is broken, cache about to be reinitialized");
 								reInitRunspaceFlag = true;
 							}
-							else if(eventName.Contains(".CommandNotFoundException") || eventName.Equals("System.Management.Automation.Runspaces.InvalidRunspaceStateException"))
+							else if(errorType.Contains(".CommandNotFoundException") || errorType.Equals("System.Management.Automation.Runspaces.InvalidRunspaceStateException"))
 							{
 								reInitRunspaceFlag = true;
 							}
 							else if(!reInitRunspaceFlag)
 							{
-								log("Unhandled Exception: " + eventName);
+								log("Unhandled Exception: " + errorType);
 								log("Exception: " + ex);
 								sb.Append(ex.Message);
 								if(err.Exception.Data != null)

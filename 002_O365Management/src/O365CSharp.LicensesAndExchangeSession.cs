@@ -417,8 +417,8 @@ namespace O365Management
             if (exchangeOnlineRunspace == null)
             {
                 addExchangeOnlineToCache(tenantId, tenantPass, azureEnv, connectionUri, isProxyConfigured, isProxyAutoConfigUrlNotFound);
-                Hashtable rspace = (Hashtable)runSpaceCache[tenantId];
-                exchangeOnlineRunspace = (RunspacePool)rspace["exchOnlineRunspace"];
+                Hashtable tenantCache = (Hashtable)runSpaceCache[tenantId];
+                exchangeOnlineRunspace = (RunspacePool)tenantCache["exchOnlineRunspace"];
             }
             return exchangeOnlineRunspace;
         }

@@ -307,7 +307,7 @@ namespace O365Management
             // The cached pools are reused only when the cached password equals the current one. A
             // changed password forces a rebuild.
             bool isCacheDetailsMissing = (runspaceDetails == null || !runspaceDetails["tenantPass"].Equals(tenantPass));
-            if (isCacheDetailsMissing == false)
+            if (!isCacheDetailsMissing)
             {
                 log("Cached runspaceDetails found for " + tenantId);
                 powerShellRunspacePool = (RunspacePool)runspaceDetails["runspacePool"];
@@ -331,8 +331,7 @@ namespace O365Management
 
             // Connecting is optional here. Callers that pass false must connect later through
             // connectPowershellService.
-            isCacheDetailsMissing = !connectToOffice365;
-            if (isCacheDetailsMissing == false)
+            if (connectToOffice365)
             {
                 errorMsg = connectPowershellService();
             }
@@ -386,27 +385,23 @@ namespace O365Management
                 // Filter bits: 1 means all users, 2 licensed only, 4 unlicensed only. If both 2
                 // and 4 are set, the unlicensed filter replaces the licensed one. The value 8,
                 // used by the group member report, applies no licence or mailbox filter.
-                bool isNotAllSelected = ((filter & 1) != 1);
-                if (isNotAllSelected)
+                if ((filter & 1) != 1)
                 {
                     string psCommand = null;
-                    isNotAllSelected = ((filter & 2) == 2);
-                    if (isNotAllSelected)
+                    if ((filter & 2) == 2)
                     {
                         psCommand = (string)commandList["GET_LICESNED_USER"];
                     }
                     
-                    isNotAllSelected = ((filter & 4) == 4);
-                    if (isNotAllSelected)
+                    if ((filter & 4) == 4)
                     {
                         psCommand = (string)commandList["GET_UNLICENSED_USER"];
                     }
 
-                    isNotAllSelected = (psCommand != null);
-                    if (isNotAllSelected)
+                    if (psCommand != null)
                     {
                         psObj.AddCommand("Where-Object");
-                        ScriptBlock where = ScriptBlock.Create((string)psCommand);
+                        ScriptBlock where = ScriptBlock.Create(psCommand);
                         psObj.AddParameter("FilterScript", where);
                     }
                 }
@@ -414,30 +409,25 @@ namespace O365Management
                 bool isMailboxOptionsNotApplied = false;
                 // Bits 16, 32 and 64 exclude shared, room and equipment mailboxes by
                 // ExternalDirectoryObjectId.
-                isNotAllSelected = (filter > 8);
-                if (isNotAllSelected)
+                if (filter > 8)
                 {
                     ArrayList excObjectList = new ArrayList();
-                    isNotAllSelected = ((filter & 16) == 16);
-                    if (isNotAllSelected)
+                    if ((filter & 16) == 16)
                     {
                         excObjectList.Add("SharedMailbox");
                     }
                     
-                    isNotAllSelected = ((filter & 32) == 32);
-                    if (isNotAllSelected)
+                    if ((filter & 32) == 32)
                     {
                         excObjectList.Add("RoomMailbox");
                     }
                     
-                    isNotAllSelected = ((filter & 64) == 64);
-                    if (isNotAllSelected)
+                    if ((filter & 64) == 64)
                     {
                         excObjectList.Add("EquipmentMailbox");
                     }
                     
-                    isNotAllSelected = (excObjectList.Count > 0);
-                    if (isNotAllSelected)
+                    if (excObjectList.Count > 0)
                     {
                         string[] arr = (string[])excObjectList.ToArray(typeof(string));
                         excludedObjects = getMailboxObjects(arr, "ExternalDirectoryObjectId", true);
@@ -445,8 +435,7 @@ namespace O365Management
                         // If the mailbox lookup fails, the report still runs without exclusions. A
                         // notice key is appended only when the report returned no error of its
                         // own.
-                        isNotAllSelected = (excludedObjects == null);
-                        if (isNotAllSelected)
+                        if (excludedObjects == null)
                         {
                             isMailboxOptionsNotApplied = true;
                             excludedObjects = new ArrayList();
@@ -456,8 +445,7 @@ namespace O365Management
 
                 errorMsg = runO365Report(psObj, false);
 
-                isNotAllSelected = ((errorMsg.ToString().Length == 0) && isMailboxOptionsNotApplied);
-                if (isNotAllSelected)
+                if ((errorMsg.ToString().Length == 0) && isMailboxOptionsNotApplied)
                 {
                     errorMsg.Append("admp.reports.common.text.unable_to_connect_filter_not_applied");
                 }
@@ -485,24 +473,21 @@ namespace O365Management
                 string propKey = ldapName;
                 // Under AzureAD, a UserPrincipalName lookup goes through -ObjectId, since
                 // Get-AzureADUser takes a UPN there.
-                bool bIsInvalidCondition = !moduleName.Equals("AzureAD") || !ldapName.Equals("UserPrincipalName", StringComparison.OrdinalIgnoreCase);
-                if (bIsInvalidCondition == false)
+                if (moduleName.Equals("AzureAD") && ldapName.Equals("UserPrincipalName", StringComparison.OrdinalIgnoreCase))
                     propKey = "ObjectId";
 
                 psObj.AddParameter(propKey, key);
                     
                 string ErrorMsg = "";
                 ICollection<PSObject> resultCollection = executeCommand(psObj, ref ErrorMsg);
-                bIsInvalidCondition = (ErrorMsg.Length == 0 && resultCollection != null);
-                if (bIsInvalidCondition == false)
+                if (ErrorMsg.Length != 0 || resultCollection == null)
                     return userProps;
 
                 // When several non-empty objects come back, the last one wins. The method returns
                 // null on error, on an exception or on no output.
                 foreach (PSObject outputItem in resultCollection)
                 {
-                    bIsInvalidCondition = (outputItem == null || !(outputItem.ToString() != ""));
-                    if (bIsInvalidCondition == false)
+                    if (outputItem != null && outputItem.ToString() != "")
                         userProps = getPSOHash(outputItem);
                 }
             }
@@ -565,19 +550,16 @@ namespace O365Management
                 // gets one entry per occurrence.
                 userObjectIdsVsGroupIds.Clear();
                 ICollection<PSObject> resultCollection = executeCommand(psObj, ref ErrorMsg);
-                bool bIsInvalidCondition = (ErrorMsg.Length == 0 && resultCollection != null);
-                if (bIsInvalidCondition)
+                if (ErrorMsg.Length == 0 && resultCollection != null)
                 {
                     foreach (PSObject outputItem in resultCollection)
                     {
-                        bIsInvalidCondition = (outputItem == null || !(outputItem.ToString() != ""));
-                        if (bIsInvalidCondition == false)
+                        if (outputItem != null && outputItem.ToString() != "")
                         {
                             string userObjectId = getPSObjectMemberAsString(outputItem, "ObjectId");
                             string groupObjectId = getPSObjectMemberAsString(outputItem, "GroupID");
                             
-                            bIsInvalidCondition = (userObjectId != null && userObjectId.Length > 0 && groupObjectId != null && groupObjectId.Length > 0);
-                            if (bIsInvalidCondition)
+                            if (userObjectId != null && userObjectId.Length > 0 && groupObjectId != null && groupObjectId.Length > 0)
                             {
                                 ArrayList groupIds = (ArrayList)userObjectIdsVsGroupIds[userObjectId];
                                 if (groupIds == null)
@@ -636,7 +618,7 @@ namespace O365Management
                 // once. The worker script also locks SyncRoot itself, because it needs Count,
                 // indexing and RemoveRange to happen as one step.
                 mailboxObjectList = ArrayList.Synchronized(mailboxObjectList);
-                List<Hashtable> tnpPsObjects = new List<Hashtable>();
+                List<Hashtable> pipelineDetails = new List<Hashtable>();
 
                 try
                 {
@@ -683,7 +665,7 @@ namespace O365Management
                                         " $user = $mailboxList[$count-1];$mailboxList.RemoveRange($count-1,1);" +
                                         criticalCmdEnd + "$stats = Get-MailboxStatistics -Identity $user.UserPrincipalName;" + reportFilterScript + "};";
 
-                    tnpPsObjects = runScriptParallely(queryForUserMailbox, mailboxObjectList);
+                    pipelineDetails = runScriptParallely(queryForUserMailbox, mailboxObjectList);
                     bool isWaiting = true;
 
                     // Every 2.5 seconds, the first pipeline that is still running prompts a call
@@ -693,10 +675,10 @@ namespace O365Management
                     while(isWaiting)
                     {
                         isWaiting = false;
-                        foreach (Hashtable hashStr in tnpPsObjects)
+                        foreach (Hashtable psObjDetails in pipelineDetails)
                         {
-                            PowerShell powershellObj = (PowerShell)hashStr["psObj"];
-                            IAsyncResult syncResult = (IAsyncResult)hashStr["asyncResult"];
+                            PowerShell powershellObj = (PowerShell)psObjDetails["psObj"];
+                            IAsyncResult syncResult = (IAsyncResult)psObjDetails["asyncResult"];
                             if (!syncResult.IsCompleted) {
                                 isReportStopping = delegateHandler.callCheckIsCompleted(new Hashtable(), javaObjHolder);
                                 if (isReportStopping)
@@ -711,7 +693,7 @@ namespace O365Management
                         }
                     }
 
-                    foreach (Hashtable psObjDetails in tnpPsObjects)
+                    foreach (Hashtable psObjDetails in pipelineDetails)
                     {
                         IAsyncResult asyncResult = (IAsyncResult)psObjDetails["asyncResult"];
                         psObj = (PowerShell)psObjDetails["psObj"];
