@@ -2718,15 +2718,15 @@ namespace O365Management
                     if(licenseNamesToBeRemoved.Contains(licenseName))
                     {
                         licenseNamesToBeRemoved.Remove(licenseName);
-                        bool constainsDisabledUserSPs = inputO365User.containsDisabledUserSPsforLicense(licenseName);
-                        bool constainsDisabledUserSPsOripnal = o365User.containsDisabledUserSPsforLicense(licenseName);
+                        bool containsDisabledUserSPs = inputO365User.containsDisabledUserSPsforLicense(licenseName);
+                        bool containsOriginalDisabledUserSPs = o365User.containsDisabledUserSPsforLicense(licenseName);
 
                         // A licence present on both sides is skipped when both have no disabled
                         // user plans, or when both have the same disabled set after sorting.
                         // Example: {B,A} and {A,B} count as the same.
-                        if(constainsDisabledUserSPs == constainsDisabledUserSPsOripnal)
+                        if(containsDisabledUserSPs == containsOriginalDisabledUserSPs)
                         {                            
-                            if(constainsDisabledUserSPs)
+                            if(containsDisabledUserSPs)
                             {
                                 List<string> tnSPs = inputO365User.getDisabledUserSPsforLicense(licenseName);
                                 List<string> origTnSPs = o365User.getDisabledUserSPsforLicense(licenseName);
