@@ -199,14 +199,14 @@ namespace O365Management
                 // Mailboxes with no LastLogonTime are skipped by the first condition. Each result
                 // gets ExternalDirectoryObjectId copied from the mailbox, so the host can match it
                 // to the directory user.
-                String queUnLicusers="$userobject=Get-Mailbox -RecipientTypeDetails UserMailbox;$userobject | Foreach-Object { $user = $_;$stats = Get-MailboxStatistics $user.UserPrincipalName;if($stats.LastLogonTime -and $stats.LastLogonTime -lt (Get-Date).AddDays(\"" + days + "\")){ $stats | add-member -type NoteProperty -Name ExternalDirectoryObjectId -Value $user.ExternalDirectoryObjectId; $stats } }";
+                String inactiveUsersScript="$userobject=Get-Mailbox -RecipientTypeDetails UserMailbox;$userobject | Foreach-Object { $user = $_;$stats = Get-MailboxStatistics $user.UserPrincipalName;if($stats.LastLogonTime -and $stats.LastLogonTime -lt (Get-Date).AddDays(\"" + days + "\")){ $stats | add-member -type NoteProperty -Name ExternalDirectoryObjectId -Value $user.ExternalDirectoryObjectId; $stats } }";
                               
                 try
                 {
                     log("Getting getO365InactiveUsers..");                   
                     PowerShell powerShellObj = PowerShell.Create();
                     powerShellObj.Runspace = exchangeOnlineRunspace;
-                    powerShellObj.AddScript(queUnLicusers);
+                    powerShellObj.AddScript(inactiveUsersScript);
                     // Only this Exchange report passes true. On CommandNotFoundException or a
                     // credential prompt, the runspace is rebuilt once and the same PowerShell
                     // object is re-run.
@@ -1641,25 +1641,23 @@ namespace O365Management
                     if (existingLicenses.Contains(licenseName))
                     {
                         existingLicenses.Remove(licenseName);
-                        // These names are crossed: "existing" holds the input user's state. The
-                        // comparison is symmetric, so the result does not change.
-                        Boolean existingDisabledSpsSame = inputO365User.containsDisabledUserSPsforLicense(licenseName);
-                        Boolean inputDisabledSpsSame = o365User.containsDisabledUserSPsforLicense(licenseName);
+                        Boolean hasInputDisabledSPs = inputO365User.containsDisabledUserSPsforLicense(licenseName);
+                        Boolean hasExistingDisabledSPs = o365User.containsDisabledUserSPsforLicense(licenseName);
 
-                        if (existingDisabledSpsSame == inputDisabledSpsSame)
+                        if (hasInputDisabledSPs == hasExistingDisabledSPs)
                         {
-                            if (!existingDisabledSpsSame)
+                            if (!hasInputDisabledSPs)
                                 continue;
-                            List<String> existingDisabledSPs = inputO365User.getDisabledUserSPsforLicense(licenseName);
-                            List<String> inputDisabledSPs = o365User.getDisabledUserSPsforLicense(licenseName);
-                            if (existingDisabledSPs.Count == inputDisabledSPs.Count)
+                            List<String> inputDisabledSPs = inputO365User.getDisabledUserSPsforLicense(licenseName);
+                            List<String> existingDisabledSPs = o365User.getDisabledUserSPsforLicense(licenseName);
+                            if (inputDisabledSPs.Count == existingDisabledSPs.Count)
                             {
-                                existingDisabledSPs.Sort();
                                 inputDisabledSPs.Sort();
+                                existingDisabledSPs.Sort();
                                 Boolean isSame = true;
-                                for (int j = 0; j < existingDisabledSPs.Count; j++)
+                                for (int j = 0; j < inputDisabledSPs.Count; j++)
                                 {
-                                    if (!existingDisabledSPs[j].Equals(inputDisabledSPs[j]))
+                                    if (!inputDisabledSPs[j].Equals(existingDisabledSPs[j]))
                                     {
                                         isSame = false;
                                         break;
