@@ -96,13 +96,9 @@ namespace O365Management
 			psInstance.AddCommand("New-AzureADUser");
 			addTmpParamsToCommandAzureAD(ref psInstance);
 
-			AssemblyName asn = new AssemblyName("Microsoft.Open.AzureAD16.Graph.Client, Version=2.0.0.0, Culture=neutral,PublicKeyToken=null");
-			Type type = asn.GetType();
-			object obj = Activator.CreateInstance(type);
 			// PasswordProfile is the object stored by getNewPasswordProfile, so that method must
 			// succeed before a user is created.
-			obj = passwordValue.BaseObject;
-			psInstance.AddParameter("PasswordProfile", obj);
+			psInstance.AddParameter("PasswordProfile", passwordValue.BaseObject);
 			psInstance.AddParameter("AccountEnabled", true);
 
 			ICollection<PSObject> psoCollection = executeCommand(psInstance, ref jsonResult);
@@ -267,27 +263,27 @@ namespace O365Management
 							{
 								pwdNeverExpiresFlag = true;
 							}
-							using PowerShell psInstance2 = PowerShell.Create();
-							psInstance2.RunspacePool = powerShellRunspacePool;
+							using PowerShell expiryPsInstance = PowerShell.Create();
+							expiryPsInstance.RunspacePool = powerShellRunspacePool;
 
 							if (moduleName.Equals("AzureAD"))
 							{
-								psInstance2.AddCommand("Set-AzureADUser");
-								psInstance2.AddParameter("ObjectId", UserPrincipalName);
-								psInstance2.AddParameter("PasswordPolicies", pwdNeverExpiresFlag ? "DisablePasswordExpiration" : "None");
+								expiryPsInstance.AddCommand("Set-AzureADUser");
+								expiryPsInstance.AddParameter("ObjectId", UserPrincipalName);
+								expiryPsInstance.AddParameter("PasswordPolicies", pwdNeverExpiresFlag ? "DisablePasswordExpiration" : "None");
 							}
 							else
 							{
-								psInstance2.AddCommand("Set-MsolUser");
-								psInstance2.AddParameter("UserPrincipalName", UserPrincipalName);
-								psInstance2.AddParameter("PasswordNeverExpires", pwdNeverExpiresFlag);
+								expiryPsInstance.AddCommand("Set-MsolUser");
+								expiryPsInstance.AddParameter("UserPrincipalName", UserPrincipalName);
+								expiryPsInstance.AddParameter("PasswordNeverExpires", pwdNeverExpiresFlag);
 							}
 
-							psInstance2.Streams.Error.Clear();
-							psInstance2.Streams.Warning.Clear();
-							psInstance2.Invoke();
+							expiryPsInstance.Streams.Error.Clear();
+							expiryPsInstance.Streams.Warning.Clear();
+							expiryPsInstance.Invoke();
 
-							foreach (ErrorRecord errorRecord in psInstance2.Streams.Error)
+							foreach (ErrorRecord errorRecord in expiryPsInstance.Streams.Error)
 							{
 								errorString = errorString + errorRecord.ToString();
 							}
@@ -461,11 +457,7 @@ namespace O365Management
 			psInstance.RunspacePool = powerShellRunspacePool;
 			psInstance.AddCommand("New-AzureADUser");
 			addTmpParamsToCommandAzureAD(ref psInstance);
-			AssemblyName asn = new AssemblyName("Microsoft.Open.AzureAD16.Graph.Client, Version=2.0.0.0, Culture=neutral,PublicKeyToken=null");
-			Type type = asn.GetType();
-			object obj = Activator.CreateInstance(type);
-			obj = passwordValue.BaseObject;
-			psInstance.AddParameter("PasswordProfile", obj);
+			psInstance.AddParameter("PasswordProfile", passwordValue.BaseObject);
 			psInstance.AddParameter("AccountEnabled", true);
 
 			ICollection<PSObject> psoCollection = executeCommand(psInstance, ref jsonResult);
