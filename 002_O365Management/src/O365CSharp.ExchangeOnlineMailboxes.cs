@@ -320,12 +320,12 @@ namespace O365Management
             {
                 try
                 {
-                    PowerShell runspace = PowerShell.Create();
-                    runspace.RunspacePool = exchangeOnlineRunspace;
-                    runspace.Commands.AddCommand("Get-User");
-                    runspace.AddParameter("Identity", uniqueValue);
+                    PowerShell ps = PowerShell.Create();
+                    ps.RunspacePool = exchangeOnlineRunspace;
+                    ps.Commands.AddCommand("Get-User");
+                    ps.AddParameter("Identity", uniqueValue);
                     string errorString = "";
-                    ICollection<PSObject> executionResult = powershellInvoke(runspace, ref errorString);
+                    ICollection<PSObject> executionResult = powershellInvoke(ps, ref errorString);
                     if (errorString.Length == 0 && executionResult != null)
                     {
                         foreach (PSObject o in executionResult)
@@ -424,10 +424,10 @@ namespace O365Management
                         if (finalList != null)
                         {
                             proxyAddrsHash["EmailAddresses"] = finalList;
-                            proxyAddrsHash["ExternalDirectoryObjectId"] = (string)userDets["ExternalDirectoryObjectId"];
-                            proxyAddrsHash["UserPrincipalName"] = (string)userDets["UserPrincipalName"];
-                            proxyAddrsHash["DisplayName"] = (string)userDets["DisplayName"];
-                            proxyAddrsHash["RecipientType"] = (string)userDets["RecipientType"];
+                            proxyAddrsHash["ExternalDirectoryObjectId"] = userDets["ExternalDirectoryObjectId"];
+                            proxyAddrsHash["UserPrincipalName"] = userDets["UserPrincipalName"];
+                            proxyAddrsHash["DisplayName"] = userDets["DisplayName"];
+                            proxyAddrsHash["RecipientType"] = userDets["RecipientType"];
                             delegateHandler.addOrUpdateData(proxyAddrsHash, javaObjHolder);
                         }
                         else
@@ -513,11 +513,11 @@ namespace O365Management
             {
                 try
                 {
-                    PowerShell runspace = PowerShell.Create();
-                    runspace.RunspacePool = exchangeOnlineRunspace;
+                    PowerShell ps = PowerShell.Create();
+                    ps.RunspacePool = exchangeOnlineRunspace;
                     log("executeCommand " + cmdlet);
-                    runspace.AddScript(cmdlet);
-                    ICollection<PSObject> executionResult = powershellInvoke(runspace, ref jsonErrorString);
+                    ps.AddScript(cmdlet);
+                    ICollection<PSObject> executionResult = powershellInvoke(ps, ref jsonErrorString);
                     if (jsonErrorString.Length == 0)
                     {
                         PowerShell getUpdatedMbs = PowerShell.Create();
@@ -575,12 +575,12 @@ namespace O365Management
         {
             log("Applying Permissions to Office 365 Mailbox Starts..");
             string errorString = "";
-            PowerShell runspace_tmpSharedMBox = PowerShell.Create();
+            PowerShell mailboxPs = PowerShell.Create();
             if (getExchangeOnlineRunspace() == null)
             {
                 return "admp.reports.common.text.no_data_exchange_online_found";
             }
-            runspace_tmpSharedMBox.RunspacePool = exchangeOnlineRunspace;
+            mailboxPs.RunspacePool = exchangeOnlineRunspace;
             for (int ctr = 0; ctr < tmpParameters.Count; ctr++)
             {
                 Hashtable permObj = (Hashtable)tmpParameters[ctr];
@@ -591,7 +591,7 @@ namespace O365Management
                     String[] permissions = paramValue.Split(',');
                     for (int j = 0; j < permissions.Length; j++)
                     {
-                        runspace_tmpSharedMBox.AddScript("param($identity, $user) Add-MailboxPermission -Identity $identity -User $user -AccessRights FullAccess -InheritanceType All")
+                        mailboxPs.AddScript("param($identity, $user) Add-MailboxPermission -Identity $identity -User $user -AccessRights FullAccess -InheritanceType All")
                             .AddArgument(mailBoxName).AddArgument(permissions[j].Trim());
                     }
                 }
@@ -601,7 +601,7 @@ namespace O365Management
                     String[] permissions = paramValue.Split(',');
                     for (int j = 0; j < permissions.Length; j++)
                     {
-                        runspace_tmpSharedMBox.AddScript("param($identity, $trustee) Add-RecipientPermission -Identity $identity -Trustee $trustee -AccessRights SendAs -Confirm:$False")
+                        mailboxPs.AddScript("param($identity, $trustee) Add-RecipientPermission -Identity $identity -Trustee $trustee -AccessRights SendAs -Confirm:$False")
                             .AddArgument(mailBoxName).AddArgument(permissions[j].Trim());
                     }
                 }
@@ -610,13 +610,13 @@ namespace O365Management
                     String[] mbs = paramValue.Split(',');
                     for (int j = 0; j < mbs.Length; j++)
                         mbs[j] = mbs[j].Trim();
-                    runspace_tmpSharedMBox.AddScript("param($identity, $mbs) Set-Mailbox -Identity $identity -GrantSendOnBehalfTo @{add=$mbs}")
+                    mailboxPs.AddScript("param($identity, $mbs) Set-Mailbox -Identity $identity -GrantSendOnBehalfTo @{add=$mbs}")
                         .AddArgument(mailBoxName).AddArgument(mbs);
                 }
             }
             try
             {
-                ICollection<PSObject> executionResult = executeCommand(runspace_tmpSharedMBox, ref errorString);
+                ICollection<PSObject> executionResult = executeCommand(mailboxPs, ref errorString);
                 if (errorString.Length == 0 && executionResult != null)
                 {
                     foreach (PSObject o in executionResult)
@@ -642,16 +642,16 @@ namespace O365Management
         public string createO365SharedMailbox()
         {
             log("Creating Office 365 Shared Mailbox Starts..");
-            PowerShell runspace_tmpSharedMBox = PowerShell.Create();
+            PowerShell mailboxPs = PowerShell.Create();
             if (getExchangeOnlineRunspace() == null)
             {
                 return "admp.reports.common.text.no_data_exchange_online_found";
             }
-            runspace_tmpSharedMBox.RunspacePool = exchangeOnlineRunspace;
-            runspace_tmpSharedMBox.AddCommand("New-Mailbox");
-            addTmpParamsToCommand(ref runspace_tmpSharedMBox);
-            runspace_tmpSharedMBox.AddParameter("Shared");
-            return createO365SharedMailbox(runspace_tmpSharedMBox, true);
+            mailboxPs.RunspacePool = exchangeOnlineRunspace;
+            mailboxPs.AddCommand("New-Mailbox");
+            addTmpParamsToCommand(ref mailboxPs);
+            mailboxPs.AddParameter("Shared");
+            return createO365SharedMailbox(mailboxPs, true);
         }
     }
 }

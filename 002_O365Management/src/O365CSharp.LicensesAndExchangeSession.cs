@@ -91,7 +91,7 @@ namespace O365Management
 							string disabledPlans = disabledPlanListToString(inputO365User.getDisabledUserSPsforLicense(licenseName));
 							// The third argument is true where a licence is kept or added and
 							// false where it is removed, as everywhere in this file.
-							string opts = addLicenseOption(licenseName, disabledPlans, true);
+							addLicenseOption(licenseName, disabledPlans, true);
 						}
                     }
                     else 
@@ -108,7 +108,7 @@ namespace O365Management
                         else
                         {
                             string disabledPlans = disabledPlanListToString(inputO365User.getDisabledUserSPsforLicense(licenseName));
-                            string opts = addLicenseOption(licenseName, disabledPlans, true);
+                            addLicenseOption(licenseName, disabledPlans, true);
                         }
                     }
                 }
@@ -136,7 +136,7 @@ namespace O365Management
                     foreach (string removeLicName in currLicenseNames)
                     {
 						string disabledPlans = disabledPlanListToString(inputO365User.getDisabledUserSPsforLicense(removeLicName));
-                        string opts = addLicenseOption(removeLicName, disabledPlans, false);
+                        addLicenseOption(removeLicName, disabledPlans, false);
                     }                    
                     returnJsonStr = setNewLicenseOptionForAzureAD(o365User.getObjectId());
                 }
@@ -175,7 +175,7 @@ namespace O365Management
 					// string.
 					foreach (string name in removeLicenseNames)
 					{
-						string opts = addLicenseOption(name, "", false);
+						addLicenseOption(name, "", false);
 					}
 					returnJsonStr = setNewLicenseOptionForAzureAD(o365User.getObjectId());	
 				}
@@ -263,7 +263,7 @@ namespace O365Management
                             else
                             {
 								string disabledPlans = disabledPlanListToString(newDisabledUserSPs);
-                                string opts = addLicenseOption(licenseName, disabledPlans, true);
+                                addLicenseOption(licenseName, disabledPlans, true);
                             }
                         }
 						else
@@ -273,7 +273,7 @@ namespace O365Management
 								foreach (string license in removeLicenseNames)
 								{
 									string disabledPlans = disabledPlanListToString(inputO365User.getDisabledUserSPsforLicense(license));
-									string opts = addLicenseOption(license, disabledPlans, false);
+									addLicenseOption(license, disabledPlans, false);
 								}
 							}
 						}
@@ -493,10 +493,10 @@ namespace O365Management
                 if (exchangeSession.Count != 1)
                 {
                     log("ERROR.. Number of PSSession returned is: " + exchangeSession.Count);
-                    var streams = powershell.Streams.Error.ReadAll();
-                    if ((streams != null) && (streams.Count > 0))
+                    var errorRecords = powershell.Streams.Error.ReadAll();
+                    if ((errorRecords != null) && (errorRecords.Count > 0))
                     {
-                        foreach (var err in streams)
+                        foreach (var err in errorRecords)
                         {
                             string errstr = err.Exception.Message;
                             string errorCategory = ((err.CategoryInfo.Category).ToString());
