@@ -296,10 +296,10 @@ namespace O365Management
             }
         }
 
-        private System.Collections.Generic.ICollection<PSObject> executeCommand(System.Management.Automation.Runspaces.Command shellCommand, ref string errorString, bool connectToOffice365)
+        private ICollection<PSObject> executeCommand(Command shellCommand, ref string errorString, bool connectToOffice365)
         {
             Collection<string> errors = new Collection<string>();
-            System.Collections.Generic.ICollection<PSObject> results = null;
+            ICollection<PSObject> results = null;
 
             if (isRunspacePoolLoaded)
             {
@@ -331,9 +331,9 @@ namespace O365Management
             return results;
         }
 
-        private System.Collections.Generic.ICollection<PSObject> executeCommandJsonErrorString(System.Management.Automation.Runspaces.Command shellCommand, ref string errorString, bool connectToOffice365)
+        private ICollection<PSObject> executeCommandJsonErrorString(Command shellCommand, ref string errorString, bool connectToOffice365)
         {
-            System.Collections.Generic.ICollection<PSObject> results = null;            
+            ICollection<PSObject> results = null;            
 
             if (isRunspacePoolLoaded)
             {
@@ -361,9 +361,9 @@ namespace O365Management
             return results;
         }
 
-        private System.Collections.Generic.ICollection<PSObject> executeCommand(PowerShell powerShellObj, Collection<string> errorList)
+        private ICollection<PSObject> executeCommand(PowerShell powerShellObj, Collection<string> errorList)
         {
-            System.Collections.Generic.ICollection<PSObject> results = null;
+            ICollection<PSObject> results = null;
 
             if (isRunspacePoolLoaded)
             {
@@ -398,9 +398,9 @@ namespace O365Management
         /// Mapped message keys or raw error texts are appended to errorList. The PowerShell object
         /// is always disposed in finally, so callers must not reuse it.
         /// </summary>
-        private System.Collections.Generic.ICollection<PSObject> powershellInvoke(PowerShell powerShellObj, Collection<string> errorList)
+        private ICollection<PSObject> powershellInvoke(PowerShell powerShellObj, Collection<string> errorList)
         {
-            System.Collections.Generic.ICollection<PSObject> results = null;
+            ICollection<PSObject> results = null;
             try
             {
                 results = powerShellObj.Invoke();                
@@ -479,9 +479,9 @@ namespace O365Management
         /// when the pipeline wrote errors or Invoke threw. The PowerShell object is always
         /// disposed, so it must not be reused.
         /// </summary>
-        private System.Collections.Generic.ICollection<PSObject> powershellInvoke(PowerShell powerShellObj, ref string errorString)
+        private ICollection<PSObject> powershellInvoke(PowerShell powerShellObj, ref string errorString)
         {
-            System.Collections.Generic.ICollection<PSObject> results = null;
+            ICollection<PSObject> results = null;
             try
             {                
                 results = powerShellObj.Invoke();
