@@ -59,8 +59,7 @@ namespace O365Management
 						// Objects with no non-null properties are left out of the output entirely.
 						if (objectHash.Count > 0)
 						{
-							String objHash=serializeToJsonString(objectHash);
-							output += objHash + ",";
+							output += serializeToJsonString(objectHash) + ",";
 						}
 					}
 					output += "]";
@@ -86,7 +85,7 @@ namespace O365Management
 				if (!(retryOnSessionExpiry && shouldRetryLocal))
 				{
 					log("Unable to get mailbox objects");
-					return output = e.Message;
+					return e.Message;
 				}
 			}
 			if (retryOnSessionExpiry && shouldRetryLocal)
