@@ -36,7 +36,7 @@ namespace O365Management
         //private instance fields
         private string tenantId;
         private string tenantPass;
-        private nint javaObjHolder;
+        private IntPtr javaObjHolder;
 
         private RunspacePool powerShellRunspacePool = null;
         private RunspacePool exchangeOnlineRunspace = null;
@@ -116,7 +116,7 @@ namespace O365Management
                 }
         }
 
-        public O365CSharp(string tenantId, string tenantPass, AppDomain parentAppDomain, nint javaObjHolder)
+        public O365CSharp(string tenantId, string tenantPass, AppDomain parentAppDomain, IntPtr javaObjHolder)
         {
             this.tenantId = tenantId;
             this.tenantPass = tenantPass;
@@ -127,11 +127,11 @@ namespace O365Management
             log("Office 365 initializing for Reporting. Message: " + errorString);
         }
 
-        public void setAttributeList(nint ptr, int size)
+        public void setAttributeList(IntPtr ptr, int size)
         {
             // The pointer holds size native pointers, each to a UTF-16 string, which is the layout
             // Marshal.PtrToStringUni expects.
-            nint[] ptrArray = new nint[size];
+            IntPtr[] ptrArray = new IntPtr[size];
             Marshal.Copy(ptr, ptrArray, 0, size);
             this.attributeList.Clear();
             for (int i = 0; i < size; i++)
@@ -142,9 +142,9 @@ namespace O365Management
             this.attributeList.Remove("Services");
         }
 
-        public void setSelectedGroupsList(nint ptr, int size)
+        public void setSelectedGroupsList(IntPtr ptr, int size)
         {
-            nint[] ptrArray = new nint[size];
+            IntPtr[] ptrArray = new IntPtr[size];
             Marshal.Copy(ptr, ptrArray, 0, size);
             this.selectedGroupsList.Clear();
             for (int i = 0; i < size; i++)
@@ -1738,7 +1738,7 @@ namespace O365Management
             return errorString;
         }
 
-        public string createO365UserFromADUser(string tenantId, nint javaObjHolder)
+        public string createO365UserFromADUser(string tenantId, IntPtr javaObjHolder)
         {
             string errorString = "";
             PowerShell commandObj = PowerShell.Create();
@@ -2398,7 +2398,7 @@ namespace O365Management
         /// <summary>
         /// Expects runSpaceCache to already hold this tenant's MSOnline pool.
         /// </summary>
-        public string updateO365Licenses(string tenantId, string tenantPass, string uniqueValue, int operationId, string usageLoc, List<Hashtable> licenseDetails, nint javaObjHolder, string uniqueValueParamName)
+        public string updateO365Licenses(string tenantId, string tenantPass, string uniqueValue, int operationId, string usageLoc, List<Hashtable> licenseDetails, IntPtr javaObjHolder, string uniqueValueParamName)
         {
             this.tenantId = tenantId;
             this.tenantPass = tenantPass;
@@ -2478,7 +2478,7 @@ namespace O365Management
             return errorString;
         }
 
-        public void updateO365User(nint javaObjHolder, string uniqueValue, string uniqueValueParamName)
+        public void updateO365User(IntPtr javaObjHolder, string uniqueValue, string uniqueValueParamName)
         {
             try
             {
