@@ -707,15 +707,15 @@ namespace O365Management
         {
             try
             {
-                PSDataCollection<PSObject> myp = sender as PSDataCollection<PSObject>;
-                if(myp!=null)
+                PSDataCollection<PSObject> outputCollection = sender as PSDataCollection<PSObject>;
+                if(outputCollection!=null)
                 {
                     if(!isReportStopping)
                     {
                         // ReadAll drains the buffered items, so each row is handed to the delegate
                         // only once, even though DataAdded fires for every item.
-                        Collection<PSObject> c = myp.ReadAll();
-                        foreach(PSObject pso in c)
+                        Collection<PSObject> outputs = outputCollection.ReadAll();
+                        foreach(PSObject pso in outputs)
                         {
                             Hashtable psoHash = getPSOHash(pso);
                             // Group-member mode needs reportFilter to equal exactly 8. Rows with
@@ -780,14 +780,14 @@ namespace O365Management
             Hashtable psoHash = new Hashtable();
             if(pso != null)
             {
-                foreach(string i in attributeList)
+                foreach(string attribute in attributeList)
                 {
-                    if(pso.Members[i] != null)
+                    if(pso.Members[attribute] != null)
                     {
-                        object value = pso.Members[i].Value;
+                        object value = pso.Members[attribute].Value;
                         if(value != null)
                         {
-                            if(i.Equals("Licenses", StringComparison.OrdinalIgnoreCase))
+                            if(attribute.Equals("Licenses", StringComparison.OrdinalIgnoreCase))
                             {
                                 // The MSOnline licence types are only reached through reflection,
                                 // using their Count and Item properties, so this assembly does not
@@ -844,21 +844,21 @@ namespace O365Management
                                 // licence, so unlicensed users have no Licenses entry at all.
                                 if(licenses.Count > 0)
                                 {
-                                    psoHash[i] = licenses;
+                                    psoHash[attribute] = licenses;
                                 }
                             }
-                            else if(i.Equals("proxyaddresses", StringComparison.OrdinalIgnoreCase))
+                            else if(attribute.Equals("proxyaddresses", StringComparison.OrdinalIgnoreCase))
                             {
-                                var value_type = value.GetType();
-                                PropertyInfo countProperty = value_type.GetProperty("Count");
+                                var valueType = value.GetType();
+                                PropertyInfo countProperty = valueType.GetProperty("Count");
                                 int count = (int)countProperty.GetValue(value, null);
                                 if(count > 0)
                                 {
                                     ArrayList proxyAddress = new ArrayList();
-                                    PropertyInfo address_item = value_type.GetProperty("Item");                                                         
+                                    PropertyInfo addressItem = valueType.GetProperty("Item");                                                         
                                     for(int aCount = 0; aCount < count; ++aCount)
                                     {
-                                        string addressValue = (string) address_item.GetValue(value, new object[] {aCount});
+                                        string addressValue = (string) addressItem.GetValue(value, new object[] {aCount});
                                         proxyAddress.Add(addressValue);
                                     }
                                     // Always stored under the lower-case key, whatever casing the
@@ -870,7 +870,7 @@ namespace O365Management
                             {
                                 // All other attributes are flattened to their ToString text. Null
                                 // values and missing members produce no key.
-                                psoHash[i] = value.ToString();
+                                psoHash[attribute] = value.ToString();
                             } 
                         }                        
                     }
@@ -995,12 +995,12 @@ namespace O365Management
                         executeCommand.Commands.Clear();
                         executeCommand.Commands = command;
                         bool poolAdded = false;
-                        Collection<PSSession> importResults = executeCommand.Invoke<PSSession>();
+                        Collection<PSSession> sessions = executeCommand.Invoke<PSSession>();
                         // Exactly one session is expected. Any other count leaves poolAdded false
                         // and stores no Exchange pool.
-                        if (importResults.Count != 1)
+                        if (sessions.Count != 1)
                         {
-                            log("ERROR.. Number of PSSession returned is: " + importResults.Count);
+                            log("ERROR.. Number of PSSession returned is: " + sessions.Count);
                             exchangeOnlineRunspace.Close();
                         }
                         else
@@ -1008,7 +1008,7 @@ namespace O365Management
                             command = new PSCommand();
                             command.AddCommand("Import-PSSession");
                             command.AddParameter("AllowClobber",true);
-                            command.AddParameter("Session", importResults[0]);
+                            command.AddParameter("Session", sessions[0]);
                              
                             // Only these remote cmdlets are imported. Any other Exchange cmdlet
                             // fails with CommandNotFoundException, which the retry logic treats as
@@ -1053,7 +1053,7 @@ namespace O365Management
                         if (poolAdded)
                         {
                             runspaceDetails["exchOnlineRunspace"] = exchangeOnlineRunspace;
-                            runspaceDetails["exchOnlineSession"] = importResults[0];
+                            runspaceDetails["exchOnlineSession"] = sessions[0];
                         }
                         isExchPoolInitialized = true;
                     }
@@ -1188,12 +1188,12 @@ namespace O365Management
                         accountSkuHash["TargetClass"] = getPSObjectMemberAsString(accountSku,"TargetClass");
 
 
-                        Type accountSku_type = accountSku.Members["ServiceStatus"].Value.GetType();
-                        object accountSkuServiceStatusCollection = Activator.CreateInstance(accountSku_type);
+                        Type serviceStatusListType = accountSku.Members["ServiceStatus"].Value.GetType();
+                        object accountSkuServiceStatusCollection = Activator.CreateInstance(serviceStatusListType);
                         accountSkuServiceStatusCollection = accountSku.Members["ServiceStatus"].Value;
-                        PropertyInfo itemCountProp = accountSku_type.GetProperty("Count");
+                        PropertyInfo itemCountProp = serviceStatusListType.GetProperty("Count");
                         int itemCount = (int)itemCountProp.GetValue(accountSkuServiceStatusCollection,null);
-                        PropertyInfo item=accountSku_type.GetProperty("Item");
+                        PropertyInfo item=serviceStatusListType.GetProperty("Item");
                         ArrayList servicePlanList = new ArrayList();
                         for(int index=0;index<itemCount; ++index)
                         {
@@ -1244,24 +1244,24 @@ namespace O365Management
             ICollection<PSObject> executeResult = executeCommand(commandObj, ref errorString);
             if(errorString.Length == 0 && executeResult != null)
             {
-                ArrayList accountList = new ArrayList();
-                foreach(PSObject accountSku in executeResult)
+                ArrayList domainList = new ArrayList();
+                foreach(PSObject domain in executeResult)
                 {
-                    if(accountSku != null && accountSku.ToString() != "")
+                    if(domain != null && domain.ToString() != "")
                     {
-                        Hashtable accountSkuHash = new Hashtable();
-                        accountSkuHash["Authentication"] = getPSObjectMemberAsString(accountSku,"Authentication");
-                        accountSkuHash["Capabilities"] = getPSObjectMemberAsString(accountSku,"Capabilities");
-                        accountSkuHash["IsDefault"] = getPSObjectMemberAsString(accountSku,"IsDefault");
-                        accountSkuHash["IsInitial"] = getPSObjectMemberAsString(accountSku,"IsInitial");
-                        accountSkuHash["Name"] = getPSObjectMemberAsString(accountSku,"Name");
-                        accountSkuHash["RootDomain"] = getPSObjectMemberAsString(accountSku,"RootDomain");
-                        accountSkuHash["Status"] = getPSObjectMemberAsString(accountSku,"Status");
-                        accountSkuHash["VerificationMethod"] = getPSObjectMemberAsString(accountSku,"VerificationMethod");
-                        accountList.Add(accountSkuHash);
+                        Hashtable domainHash = new Hashtable();
+                        domainHash["Authentication"] = getPSObjectMemberAsString(domain,"Authentication");
+                        domainHash["Capabilities"] = getPSObjectMemberAsString(domain,"Capabilities");
+                        domainHash["IsDefault"] = getPSObjectMemberAsString(domain,"IsDefault");
+                        domainHash["IsInitial"] = getPSObjectMemberAsString(domain,"IsInitial");
+                        domainHash["Name"] = getPSObjectMemberAsString(domain,"Name");
+                        domainHash["RootDomain"] = getPSObjectMemberAsString(domain,"RootDomain");
+                        domainHash["Status"] = getPSObjectMemberAsString(domain,"Status");
+                        domainHash["VerificationMethod"] = getPSObjectMemberAsString(domain,"VerificationMethod");
+                        domainList.Add(domainHash);
                     }
                 }
-                errorString = serializeToJsonString(accountList);
+                errorString = serializeToJsonString(domainList);
             } else {
                 // Any failure, including an empty result, is reported as the one "no domains" key.
                 errorString = "admp.mgmt.waad.error_no_domains_found";
@@ -1492,7 +1492,7 @@ namespace O365Management
                 // Guid.ToByteArray. ToByteArray writes the first three fields little-endian, so
                 // the bytes are not in the order of the hyphenated text. The 16 bytes always
                 // encode to a 24-character string ending in "==".
-                string userObjectId = Convert.ToBase64String(guidBytes);
+                string immutableId = Convert.ToBase64String(guidBytes);
                 PowerShell executeCommand = PowerShell.Create();
                 executeCommand.RunspacePool = powerShellRunspacePool;
                 executeCommand.AddCommand("Get-MsolUser");
@@ -1501,7 +1501,7 @@ namespace O365Management
                 // All users are fetched and then filtered in the pipeline. The ImmutableId is
                 // placed inside a double-quoted string, which is safe here only because base64
                 // output never contains a double quote.
-                string filterScript = "$_.ImmutableId -eq \"" + userObjectId + "\"";
+                string filterScript = "$_.ImmutableId -eq \"" + immutableId + "\"";
                 ScriptBlock filterScriptBlock = ScriptBlock.Create(filterScript);
                 executeCommand.AddParameter("FilterScript", filterScriptBlock);
                 string attrValue = "";
@@ -1515,7 +1515,7 @@ namespace O365Management
                     // If several users match, the last one wins. If none match, attrValue stays
                     // empty, and callers treat an empty value as "user not found" rather than as
                     // an error.
-                    attrValue = ((PSMemberInfo)obj.Properties[attributeName]).Value.ToString();
+                    attrValue = obj.Properties[attributeName].Value.ToString();
                 }
 
                 if(executeCommand.Streams.Error.Count > 0)
