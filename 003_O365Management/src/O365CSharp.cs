@@ -1978,13 +1978,13 @@ namespace O365Management
         {
 
             Collection<string> errorList = new Collection<string>();
-            ICollection<PSObject> rslt= executeCommand(powerShellObj, errorList);            
+            ICollection<PSObject> results= executeCommand(powerShellObj, errorList);            
             StringBuilder errorListString = new StringBuilder();
             if(errorList != null && errorList.Count > 0)
             {
                 foreach(string error in errorList)
                 {
-                    errorListString.Append(error.ToString());
+                    errorListString.Append(error);
                 }
             }
             if(errorListString.ToString().Length > 0)
@@ -1994,7 +1994,7 @@ namespace O365Management
                 // passed in is otherwise left as it was.
                 errorString = errorListString.ToString();
             }
-            return rslt;
+            return results;
         }
         private ICollection<PSObject> executeCommand(Command shellCommand, ref string errorString)
         {
@@ -2007,7 +2007,7 @@ namespace O365Management
         private ICollection<PSObject> executeCommand(Command shellCommand, ref string errorString, bool connectToOffice365)
         {
             Collection<string> errorList = new Collection<string>();
-            ICollection<PSObject> rslt = null;
+            ICollection<PSObject> results = null;
             if(isRunspacePoolLoaded)
             {
                 if(connectToOffice365)
@@ -2021,7 +2021,7 @@ namespace O365Management
                         PowerShell executeCommand = PowerShell.Create();
                         executeCommand.RunspacePool = powerShellRunspacePool;
                         executeCommand.Commands.AddCommand(shellCommand);
-                        rslt = powershellInvoke(executeCommand, errorList);
+                        results = powershellInvoke(executeCommand, errorList);
                 }
 
             } else {
@@ -2029,7 +2029,7 @@ namespace O365Management
             }
             // errorString is always replaced by the joined list, which is empty on success.
             errorString = getCollectionAsString(errorList);
-            return rslt;
+            return results;
         }
 
         private ICollection<PSObject> executeCommandJsonErrorString(Command shellCommand, ref string errorString, bool connectToOffice365)
