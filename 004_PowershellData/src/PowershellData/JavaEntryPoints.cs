@@ -71,7 +71,7 @@ namespace PowershellData
             if (escaped == null)
                 return null;
             fixed (char* chars = escaped)
-                return Module1.Get_JStringUnicode(env, (ushort*)chars, escaped.Length);
+                return JniInterop.Get_JStringUnicode(env, (ushort*)chars, escaped.Length);
         }
 
         [UnmanagedCallersOnly]

@@ -49,11 +49,11 @@ namespace PowershellData
         unsafe public void setCredentials(_jobject* domainCredentials, Boolean useCache)
         {
             jCredentials = domainCredentials;
-            String userName = Module1.GetProperty(env, domainCredentials, propGetPropertyID, "userName");
-            String password = Module1.GetProperty(env, domainCredentials, propGetPropertyID, "password") ?? "";
-            sessionIdFinal = Module1.GetProperty(env, domainCredentials, propGetPropertyID, "sessionId") ?? userName;
-            exchangeUriFinal = Module1.GetProperty(env, domainCredentials, propGetPropertyID, "connectionUri");
-            proxyConfigured = "true".Equals(Module1.GetProperty(env, domainCredentials, propGetPropertyID, "proxyConfigured"));
+            String userName = JniInterop.GetProperty(env, domainCredentials, propGetPropertyID, "userName");
+            String password = JniInterop.GetProperty(env, domainCredentials, propGetPropertyID, "password") ?? "";
+            sessionIdFinal = JniInterop.GetProperty(env, domainCredentials, propGetPropertyID, "sessionId") ?? userName;
+            exchangeUriFinal = JniInterop.GetProperty(env, domainCredentials, propGetPropertyID, "connectionUri");
+            proxyConfigured = "true".Equals(JniInterop.GetProperty(env, domainCredentials, propGetPropertyID, "proxyConfigured"));
             System.Security.SecureString securePassword = new System.Security.SecureString();
             foreach (char c in password)
                 securePassword.AppendChar(c);

@@ -83,14 +83,14 @@ namespace PowershellData
             {
                 if (isInitialised)
                     return;
-                loggerClass = Module1.FindGlobalClass(env, "powershelldata/NativeLogger");
-                loggerMethodID = Module1.GetMethod(env, loggerClass, "log", "(ILjava/lang/String;)V", true);
-                NativeErrClass = Module1.FindGlobalClass(env, "powershelldata/NativeError");
-                SetErrListID = Module1.GetMethod(env, NativeErrClass, "addError", "(Ljava/lang/String;Ljava/lang/String;Ljava/lang/String;Ljava/lang/String;Ljava/lang/String;Ljava/lang/String;)V", false);
-                jClHashtable = Module1.FindGlobalClass(env, "java/util/Hashtable");
-                jMtdPutHashtable = Module1.GetMethod(env, jClHashtable, "put", "(Ljava/lang/Object;Ljava/lang/Object;)Ljava/lang/Object;", false);
-                propClass = Module1.FindGlobalClass(env, "java/util/Properties");
-                propGetPropertyID = Module1.GetMethod(env, propClass, "getProperty", "(Ljava/lang/String;)Ljava/lang/String;", false);
+                loggerClass = JniInterop.FindGlobalClass(env, "powershelldata/NativeLogger");
+                loggerMethodID = JniInterop.GetMethod(env, loggerClass, "log", "(ILjava/lang/String;)V", true);
+                NativeErrClass = JniInterop.FindGlobalClass(env, "powershelldata/NativeError");
+                SetErrListID = JniInterop.GetMethod(env, NativeErrClass, "addError", "(Ljava/lang/String;Ljava/lang/String;Ljava/lang/String;Ljava/lang/String;Ljava/lang/String;Ljava/lang/String;)V", false);
+                jClHashtable = JniInterop.FindGlobalClass(env, "java/util/Hashtable");
+                jMtdPutHashtable = JniInterop.GetMethod(env, jClHashtable, "put", "(Ljava/lang/Object;Ljava/lang/Object;)Ljava/lang/Object;", false);
+                propClass = JniInterop.FindGlobalClass(env, "java/util/Properties");
+                propGetPropertyID = JniInterop.GetMethod(env, propClass, "getProperty", "(Ljava/lang/String;)Ljava/lang/String;", false);
                 isInitialised = true;
             }
         }
@@ -102,9 +102,9 @@ namespace PowershellData
         unsafe public void Log(Int32 level, String log, JNIEnv_* jniEnv)
         {
             marshal_context ctx = new marshal_context();
-            _jstring* javalog = Module1.Get_JString(jniEnv, ctx.MarshalAnsi(log));
-            Module1.InvokeVoidMethod(jniEnv, loggerClass, loggerMethodID, level, javalog);
-            Module1.Release_Object(jniEnv, (_jobject*)javalog);
+            _jstring* javalog = JniInterop.Get_JString(jniEnv, ctx.MarshalAnsi(log));
+            JniInterop.InvokeVoidMethod(jniEnv, loggerClass, loggerMethodID, level, javalog);
+            JniInterop.Release_Object(jniEnv, (_jobject*)javalog);
             // The context is disposed only after the Java call, because the ANSI buffer must stay
             // alive while Java uses it.
             if (ctx != null) { ctx.Dispose(); ctx = null; }
@@ -147,25 +147,25 @@ namespace PowershellData
             char* messageChars = ctx.MarshalUnicode(message);
             // The length comes from wcslen, so any text after an embedded NUL in the message is
             // lost.
-            _jstring* javaMessage = Module1.Get_JStringUnicode(env, (ushort*)messageChars, (int)Module1.wcslen(messageChars));
+            _jstring* javaMessage = JniInterop.Get_JStringUnicode(env, (ushort*)messageChars, (int)JniInterop.wcslen(messageChars));
             char* categoryChars = ctx.MarshalUnicode(category);
-            _jstring* javaCategory = Module1.Get_JStringUnicode(env, (ushort*)categoryChars, (int)Module1.wcslen(categoryChars));
-            _jstring* javaSeverityLevel = Module1.Get_JString(env, severityLevel);
+            _jstring* javaCategory = JniInterop.Get_JStringUnicode(env, (ushort*)categoryChars, (int)JniInterop.wcslen(categoryChars));
+            _jstring* javaSeverityLevel = JniInterop.Get_JString(env, severityLevel);
             char* errorCodeChars = ctx.MarshalUnicode(errorCodeStr);
-            _jstring* javaErrorCode = Module1.Get_JStringUnicode(env, (ushort*)errorCodeChars, (int)Module1.wcslen(errorCodeChars));
+            _jstring* javaErrorCode = JniInterop.Get_JStringUnicode(env, (ushort*)errorCodeChars, (int)JniInterop.wcslen(errorCodeChars));
             _jstring* javaModule = null;
             if (Module != null)
             {
-                javaModule = Module1.Get_JString(env, Module);
+                javaModule = JniInterop.Get_JString(env, Module);
             }
-            Module1.AddError(env, errHdlr, SetErrListID, key, javaSeverityLevel, javaErrorCode, javaModule, javaCategory, javaMessage);
-            Module1.Release_Object(env, (_jobject*)javaSeverityLevel);
-            Module1.Release_Object(env, (_jobject*)javaErrorCode);
-            Module1.Release_Object(env, (_jobject*)javaMessage);
-            Module1.Release_Object(env, (_jobject*)javaCategory);
+            JniInterop.AddError(env, errHdlr, SetErrListID, key, javaSeverityLevel, javaErrorCode, javaModule, javaCategory, javaMessage);
+            JniInterop.Release_Object(env, (_jobject*)javaSeverityLevel);
+            JniInterop.Release_Object(env, (_jobject*)javaErrorCode);
+            JniInterop.Release_Object(env, (_jobject*)javaMessage);
+            JniInterop.Release_Object(env, (_jobject*)javaCategory);
             if (javaModule != null)
             {
-                Module1.Release_Object(env, (_jobject*)javaModule);
+                JniInterop.Release_Object(env, (_jobject*)javaModule);
             }
             if (ctx != null) { ctx.Dispose(); ctx = null; }
 
@@ -173,9 +173,9 @@ namespace PowershellData
 
         unsafe public void FillError(sbyte* key, sbyte* severityLevel, String errorCodeStr, sbyte* Module, String category, String message)
         {
-            _jstring* javaKey = Module1.Get_JString(env, key);
+            _jstring* javaKey = JniInterop.Get_JString(env, key);
             this.FillError(javaKey, severityLevel, errorCodeStr, Module, category, message);
-            Module1.Release_Object(env, (_jobject*)javaKey);
+            JniInterop.Release_Object(env, (_jobject*)javaKey);
         }
 
         /// <summary>
@@ -185,18 +185,18 @@ namespace PowershellData
         unsafe public _jobject* PutJNIHashValue(_jobject* pfHT, String value, sbyte* key)
         {
             marshal_context ctx = null;
-            _jstring* javaKey = Module1.Get_JString(env, key);
+            _jstring* javaKey = JniInterop.Get_JString(env, key);
             ctx = new marshal_context();
             char* valueChars = ctx.MarshalUnicode(value);
-            _jstring* javaValue = Module1.Get_JStringUnicode(env, (ushort*)valueChars, (int)Module1.wcslen(valueChars));
-            Module1.PutJNIHashValue(env, pfHT, jMtdPutHashtable, javaKey, javaValue);
+            _jstring* javaValue = JniInterop.Get_JStringUnicode(env, (ushort*)valueChars, (int)JniInterop.wcslen(valueChars));
+            JniInterop.PutJNIHashValue(env, pfHT, jMtdPutHashtable, javaKey, javaValue);
             if (javaValue != null)
             {
-                Module1.Release_Object(env, (_jobject*)javaValue);
+                JniInterop.Release_Object(env, (_jobject*)javaValue);
             }
             if (javaKey != null)
             {
-                Module1.Release_Object(env, (_jobject*)javaKey);
+                JniInterop.Release_Object(env, (_jobject*)javaKey);
             }
             if (ctx != null) { ctx.Dispose(); ctx = null; }
             return pfHT;

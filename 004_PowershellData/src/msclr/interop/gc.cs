@@ -26,7 +26,7 @@ namespace msclr.interop
 
         private unsafe void FreeBuffer()
         {
-            Module1.FreeNativeMemory((void*)_ptr);
+            JniInterop.FreeNativeMemory((void*)_ptr);
             _ptr = null;
         }
 

@@ -85,7 +85,7 @@ namespace msclr.interop
         {
             public static unsafe String marshal_as(char** _from, LinkedList<Object> _clean_up_list)
             {
-                return Module1.CharPtrToString(_from);
+                return JniInterop.CharPtrToString(_from);
             }
         }
 

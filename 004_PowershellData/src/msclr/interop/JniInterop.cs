@@ -9,7 +9,7 @@ namespace msclr.interop
     /// JNINativeInterface_ in jni.h; the variadic Call* functions are reached through their
     /// jvalue-array (A) forms. A jvalue is 8 bytes: an object handle or an int in its low half.
     /// </summary>
-    internal static unsafe class Module1
+    internal static unsafe class JniInterop
     {
         const int FindClass = 6, NewGlobalRef = 21, DeleteLocalRef = 23, GetMethodID = 33, CallObjectMethodA = 36,
             CallVoidMethodA = 63, GetStaticMethodID = 113, CallStaticVoidMethodA = 143, NewString = 163, GetStringLength = 164,
