@@ -784,12 +784,12 @@ namespace O365Management
             ps.AddParameter("DisabledPlans", disabledPlans);
 
             String errorString = "";
-            ICollection<PSObject> userObjects = executeCommand(ps, ref errorString);
+            ICollection<PSObject> licenseOptions = executeCommand(ps, ref errorString);
             // This is logged even when errorString is empty.
             log("Error while getting License: " + errorString);
-            if (userObjects != null)
+            if (licenseOptions != null)
             {
-                foreach (PSObject psobj in userObjects)
+                foreach (PSObject psobj in licenseOptions)
                 {
                     if (psobj != null)
                     {
@@ -810,12 +810,12 @@ namespace O365Management
             cmd.Parameters.Add("AccountSkuId", accountSKUId);
 
             String errorString = "";
-            ICollection<PSObject> userObjects = executeCommand(cmd, ref errorString);
+            ICollection<PSObject> licenseOptions = executeCommand(cmd, ref errorString);
             if(errorString.Length > 0)
                 log("Error while getting License: " + errorString);
-            if (userObjects != null)
+            if (licenseOptions != null)
             {
-                foreach (PSObject psobj in userObjects)
+                foreach (PSObject psobj in licenseOptions)
                 {
                     if (psobj != null)
                     {
@@ -912,11 +912,11 @@ namespace O365Management
                 // "B:" parses it with Boolean.Parse, and "I:" treats it as a Guid. Example:
                 // "B:true" becomes the boolean true. "B:yes" throws a FormatException, which goes
                 // uncaught to the caller of createO365User.
-                if (paramValue.StartsWith(PWORD_STR_ID))
+                if (paramValue.StartsWith(STRING_STR_ID))
                 {
                     powerShellObj.AddParameter(paramName, paramValue.Substring(2));
                 }
-                else if (paramValue.StartsWith(BYTE_STR_ID))
+                else if (paramValue.StartsWith(BOOLEAN_STR_ID))
                 {
                     powerShellObj.AddParameter(paramName, Boolean.Parse(paramValue.Substring(2)));
                 }
@@ -2020,8 +2020,8 @@ namespace O365Management
         /// prefixes. addTmpParamsToCommand strips the first two characters and converts the rest by
         /// prefix. A value with any other prefix is logged and never reaches the command.
         /// </summary>
-        static string PWORD_STR_ID = "S:";
-        static string BYTE_STR_ID = "B:";
+        static string STRING_STR_ID = "S:";
+        static string BOOLEAN_STR_ID = "B:";
         static string IMMUTABLEID_STR_ID = "I:";
 
         public delegate Boolean CFuncDelegate(PSObject Arg, IntPtr javaObjHolder);
